@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace EvidenceStamper.App.Views;
+
+public partial class PdfEditView : UserControl
+{
+}

@@ -1,0 +1,108 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using EvidenceStamper.App.ViewModels;
+using ListBox = Avalonia.Controls.ListBox;
+
+namespace EvidenceStamper.App.Views;
+
+public partial class PdfEditView : UserControl
+{
+    private static readonly DataFormat<string> PdfEditPageFormat =
+        DataFormat.CreateStringApplicationFormat("com.evidence-stamper.pdfedit-page");
+
+    private static readonly TimeSpan PreviewResizeSettleDelay = TimeSpan.FromMilliseconds(300);
+
+    private static readonly DataFormat<string> PdfEditDocumentTabFormat =
+        DataFormat.CreateStringApplicationFormat("com.evidence-stamper.pdfedit-document-tab");
+
+    private void UpdateZoomBarPlacement()
+    {
+        var fitWidth = PagePreviewZoomHost.Bounds.Width;
+        var reservedWidth = HistoryButtons.Bounds.Width
+            + HeadingTextMinWidth
+            + fitWidth
+            + PageViewSwitch.Bounds.Width
+            + PageViewSwitch.Margin.Left
+            + PageViewSwitch.Margin.Right;
+        // The zoom bar drops to its own row under the heading only when it has a measured width
+        // and the heading row is too narrow to hold the history buttons, the minimum heading text,
+        // the bar and the view switch side by side.
+        var inline = fitWidth > 0 && PageHeadingRow.Bounds.Width < reservedWidth;
+        var row = inline ? 1 : 0;
+        // Returning early when the row is unchanged avoids resetting the layout properties, which
+        // would trigger another bounds change on every pass.
+        if (Grid.GetRow(PagePreviewZoomHost) == row)
+            return;
+
+        Grid.SetRow(PagePreviewZoomHost, row);
+        Grid.SetColumn(PagePreviewZoomHost, inline ? 0 : 2);
+        Grid.SetColumnSpan(PagePreviewZoomHost, inline ? 4 : 1);
+        PagePreviewZoomHost.HorizontalAlignment = inline
+            ? global::Avalonia.Layout.HorizontalAlignment.Left
+            : global::Avalonia.Layout.HorizontalAlignment.Center;
+        PagePreviewZoomHost.Margin = inline
+            ? new Thickness(0, 6, 0, 0)
+            : new Thickness();
+    }
+
+    private void PreviewScrollerOnPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Visual.BoundsProperty)
+        {
+            ViewModel?.SetPreviewViewport(PreviewScroller.Bounds.Width, PreviewScroller.Bounds.Height);
+        }
+    }
+
+    private void PageHeadingRow_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Visual.BoundsProperty)
+            ScheduleZoomBarPlacement();
+    }
+
+    private void PagePreviewZoomHost_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Visual.BoundsProperty)
+            ScheduleZoomBarPlacement();
+    }
+
+    private void PreviewScrollerOnSettled(object? sender, EventArgs e)
+    {
+        // The timer is stopped before reporting so a settled resize produces exactly one report.
+        _previewResizeTimer.Stop();
+        ReportPreviewWidth();
+    }
+
+    private void PaneScrollerOnPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property != Visual.BoundsProperty || ViewModel is not { IsPagePreviewMode: true })
+            return;
+
+        // Never report the width mid-drag — the documents re-render on every
+        // report. Debounce: restart, and report once the scroller has been
+        // still for an interval.
+        if (ViewModel.PagePreviewRenderWidth == 0)
+        {
+            ReportPreviewWidth();
+            return;
+        }
+
+        // Stop then Start restarts the interval, so every further bounds change pushes the report
+        // back again.
+        _previewResizeTimer.Stop();
+        _previewResizeTimer.Start();
+    }
+
+    private void PagePreviewScrollerOnPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property != ScrollViewer.ViewportProperty)
+            return;
+        // The fit area is reported before the zoom layout is applied, which reads it.
+        ReportPagePreviewFitArea();
+        ApplyPagePreviewZoomLayout();
+    }
+}

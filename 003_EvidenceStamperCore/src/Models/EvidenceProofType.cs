@@ -1,0 +1,12 @@
+namespace EvidenceStamper.Core.Models;
+
+/// <summary>
+/// How an evidence item was obtained or presented.
+/// </summary>
+public enum EvidenceProofType
+{
+    ElectronicRecord,
+    OriginalDocument,
+    Copy,
+    PaperDigitized,
+}
