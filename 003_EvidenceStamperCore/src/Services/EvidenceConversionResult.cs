@@ -16,7 +16,7 @@ public sealed record EvidenceProcessResult(IReadOnlyList<Models.EvidenceItemData
 }
 
 /// <summary>PDF化の結果1件（例：180-1A.pdf → 1A）。</summary>
-public sealed record ConvertedPdfPart(string PdfPath, string SheetName);
+public sealed record ConvertedPdfPart(string PdfPath, string? SheetName = null);
 
 /// <summary>
 /// Excel 証拠を PDF 化した結果。

@@ -13,7 +13,7 @@ public static class PdfPasswordUnlocker
 {
     /// <summary>
     /// PDF の保護状態を調べる。開くのにパスワードが要れば <see cref="PdfProtection.PasswordRequired"/>、
-    /// 暗号辞書があれば <see cref="PdfProtection.EditingRestricted"/>、無ければ <see cref="PdfProtection.Unrestricted"/>。
+    /// 暗号辞書があれば <see cref="PdfProtection.PermissionsOnly"/>、無ければ <see cref="PdfProtection.None"/>。
     /// パスワード以外の理由で開けないときは例外をそのまま投げる。
     /// </summary>
     public static PdfProtection Inspect(string path)
@@ -36,7 +36,7 @@ public static class PdfPasswordUnlocker
                 return PdfProtection.PasswordRequired;
             }
 
-            return HasEncryptDictionary(document) ? PdfProtection.EditingRestricted : PdfProtection.Unrestricted;
+            return HasEncryptDictionary(document) ? PdfProtection.PermissionsOnly : PdfProtection.None;
         }
         catch (Exception) when (asked)
         {
