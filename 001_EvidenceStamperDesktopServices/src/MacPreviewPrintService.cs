@@ -16,7 +16,7 @@ namespace EvidenceStamper.Desktop.Services;
 [SupportedOSPlatform("macos")]
 public sealed class MacPreviewPrintService : IPrintService
 {
-    public PrintMethod Method => PrintMethod.Preview;
+    public PrintMethod Method => PrintMethod.SystemViewer;
 
     /// <summary>
     /// No printer list is given, because printing happens inside Preview.

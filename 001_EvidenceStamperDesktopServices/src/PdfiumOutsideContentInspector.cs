@@ -68,11 +68,11 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
                 return PdfOutsideContentStatus.Unknown; // No window: do not invent a pass.
 
             // Objects, text and annotations are checked in that order, and the first status that
-            // is not Passed is returned.
+            // is not Clear is returned.
             var status = InspectObjects(page, stampWindow);
-            if (status != PdfOutsideContentStatus.Passed) return status;
+            if (status != PdfOutsideContentStatus.Clear) return status;
             status = InspectText(page, stampWindow);
-            return status != PdfOutsideContentStatus.Passed ? status : InspectAnnotations(page, stampWindow);
+            return status != PdfOutsideContentStatus.Clear ? status : InspectAnnotations(page, stampWindow);
         } catch { return PdfOutsideContentStatus.Unknown; }
         finally { Native.FPDF_ClosePage(page); }
     }
@@ -85,9 +85,9 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
             // Top-level objects start from the identity matrix. Only form children carry an
             // accumulated transform.
             var status = obj == nint.Zero ? PdfOutsideContentStatus.Unknown : InspectObject(obj, Matrix.Identity, window, 0);
-            if (status != PdfOutsideContentStatus.Passed) return status;
+            if (status != PdfOutsideContentStatus.Clear) return status;
         }
-        return PdfOutsideContentStatus.Passed;
+        return PdfOutsideContentStatus.Clear;
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
         // This also bounds self-referencing forms.
         if (depth > MaxFormDepth) return PdfOutsideContentStatus.Unknown;
         var (clipStatus, clipBounds) = ClipBounds(obj, toPage);
-        if (clipStatus != PdfOutsideContentStatus.Passed) return clipStatus;
+        if (clipStatus != PdfOutsideContentStatus.Clear) return clipStatus;
         if (clipBounds is { } clip) visible = visible.Intersect(clip);
 
         var type = Native.FPDFPageObj_GetType(obj);
@@ -114,7 +114,7 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
         var status = Check(bounds.Value, visible);
         // A form is checked by its own bounds first. Its children are checked only when that
         // passes, using the clip-narrowed window, so an inner clip can never widen an outer one.
-        if (status != PdfOutsideContentStatus.Passed || type != Native.FPDF_PAGEOBJ_FORM) return status;
+        if (status != PdfOutsideContentStatus.Clear || type != Native.FPDF_PAGEOBJ_FORM) return status;
         if (Native.FPDFPageObj_GetMatrix(obj, out var m) == 0) return PdfOutsideContentStatus.Unknown;
         // Form children are in form space. The form's own matrix is applied first, then the
         // accumulated outer matrix.
@@ -124,9 +124,9 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
         for (var index = 0; index < count; index++) {
             var child = Native.FPDFFormObj_GetObject(obj, (uint)index);
             status = child == nint.Zero ? PdfOutsideContentStatus.Unknown : InspectObject(child, formToPage, visible, depth + 1);
-            if (status != PdfOutsideContentStatus.Passed) return status;
+            if (status != PdfOutsideContentStatus.Clear) return status;
         }
-        return PdfOutsideContentStatus.Passed;
+        return PdfOutsideContentStatus.Clear;
     }
 
     private static Bounds? PathBounds(nint obj, Matrix toPage) {
@@ -151,9 +151,9 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
     private static (PdfOutsideContentStatus Status, Bounds? Bounds) ClipBounds(nint obj, Matrix toPage) {
         var clip = Native.FPDFPageObj_GetClipPath(obj);
         // No clip path means the object is limited only by the window it inherited.
-        if (clip == nint.Zero) return (PdfOutsideContentStatus.Passed, null);
+        if (clip == nint.Zero) return (PdfOutsideContentStatus.Clear, null);
         var pathCount = Native.FPDFClipPath_CountPaths(clip);
-        if (pathCount <= 0) return (PdfOutsideContentStatus.Passed, null);
+        if (pathCount <= 0) return (PdfOutsideContentStatus.Clear, null);
         Bounds? union = null;
         for (var path = 0; path < pathCount; path++) {
             var segmentCount = Native.FPDFClipPath_CountPathSegments(clip, path);
@@ -172,10 +172,10 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
             var pathBounds = segmentCount <= 0 ? Bounds.Empty : new Bounds(l, b, r, t);
             // Each clip path narrows what can be seen, so successive paths are intersected, not
             // unioned. A path with no segments contributes Bounds.Empty, which makes the window
-            // empty, so Check then reports any object under it as External.
+            // empty, so Check then reports any object under it as Found.
             union = union is { } existing ? existing.Intersect(pathBounds) : pathBounds;
         }
-        return (PdfOutsideContentStatus.Passed, union);
+        return (PdfOutsideContentStatus.Clear, union);
     }
 
     private static PdfOutsideContentStatus InspectText(nint page, Bounds window) {
@@ -190,7 +190,7 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
                 if (Native.FPDFText_IsGenerated(text, index) == 1) continue; // generated characters draw nothing
                 if (Native.FPDFText_GetCharOrigin(text, index, out var x, out var y) != 0) {
                     var status = Check(new Bounds(x, y, x, y), window);
-                    if (status != PdfOutsideContentStatus.Passed) return status;
+                    if (status != PdfOutsideContentStatus.Clear) return status;
                 }
                 // The origin alone misses the extent of the glyph.
                 if (Native.FPDFText_GetCharBox(text, index, out var left, out var right, out var bottom, out var top) != 0
@@ -198,10 +198,10 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
                     // Box corners are normalized because left/right and bottom/top may come back
                     // swapped.
                     var status = Check(new Bounds(Math.Min(left, right), Math.Min(bottom, top), Math.Max(left, right), Math.Max(bottom, top)), window);
-                    if (status != PdfOutsideContentStatus.Passed) return status;
+                    if (status != PdfOutsideContentStatus.Clear) return status;
                 }
             }
-            return PdfOutsideContentStatus.Passed;
+            return PdfOutsideContentStatus.Clear;
         } finally { Native.FPDFText_ClosePage(text); }
     }
 
@@ -218,24 +218,24 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
                 // Annotation rectangles may store their corners in either order, so they are
                 // normalized before checking.
                 var status = Check(new Bounds(Math.Min(r.Left, r.Right), Math.Min(r.Bottom, r.Top), Math.Max(r.Left, r.Right), Math.Max(r.Bottom, r.Top)), window);
-                if (status != PdfOutsideContentStatus.Passed) return status;
+                if (status != PdfOutsideContentStatus.Clear) return status;
             } finally { Native.FPDFPage_CloseAnnot(annot); }
         }
-        return PdfOutsideContentStatus.Passed;
+        return PdfOutsideContentStatus.Clear;
     }
 
     private static PdfOutsideContentStatus Check(Bounds b, Bounds visible) {
         // A NaN or infinite coordinate cannot be placed, so it yields Unknown rather than
-        // External.
+        // Found.
         if (!double.IsFinite(b.Left) || !double.IsFinite(b.Bottom) || !double.IsFinite(b.Right) || !double.IsFinite(b.Top))
             return PdfOutsideContentStatus.Unknown;
         // An empty intersection is definite external ink, not lack of verification.
-        if (visible.IsEmpty) return PdfOutsideContentStatus.External;
+        if (visible.IsEmpty) return PdfOutsideContentStatus.Found;
         // The window is widened by EdgeTolerancePt on every side. Example: with a window right
-        // edge of 100, a right edge of 100.08 passes and 100.2 is External.
+        // edge of 100, a right edge of 100.08 passes and 100.2 is Found.
         return b.Left >= visible.Left - EdgeTolerancePt && b.Bottom >= visible.Bottom - EdgeTolerancePt
             && b.Right <= visible.Right + EdgeTolerancePt && b.Top <= visible.Top + EdgeTolerancePt
-            ? PdfOutsideContentStatus.Passed : PdfOutsideContentStatus.External;
+            ? PdfOutsideContentStatus.Clear : PdfOutsideContentStatus.Found;
     }
 
     private static bool Agrees(Native.FsRectF box, PdfPageWindow window)

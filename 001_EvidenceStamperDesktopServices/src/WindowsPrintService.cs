@@ -9,7 +9,7 @@ public sealed class WindowsPrintService(IPdfRenderer renderer) : IPrintService
     /// <summary>Print-To-File の出力先。null なら通常どおりプリンタへ出力する。</summary>
     internal string? PrintToFilePath { get; init; }
 
-    public PrintMethod Method => OperatingSystem.IsWindows() ? PrintMethod.WpfVisual : PrintMethod.Unsupported;
+    public PrintMethod Method => OperatingSystem.IsWindows() ? PrintMethod.AppDialog : PrintMethod.Unsupported;
 
     /// <summary>プリンタ一覧を同期で返す。既定プリンタを先頭に寄せる。</summary>
     public IReadOnlyList<string> GetPrinters() => !OperatingSystem.IsWindows()
