@@ -31,11 +31,10 @@ namespace EvidenceStamper.Core.Models
 
         /// <summary>
         /// Session-level page-number overlay — ONE running page-number
-        /// sequence across the whole session. <see cref="PdfPageNumberSettings.Position"/>
-        /// = <see cref="PdfPageNumberPosition.None"/> means no page-number
+        /// sequence across the whole session. null means no page-number
         /// overlay is rendered at all on Save.
         /// </summary>
-        public PdfPageNumberSettings PageNumbers { get; init; }
+        public PdfPageNumberSettings? PageNumbers { get; init; }
 
         /// <summary>
         /// Session-level save-output compression.

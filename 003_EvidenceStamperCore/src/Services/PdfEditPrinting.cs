@@ -57,7 +57,7 @@ public static class PdfEditPrinting
     {
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(printService);
-        if (printService.Method == PrintMethod.None)
+        if (printService.Method == PrintMethod.Unsupported)
         {
             throw new PlatformNotSupportedException("この環境では印刷できません。");
         }

@@ -195,7 +195,7 @@ public static class PdfPaperPlacement
     {
         // Quarter turns map the corners exactly; any angle other than 90, 180 or 270 returns the
         // rectangle unchanged.
-        return (rotationDegrees % 360 + 360) % 360 switch
+        return ((rotationDegrees % 360 + 360) % 360) switch
         {
             90 => new PdfImageBoundsService.Rect(
                 X: srcHeightPt - r.Y - r.Height,

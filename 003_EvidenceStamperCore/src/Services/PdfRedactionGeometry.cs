@@ -35,9 +35,9 @@ namespace EvidenceStamper.Core.Services
             => ToDisplay(r, 360 - Normalize(rotationDegrees));
 
         public static NormalizedRect ToDisplay(PdfRedactionInstruction r, int rotationDegrees)
-            => ToDisplay(new(r.X, r.Y, r.Width, r.Height), rotationDegrees);
+            => ToDisplay(new NormalizedRect(r.X, r.Y, r.Width, r.Height), rotationDegrees);
         public static NormalizedRect ToDisplay(PdfMarkerInstruction r, int rotationDegrees)
-            => ToDisplay(new(r.X, r.Y, r.Width, r.Height), rotationDegrees);
+            => ToDisplay(new NormalizedRect(r.X, r.Y, r.Width, r.Height), rotationDegrees);
         public static (double X, double Y) PointToDisplay(double x, double y, int rotationDegrees)
         {
             // A zero-size rect makes the width and height terms drop out, so only the corner

@@ -291,13 +291,13 @@ public static class PdfRedactionVerifier
             // Object numbers identify listed pages. A /Page dictionary with any other object
             // number counts as hidden. Direct (unreferenced) objects all share one number and are
             // not told apart.
-            listed.Add(document.Pages[i].GetObjectNumber());
+            listed.Add(document.Pages[i].Internals.ObjectNumber);
         }
 
         // GetAllObjects only sees indirect objects, so the count covers every indirect /Page in
         // the file, reachable or not.
         var hidden = document.Internals.GetAllObjects().OfType<PdfDictionary>()
-            .Count(d => d.Elements.GetName("/Type") == "/Page" && !listed.Contains(d.GetObjectNumber()));
+            .Count(d => d.Elements.GetName("/Type") == "/Page" && !listed.Contains(d.Internals.ObjectNumber));
         if (hidden > 0)
         {
             problems.Add($"ページの一覧に載っていないページのデータが{hidden}件、ファイルの中に残っています" +
@@ -378,7 +378,7 @@ public static class PdfRedactionVerifier
     /// </summary>
     private static readonly HashSet<OpCodeName> TextShowingOperators = new()
     {
-        OpCodeName.BT, OpCodeName.Tj, OpCodeName.TJ, OpCodeName.QuoteSingle, OpCodeName.QuoteDbl
+        OpCodeName.BT, OpCodeName.Tj, OpCodeName.TJ, OpCodeName.QuoteSingle, OpCodeName.QuoteDouble
     };
 
     private static void Visit(PdfItem item, HashSet<PdfObject> visited, HashSet<string> findings, int depth)
@@ -606,9 +606,9 @@ public static class PdfRedactionVerifier
             // 元ページの寸法が記録されていないときは元のPDFから読み、切り出しがあればその寸法にする
             var sourceSize = PdfPageGeometry.TryReadVisualSize(page.SourcePdfPath, page.SourcePageIndex)
                 ?? throw new InvalidOperationException($"元ページ（{page.SourcePageIndex + 1}ページ目）の寸法を読めませんでした。");
-            var cropped = page.SpreadCrop?.CroppedSize(sourceSize.width, sourceSize.height) ?? sourceSize;
-            pageWidthPt = cropped.width;
-            pageHeightPt = cropped.height;
+            var cropped = page.SpreadCrop?.CroppedSize(sourceSize.Width, sourceSize.Height) ?? sourceSize;
+            pageWidthPt = cropped.Width;
+            pageHeightPt = cropped.Height;
         }
 
         // The mask has a fixed width of 1600. Only its aspect ratio matters, because lookups use

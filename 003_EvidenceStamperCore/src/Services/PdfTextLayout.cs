@@ -52,7 +52,7 @@ public static class PdfTextLayout
         TextSize = (float)fontSizePt,
         IsAntialias = true,
         SubpixelText = true,
-        HintingLevel = SKPaintHinting.None,
+        HintingLevel = SKPaintHinting.NoHinting,
     };
 
     public static Placement PlaceInFrame(PdfTextInstruction text, int frameRotationDegrees)

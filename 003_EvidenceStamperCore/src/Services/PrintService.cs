@@ -25,7 +25,7 @@ public interface IPrintService
     PrintMethod Method { get; }
 
     IReadOnlyList<string> GetPrinters();
-    string GetDefaultPrinter();
+    string? GetDefaultPrinter();
     PrinterCapabilities GetCapabilities(string printerName);
 
     Task PrintAsync(PrintRequest request, CancellationToken cancellationToken = default);
