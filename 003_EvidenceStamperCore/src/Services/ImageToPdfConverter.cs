@@ -114,7 +114,7 @@ public static class ImageToPdfConverter
     }
 
     /// <summary>画素を時計回りに回転したコピーを作る。90度・270度では幅と高さが入れ替わる。</summary>
-    private static SKBitmap RotatedCopy(SKBitmap source, int degrees)
+    internal static SKBitmap RotatedCopy(SKBitmap source, int degrees)
     {
         var swapsSize = degrees is 90 or 270;
         var outputWidth = swapsSize ? source.Height : source.Width;
