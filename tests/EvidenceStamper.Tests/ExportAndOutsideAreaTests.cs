@@ -1,0 +1,176 @@
+using System.Text;
+using Xunit;
+using EvidenceStamper.Core.Models;
+using EvidenceStamper.Core.Services;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
+
+namespace EvidenceStamper.Tests;
+
+public sealed class ExportAndOutsideAreaTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("es-outside-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task Export_TwoItems_NamesFilesAndStampsEachWithItsLabel()
+    {
+        EvidenceItemData Item(int number, string name) => new()
+        {
+            Symbol = "甲",
+            Number = number,
+            SortIndex = number,
+            DisplayName = name,
+            OriginalFileNameWithoutExt = name,
+            PageCount = 1,
+            WorkingPdfPath = MakePdf(name + ".pdf", (name, 100, 700, (XRect?)null)),
+        };
+        var settings = new NumberingSettingsData { NumberingEnabled = true, SelectedStampColor = StampColor.Red };
+
+        var result = await ExportService.ExportAllAsync(
+            [Item(2, "領収書"), Item(1, "契約書")], settings, Path.Combine(_dir, "out"),
+            new FakeRenderer(), new FakeInspector(_ => PdfOutsideContentStatus.Clear));
+
+        Assert.Empty(result.Skipped);
+        Assert.Equal(["甲001_契約書.pdf", "甲002_領収書.pdf"], result.OutputFiles.Select(Path.GetFileName));
+        // Each page carries exactly the stamp image the program draws for that item's label.
+        var stamps = result.OutputFiles.Select(StampImage).ToList();
+        Assert.Equal(ReferenceStamp("甲第001号証", stamps[0].Size), stamps[0].Pixels);
+        Assert.Equal(ReferenceStamp("甲第002号証", stamps[1].Size), stamps[1].Pixels);
+        Assert.NotEqual(stamps[0].Pixels, stamps[1].Pixels);
+    }
+
+    [Fact]
+    public async Task CroppedPageWithOutsideContent_IsFoundAndFlattenedToItsVisibleBox()
+    {
+        // Page 1 shows only 100..400 x 100..500; its text sits at (20, 20), outside that box.
+        var path = MakePdf("cropped.pdf", ("INSIDE", 100, 700, (XRect?)null), ("SECRET", 20, 20, new XRect(100, 100, 300, 400)));
+        var inspector = new FakeInspector(w => w.PageIndex == 1 ? PdfOutsideContentStatus.Found : PdfOutsideContentStatus.Clear);
+
+        Assert.Equal([1], PdfOutsideVisibleArea.FindCroppedPages(path, out var pageCount));
+        Assert.Equal(2, pageCount);
+        Assert.Equal([1], await PdfOutsideVisibleArea.FindPagesWithOutsideContentAsync(path, [0, 1], inspector));
+        Assert.Equal(new PdfPageWindow(1, 100, 100, 400, 500), inspector.Seen[1]);
+        // Without an inspector nothing can be measured, so every candidate is flattened.
+        Assert.Equal([1], await PdfOutsideVisibleArea.FindPagesWithOutsideContentAsync(path, [1], null));
+        // Before flattening, the page still carries its text.
+        Assert.NotEmpty(await PdfOutsideVisibleArea.VerifyAsync(path, [1], [], null));
+
+        PdfOutlines.Write(path, [new PdfOutlineEntry("B", 0, 1)]);
+        await PdfOutsideVisibleArea.FlattenPagesAsync(path, [1], new FakeRenderer());
+
+        Assert.Empty(await PdfOutsideVisibleArea.VerifyAsync(path, [1], [0], inspector));
+        Assert.Empty(PdfRedactionVerifier.VerifyNoHiddenPages(path));
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        Assert.Equal((300.0, 400.0), (document.Pages[1].Width.Point, document.Pages[1].Height.Point));
+        Assert.DoesNotContain("SECRET", ContentText(document.Pages[1]));
+        Assert.Contains("INSIDE", ContentText(document.Pages[0]));
+        Assert.Equal([new PdfOutlineEntry("B", 0, 1)], PdfOutlines.Read(document));
+    }
+
+    [Fact]
+    public void Outlines_WriteReadVerify_RoundTrip()
+    {
+        var path = MakePdf("outline.pdf", ("1", 10, 10, (XRect?)null), ("2", 10, 10, null), ("3", 10, 10, null));
+        PdfOutlineEntry[] entries =
+            [new("第1章", 0, 0), new("1-1", 1, 1), new("1-1-1", 2, 2), new("第2章", 0, 2)];
+
+        PdfOutlines.Write(path, entries);
+
+        Assert.Equal(entries, PdfOutlines.Read(path));
+        Assert.Empty(PdfOutlines.Verify(path, entries));
+        Assert.NotEmpty(PdfOutlines.Verify(path, [.. entries[..3], new("第2章", 0, 1)]));
+        Assert.NotEmpty(PdfOutlines.Verify(path, entries[..3]));
+    }
+
+    /// <summary>A4 pages, each with one line of Helvetica text and an optional /CropBox.</summary>
+    private string MakePdf(string name, params (string Text, int X, int Y, XRect? CropBox)[] pages)
+    {
+        var path = Path.Combine(_dir, name);
+        using var document = new PdfDocument();
+        foreach (var (text, x, y, cropBox) in pages)
+        {
+            var page = document.AddPage();
+            var font = new PdfDictionary(document);
+            font.Elements.SetName("/Type", "/Font");
+            font.Elements.SetName("/Subtype", "/Type1");
+            font.Elements.SetName("/BaseFont", "/Helvetica");
+            var fonts = new PdfDictionary(document);
+            fonts.Elements["/F1"] = font;
+            page.Resources.Elements["/Font"] = fonts;
+            var content = new PdfDictionary(document);
+            content.CreateStream(Encoding.ASCII.GetBytes($"BT /F1 12 Tf {x} {y} Td ({text}) Tj ET"));
+            document.Internals.AddObject(content);
+            page.Elements["/Contents"] = content.Reference;
+            if (cropBox is { } box)
+                page.Elements["/CropBox"] = new PdfRectangle(box);
+        }
+        document.Save(path);
+        return path;
+    }
+
+    /// <summary>The decoded pixels of the one image on the first page, with the page size.</summary>
+    private static ((double, double) Size, byte[] Pixels) StampImage(string path)
+    {
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var page = document.Pages[0];
+        var image = Assert.Single(page.Resources.Elements.GetDictionary("/XObject")!.Elements.Values
+            .Select(v => (v as PdfSharp.Pdf.Advanced.PdfReference)?.Value as PdfDictionary),
+            d => d?.Elements.GetName("/Subtype") == "/Image");
+        return ((page.Width.Point, page.Height.Point), image!.Stream.UnfilteredValue);
+    }
+
+    private byte[] ReferenceStamp(string label, (double Width, double Height) size)
+    {
+        var path = Path.Combine(_dir, $"reference-{Guid.NewGuid():N}.pdf");
+        using (var document = new PdfDocument())
+        {
+            var page = document.AddPage();
+            (page.Width, page.Height) = (XUnit.FromPoint(size.Width), XUnit.FromPoint(size.Height));
+            document.Save(path);
+        }
+        EvidenceStampService.Stamp(path, label, StampColor.Red);
+        return StampImage(path).Pixels;
+    }
+
+    private static string ContentText(PdfPage page)
+    {
+        var text = new StringBuilder();
+        foreach (PdfSharp.Pdf.Advanced.PdfContent content in page.Contents)
+            text.Append(Encoding.ASCII.GetString(content.Stream.UnfilteredValue));
+        return text.ToString();
+    }
+
+    private sealed class FakeInspector(Func<PdfPageWindow, PdfOutsideContentStatus> status) : IPdfOutsideContentInspector
+    {
+        public List<PdfPageWindow> Seen { get; } = [];
+
+        public Task<IReadOnlyList<PdfOutsideContentStatus>> InspectAsync(
+            string pdfPath, IReadOnlyList<PdfPageWindow> windows, CancellationToken cancellationToken = default)
+        {
+            Seen.AddRange(windows);
+            return Task.FromResult<IReadOnlyList<PdfOutsideContentStatus>>(windows.Select(status).ToList());
+        }
+    }
+
+    /// <summary>Renders every page as a plain white square PNG of the asked width.</summary>
+    private sealed class FakeRenderer : IPdfRenderer, IPdfDocument
+    {
+        public int PageCount => 0;
+
+        public Task<IPdfDocument> OpenAsync(string filePath, CancellationToken cancellationToken = default)
+            => Task.FromResult<IPdfDocument>(this);
+
+        public Task<byte[]> RenderPageAsync(int pageNumber, int targetWidthPixels, int rotationDegrees = 0, CancellationToken cancellationToken = default)
+        {
+            using var bitmap = new SKBitmap(targetWidthPixels, targetWidthPixels);
+            bitmap.Erase(SKColors.White);
+            return Task.FromResult(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
