@@ -20,10 +20,12 @@ public static class PdfEditOutputNaming
 
     /// <summary>
     /// 大きさが <paramref name="limitBytes"/> を超えた出力の案内文。超えたものが無ければ null。
+    /// 保存できなかった出力（null）は数えない。
     /// </summary>
-    public static string? OversizeWarning(IEnumerable<string> paths, Func<string, bool> isCompressed, long limitBytes)
+    public static string? OversizeWarning(IEnumerable<string?> paths, Func<string, bool> isCompressed, long limitBytes)
     {
         var lines = paths
+            .OfType<string>()
             .Where(File.Exists)
             .Select(path => (Path: path, Bytes: new FileInfo(path).Length))
             .Where(f => f.Bytes > limitBytes)
