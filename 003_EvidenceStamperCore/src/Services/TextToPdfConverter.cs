@@ -25,7 +25,7 @@ public static class TextToPdfConverter
 
     public static void Convert(string sourceTxt, string outputPdf)
     {
-        var text = PdfTextLayout.NormalizeLineEndings(ReadText(sourceTxt)).Replace("\t", TabSpaces, StringComparison.Ordinal);
+        var text = PdfTextLayout.NormalizeLineEndings(File.ReadAllText(sourceTxt)).Replace("\t", TabSpaces, StringComparison.Ordinal);
         using var paint = PdfTextLayout.CreatePaint(FontSizePoint);
         paint.Color = SKColors.Black;
         var ascent = -paint.FontMetrics.Ascent;
@@ -67,27 +67,6 @@ public static class TextToPdfConverter
         }
 
         document.Save(outputPdf);
-    }
-
-    /// <summary>
-    /// UTF-8（BOM 付きの UTF-16 も可）として読めなければ Shift_JIS として読む。
-    /// </summary>
-    private static string ReadText(string path)
-    {
-        var bytes = File.ReadAllBytes(path);
-        using (var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, throwOnInvalidBytes: true), detectEncodingFromByteOrderMarks: true))
-        {
-            try
-            {
-                return reader.ReadToEnd();
-            }
-            catch (DecoderFallbackException)
-            {
-                // Not UTF-8: Japanese text files written on Windows are usually Shift_JIS.
-            }
-        }
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding(932).GetString(bytes);
     }
 
     /// <summary>1行を、幅に収まるところで折り返して lines へ足す（空行は空行のまま）。</summary>
