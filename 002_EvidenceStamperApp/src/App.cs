@@ -123,11 +123,11 @@ public partial class App : Application
 
         switch (status.Kind)
         {
-            case LicenseKind.Product:
-            case LicenseKind.ValidTrial:
+            case LicenseKind.Full:
+            case LicenseKind.TrialActive:
                 ShowMainWindow(desktop, devLicenseBypass: false);
                 break;
-            case LicenseKind.Expired:
+            case LicenseKind.TrialExpired:
                 var expiredWindow = new LicenseWindow(
                     status.Name,
                     $"試供期間が終了しました（期限：{status.ExpiresOn:yyyy/MM/dd}）。製品版のライセンスキーをご入力ください。");

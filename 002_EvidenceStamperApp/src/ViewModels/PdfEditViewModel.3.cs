@@ -288,19 +288,19 @@ public sealed partial class PdfEditViewModel : ObservableObject
     // 文字の色と塗り（マーカー）の色の候補。
     public IReadOnlyList<ColorSwatchViewModel> TextSwatches { get; } = new[]
     {
-        new ColorSwatchViewModel(0xFF000000, "黒", isDark: false),
-        new ColorSwatchViewModel(0xFFC81E1E, "赤", isDark: false),
-        new ColorSwatchViewModel(0xFF1E50C8, "青", isDark: false),
-        new ColorSwatchViewModel(0xFF1E7D32, "緑", isDark: false),
+        new ColorSwatchViewModel(0xFF000000, "黒", isMarker: false),
+        new ColorSwatchViewModel(0xFFC81E1E, "赤", isMarker: false),
+        new ColorSwatchViewModel(0xFF1E50C8, "青", isMarker: false),
+        new ColorSwatchViewModel(0xFF1E7D32, "緑", isMarker: false),
     };
 
     public IReadOnlyList<ColorSwatchViewModel> MarkerSwatches { get; } = new[]
     {
-        new ColorSwatchViewModel(0xFFFFE63C, "黄", isDark: true),
-        new ColorSwatchViewModel(0xFFFF6EB4, "ピンク", isDark: true),
-        new ColorSwatchViewModel(0xFF5AE65A, "緑", isDark: true),
-        new ColorSwatchViewModel(0xFF50C8FF, "水色", isDark: true),
-        new ColorSwatchViewModel(0xFFFFA028, "橙", isDark: true),
+        new ColorSwatchViewModel(0xFFFFE63C, "黄", isMarker: true),
+        new ColorSwatchViewModel(0xFFFF6EB4, "ピンク", isMarker: true),
+        new ColorSwatchViewModel(0xFF5AE65A, "緑", isMarker: true),
+        new ColorSwatchViewModel(0xFF50C8FF, "水色", isMarker: true),
+        new ColorSwatchViewModel(0xFFFFA028, "橙", isMarker: true),
     };
 
     [ObservableProperty] private uint markerColor = 0xFFFFE63C; // 黄

@@ -537,7 +537,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public bool IsMarkerCustomColor => MarkerSwatches.All(s => !s.IsSelected);
 
-    public IBrush MarkerColorBrush => ColorSwatchViewModel.CreateBrush(MarkerColor, filled: true);
+    public IBrush MarkerColorBrush => ColorSwatchViewModel.CreateBrush(MarkerColor, isMarker: true);
 
     [RelayCommand]
     private void SelectMarkerColor(ColorSwatchViewModel? swatch)

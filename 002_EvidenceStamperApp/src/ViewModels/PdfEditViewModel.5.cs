@@ -28,7 +28,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public bool IsTextCustomColor => TextSwatches.All(s => !s.IsSelected);
 
-    public IBrush TextColorBrush => ColorSwatchViewModel.CreateBrush(TextColor);
+    public IBrush TextColorBrush => ColorSwatchViewModel.CreateBrush(TextColor, isMarker: false);
 
     public bool HasSelectedText => SelectedText != null;
 

@@ -779,9 +779,7 @@ public sealed partial class PdfEditViewModel
             StatusMessage = $"パスワード付きの印刷はできません（{problem}）。";
             return;
         }
-        // Without a print centre the default is all pages, from 1 to the page count, with 1 copy.
-        var defaultSettings = _printCenterService?.DefaultSettings ?? new PrintJobSettings(1, document.PageCount, 1);
-        var request = new PrintDialogRequest(CurrentPrintMethod, document, Path.GetFileNameWithoutExtension(document.SourcePath), defaultSettings);
+        var request = PrintDialogRequest.Create(_printService, document);
         var settings = await showDialog(request);
         // A dialog that returns null is treated as cancelled.
         if (settings is null)

@@ -120,6 +120,8 @@ public partial class NumberSpinBox: UserControl {
     /// Upper bound is raised to Minimum when Maximum is below it, so Math.Clamp never throws; with
     /// Minimum 5 and Maximum 3 every value becomes 5.
     /// </summary>
-    private int Clamp(int value) => Math.Clamp(value, Minimum, Math.Max(Minimum, Maximum));
+    public static int Clamp(int value, int minimum, int maximum) => Math.Clamp(value, minimum, Math.Max(minimum, maximum));
+
+    private int Clamp(int value) => Clamp(value, Minimum, Maximum);
 
 }

@@ -806,7 +806,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         // The result is 1 when the control is not attached or the scale is effectively zero, so
         // callers can always divide by it.
         return TopLevel.GetTopLevel(this) is { } top
-               && TransformToVisual(top) is { } matrix
+               && this.TransformToVisual(top) is { } matrix
                && Math.Sqrt(matrix.M11 * matrix.M11 + matrix.M12 * matrix.M12) is var scale
                && scale > 0.000001
             ? scale

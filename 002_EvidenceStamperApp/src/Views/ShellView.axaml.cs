@@ -80,7 +80,7 @@ public partial class ShellView : UserControl
 
     private void ApplyLicenseDisplay(string titleSuffix)
     {
-        if (GetTopLevel(this) is Window window)
+        if (TopLevel.GetTopLevel(this) is Window window)
             window.Title = $"これを「甲」するアプリ － {titleSuffix}";
     }
 
@@ -132,7 +132,7 @@ public partial class ShellView : UserControl
     {
         var status = LicenseService.GetStatus();
         var licenseWindow = new LicenseWindow(status.Name, null);
-        if (GetTopLevel(this) is Window owner)
+        if (TopLevel.GetTopLevel(this) is Window owner)
             await licenseWindow.ShowDialog(owner);
         else
             licenseWindow.Show();

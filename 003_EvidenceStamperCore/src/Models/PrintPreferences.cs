@@ -6,6 +6,7 @@ namespace EvidenceStamper.Core.Models;
 public sealed class PrintPreferences
 {
     public string? PrinterName { get; set; }
+    public int Copies { get; set; } = 1;
     public bool Color { get; set; }
     public PrintDuplex Duplex { get; set; } = PrintDuplex.Simplex;
 
