@@ -79,14 +79,14 @@ public sealed class EvidenceItemViewModel : ObservableObject
     public string StatusText => Data.Status switch
     {
         ProcessingStatus.Pending => "待機中",
-        ProcessingStatus.Processing => "変換中…",
-        ProcessingStatus.Success => "準備完了",
-        ProcessingStatus.Error => Data.ErrorMessage ?? "エラーが発生しました",
+        ProcessingStatus.Converting => "変換中…",
+        ProcessingStatus.Ready => "準備完了",
+        ProcessingStatus.Failed => Data.ErrorMessage ?? "エラーが発生しました",
         _ => string.Empty
     };
 
     /// <summary>状態メッセージ（<see cref="StatusText"/>）を画面に出すかどうかです。</summary>
-    public bool HasStatusNote => Data.Status != ProcessingStatus.Success;
+    public bool HasStatusNote => Data.Status != ProcessingStatus.Ready;
 
     public string OutputFileNameDisplay => $"{Data.FileNamePrefix}{DisplayName}.pdf";
 

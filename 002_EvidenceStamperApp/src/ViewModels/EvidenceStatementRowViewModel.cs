@@ -15,10 +15,10 @@ public sealed class EvidenceStatementRowViewModel : ObservableObject
     /// </summary>
     public static IReadOnlyList<ProofTypeOption> ProofTypeOptions { get; } =
     [
-        new(EvidenceProofType.Electromagnetic, "電磁的記録"),
-        new(EvidenceProofType.Original, "原本"),
+        new(EvidenceProofType.ElectronicRecord, "電磁的記録"),
+        new(EvidenceProofType.OriginalDocument, "原本"),
         new(EvidenceProofType.Copy, "写し"),
-        new(EvidenceProofType.Digitized, "紙を電子化"),
+        new(EvidenceProofType.PaperDigitized, "紙を電子化"),
     ];
 
     /// <summary>

@@ -532,7 +532,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // 変換が済んでいない（失敗した）ものは送らない。順番（並び替え）のまま送る。
         List<EvidenceItemViewModel> ready = selected
-            .Where(i => i.Data.Status == ProcessingStatus.Completed && i.Data.WorkingPdfPath is { } p && File.Exists(p))
+            .Where(i => i.Data.Status == ProcessingStatus.Ready && i.Data.WorkingPdfPath is { } p && File.Exists(p))
             .ToList();
 
         if (ready.Count == 0)
@@ -769,7 +769,7 @@ public sealed partial class MainViewModel : ObservableObject
             FileType = first.FileType,
             SortIndex = topLevel[0].Data.SortIndex,
             StampEnabled = first.StampEnabled,
-            Status = ProcessingStatus.Completed,
+            Status = ProcessingStatus.Ready,
             PageCount = page,
             FileSizeBytes = new FileInfo(mergedPath).Length
         };
@@ -910,8 +910,8 @@ public sealed partial class MainViewModel : ObservableObject
                         notices.Add(item.FileName + "：" + notice);
                     }
 
-                    if (item.Data.FileType == EvidenceFileType.TextFile
-                        && item.Data.Status == ProcessingStatus.Completed)
+                    if (item.Data.FileType == EvidenceFileType.Text
+                        && item.Data.Status == ProcessingStatus.Ready)
                     {
                         // 日本語フォントを埋め込めない環境では、テキストファイルを画像として取り込んだことを一度だけ案内する。
                         if (!TextToPdfConverter.CanEmbedText
@@ -1007,7 +1007,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (item.Data.WorkingPdfPath == null)
         {
-            PreviewMessage = item.Data.Status == ProcessingStatus.Processing
+            PreviewMessage = item.Data.Status == ProcessingStatus.Converting
                 ? "変換中です…"
                 : "変換が完了していません。";
             return;
@@ -1095,7 +1095,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Failed and pending items are left out of the export.
             var readyItems = Items
-                .Where(i => i.Data.Status == ProcessingStatus.Completed)
+                .Where(i => i.Data.Status == ProcessingStatus.Ready)
                 .Select(i => i.Data)
                 .ToList();
 

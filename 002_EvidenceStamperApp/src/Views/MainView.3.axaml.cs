@@ -10,7 +10,10 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
 using EvidenceStamper.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace EvidenceStamper.App.Views;
 
@@ -24,6 +27,7 @@ public partial class MainView : UserControl
     {
         var nameScope = new NameScope();
 
+        Styles.Add(_evidenceCardStyles);
         Name = "Root";
         nameScope.Register("Root", this);
         DragDrop.SetAllowDrop(this, true);
@@ -61,6 +65,44 @@ public partial class MainView : UserControl
         element.Name = name;
         nameScope.Register(name, element);
         return element;
+    }
+
+    // Controls registered above, looked up by the names they were registered under.
+    private Grid PreviewHeader => this.Get<Grid>(nameof(PreviewHeader));
+    private TextBlock PreviewHeading => this.Get<TextBlock>(nameof(PreviewHeading));
+    private Border PreviewFileNameBox => this.Get<Border>(nameof(PreviewFileNameBox));
+    private StackPanel PreviewZoomPanel => this.Get<StackPanel>(nameof(PreviewZoomPanel));
+    private Grid OperationPanel => this.Get<Grid>(nameof(OperationPanel));
+    private StackPanel PaperColumn => this.Get<StackPanel>(nameof(PaperColumn));
+    private Border OperationPanelDivider => this.Get<Border>(nameof(OperationPanelDivider));
+    private Grid StampColumn => this.Get<Grid>(nameof(StampColumn));
+    private StackPanel StampCheckRow => this.Get<StackPanel>(nameof(StampCheckRow));
+    private TextBlock StampScaleHeading => this.Get<TextBlock>(nameof(StampScaleHeading));
+    private Slider StampScaleSlider => this.Get<Slider>(nameof(StampScaleSlider));
+    private TextBlock StampScaleValue => this.Get<TextBlock>(nameof(StampScaleValue));
+    private StackPanel StampNudgeColumn => this.Get<StackPanel>(nameof(StampNudgeColumn));
+
+    /// <summary>
+    /// MainView.axaml：証拠カードの雛形（EvidenceCard）とプレビューのサムネイル用スタイル。
+    /// ビューごとに読み込み、InitializeComponent で Styles に加える。
+    /// </summary>
+    private readonly Styles _evidenceCardStyles =
+        (Styles)AvaloniaXamlLoader.Load(new Uri("avares://EvidenceStamper.App/src/Views/MainView.axaml"));
+
+    /// <summary>一覧の 1 件分の証拠カードを、MainView.axaml の EvidenceCard から組み立てます。</summary>
+    private Control BuildEvidenceItemTemplate()
+        => ((IDataTemplate)_evidenceCardStyles.Resources["EvidenceCard"]!).Build(null)!;
+
+    /// <summary>プレビューの 1 ページ分：白い枠（preview-thumb-frame）の中にページの画像を置きます。</summary>
+    private static Border BuildPreviewPageTemplate()
+    {
+        var image = new Image();
+        image.Classes.Add("preview-thumb-image");
+        // The item is the page's Bitmap itself.
+        image.Bind(Image.SourceProperty, new Binding("."));
+        var frame = new Border { Margin = new Thickness(0, 0, 0, 8), Child = image };
+        frame.Classes.Add("preview-thumb-frame");
+        return frame;
     }
 
     private Grid BuildHeaderBar(INameScope nameScope)

@@ -10,6 +10,9 @@ namespace EvidenceStamper.App.Views;
 
 public partial class MainView : UserControl
 {
+    /// <summary>プレビューの読み込み枠を得てから読み込みを始めるまでの間（ミリ秒）。</summary>
+    private const int FilePreviewLoadDelayMilliseconds = 100;
+
     /// <summary>
     /// Process-wide gate that caps concurrent preview loads; callers must pair each completed
     /// WaitAsync with exactly one Release.

@@ -47,16 +47,16 @@ public partial class MainView : UserControl
 
         var dividerSpace = OperationPanelDivider.Width
             + OperationPanelDivider.Margin.Left + OperationPanelDivider.Margin.Right;
-        var leftWidth = LayoutWidth(PaperColumn) + dividerSpace;
+        var leftWidth = DesiredWidth(PaperColumn) + dividerSpace;
 
         // 右列（スタンプ）2 行の幅を足し合わせる。
         var checkRow = StampCheckRow.Children.Sum(c => c.DesiredSize.Width)
             + StampCheckRow.Spacing * Math.Max(0, StampCheckRow.Children.Count - 1);
-        var sliderRowWithoutSlider = LayoutWidth(StampScaleHeading) + LayoutWidth(StampScaleValue);
+        var sliderRowWithoutSlider = DesiredWidth(StampScaleHeading) + DesiredWidth(StampScaleValue);
         // The nudge column's width only counts when the check row has a layoutable parent.
         // Otherwise the right column is treated as having no fixed part.
         var rightFixed = StampCheckRow.Parent is Layoutable nudgeColumn
-            ? nudgeColumn.Margin.Right + LayoutWidth(StampNudgeColumn)
+            ? nudgeColumn.Margin.Right + DesiredWidth(StampNudgeColumn)
             : 0;
         var rightMargins = StampColumn.Margin.Left + StampColumn.Margin.Right;
         double RightWidth(double slider) => Math.Max(checkRow, sliderRowWithoutSlider + slider)
