@@ -1122,10 +1122,10 @@ public partial class MainView : UserControl
 
         var zoomTransform = new ScaleTransform();
         // A ScaleTransform is not part of the visual tree and has no DataContext of its own.
-        // Passing zoomHost as the anchor makes "PreviewZoom" resolve against that control's
+        // Binding from zoomHost as the source makes "PreviewZoom" resolve against that control's
         // DataContext instead.
-        zoomTransform.Bind(ScaleTransform.ScaleXProperty, new Binding("PreviewZoom"), zoomHost);
-        zoomTransform.Bind(ScaleTransform.ScaleYProperty, new Binding("PreviewZoom"), zoomHost);
+        zoomTransform.Bind(ScaleTransform.ScaleXProperty, new Binding("DataContext.PreviewZoom") { Source = zoomHost });
+        zoomTransform.Bind(ScaleTransform.ScaleYProperty, new Binding("DataContext.PreviewZoom") { Source = zoomHost });
         zoomHost.LayoutTransform = zoomTransform;
 
         // The minimum size keeps enough area for the centred message and hint when there are no

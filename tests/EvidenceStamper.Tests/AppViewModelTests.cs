@@ -1,0 +1,131 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using ClosedXML.Excel;
+using EvidenceStamper.App.ViewModels;
+using EvidenceStamper.Core.Models;
+using EvidenceStamper.Core.Services;
+using EvidenceStamper.Desktop.Services;
+
+namespace EvidenceStamper.Tests;
+
+public sealed class AppViewModelTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("es-appvm-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void PartyList_AddParty_RefusesBlankDraft()
+    {
+        var vm = NewPartyList();
+
+        vm.AddPartyCommand.Execute(null);
+        Assert.Empty(vm.Parties);
+        Assert.NotNull(vm.StatusMessage);
+
+        var draft = vm.Draft;
+        draft.Name = "山田太郎";
+        vm.AddPartyCommand.Execute(null);
+
+        // The draft itself is listed, numbered, and replaced by a fresh one.
+        Assert.Same(draft, Assert.Single(vm.Parties));
+        Assert.Equal(1, draft.DisplayOrder);
+        Assert.NotSame(draft, vm.Draft);
+        Assert.True(vm.Draft.IsBlank());
+    }
+
+    [Fact]
+    public void PartyList_ExportCsv_WritesOnlySelectedParties()
+    {
+        var vm = NewPartyList();
+        foreach (var name in new[] { "山田太郎", "鈴木花子" })
+        {
+            vm.Draft.Name = name;
+            vm.AddPartyCommand.Execute(null);
+        }
+        vm.Parties[1].IsSelected = true;
+
+        vm.ExportCsv(Path.Combine(_dir, "csv"));
+
+        Assert.True(vm.HasExportedCsv);
+        var csv = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_dir, "csv"), "*.csv")), Encoding.UTF8);
+        Assert.Contains("\"鈴木花子\"", csv);
+        Assert.DoesNotContain("山田太郎", csv);
+    }
+
+    [Fact]
+    public void PartyList_SavedAgent_IsRecalledAfterRestartIntoTheDraft()
+    {
+        var vm = NewPartyList();
+        vm.SaveAgentTemplateCommand.Execute(null);
+        Assert.False(File.Exists(AgentsPath));
+
+        vm.Draft.Name = "弁護士 甲野一郎";
+        vm.Draft.Email = "kono@example.jp";
+        vm.SaveAgentTemplateCommand.Execute(null);
+
+        var reopened = NewPartyList();
+        reopened.SelectedSavedAgent = Assert.Single(reopened.SavedAgents);
+        Assert.Equal(("弁護士 甲野一郎", "kono@example.jp"), (reopened.Draft.Name, reopened.Draft.Email));
+        Assert.NotSame(reopened.SelectedSavedAgent, reopened.Draft);
+    }
+
+    [AvaloniaFact]
+    public async Task Statement_RowsFromEvidence_AddRemoveAndExportXlsx()
+    {
+        var main = NewMainViewModel();
+        AddItems(main, ("契約書", false), ("メール", false));
+        var vm = new EvidenceStatementViewModel(main.BuildStatementRows(), main.DocumentConverter);
+
+        vm.AddRowCommand.Execute(null);
+        Assert.Equal(3, vm.Rows.Count);
+        vm.RemoveRowCommand.Execute(vm.Rows[2]);
+        vm.Rows[0].SelectedProofTypeOption = EvidenceStatementRowViewModel.ProofTypeOptions.Single(o => o.Label == "写し");
+        var path = Path.Combine(_dir, vm.BuildFileName() + ".xlsx");
+
+        await vm.ExportXlsxAsync(path);
+
+        Assert.Equal("出力しました：原告証拠説明書（1）.xlsx", vm.StatusMessage);
+        using var workbook = new XLWorkbook(path);
+        var ws = workbook.Worksheet(1);
+        Assert.Equal(("甲001", "契約書（写し）"), (ws.Cell(12, 1).GetString(), ws.Cell(12, 2).GetString()));
+        Assert.Equal(("甲002", "メール"), (ws.Cell(13, 1).GetString(), ws.Cell(13, 2).GetString()));
+        Assert.Equal("", ws.Cell(14, 1).GetString());
+    }
+
+    [AvaloniaFact]
+    public void Numbering_SettingsRenumberEveryItem()
+    {
+        var main = NewMainViewModel();
+        // Adjacent branch items share one number.
+        var items = AddItems(main, ("A", false), ("B", true), ("C", true), ("D", false));
+        Assert.Equal(["甲第001号証", "甲第002号証-1", "甲第002号証-2", "甲第003号証"], items.Select(i => i.StampLabel));
+
+        main.Numbering.SelectedSymbol = "乙";
+        main.Numbering.StartNumber = 5;
+        main.Numbering.UseSimpleStampFormat = true;
+
+        Assert.Equal(["乙5", "乙6-1", "乙6-2", "乙7"], items.Select(i => i.StampLabel));
+    }
+
+    private string AgentsPath => Path.Combine(_dir, "agents", SavedAgentsStore.FileName);
+
+    private PartyListViewModel NewPartyList() => new(AgentsPath, AgentsPath);
+
+    private static MainViewModel NewMainViewModel()
+        => new(new PdfiumPdfRenderer(), new UnsupportedDocumentConverter(), new UnsupportedHeicDecoder());
+
+    private static List<EvidenceItemViewModel> AddItems(MainViewModel main, params (string Name, bool Branch)[] items)
+    {
+        var added = items.Select(i => new EvidenceItemViewModel(new EvidenceItemData
+        {
+            DisplayName = i.Name,
+            BranchEnabled = i.Branch,
+        })).ToList();
+        foreach (var item in added)
+        {
+            main.Items.Add(item);
+        }
+        return added;
+    }
+}
