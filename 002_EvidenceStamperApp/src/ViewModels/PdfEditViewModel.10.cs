@@ -90,8 +90,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
 					vm.TextLayerMark = !hasText[i]
 						? PdfTextLayerMark.None
 						: _textLayerPredictions.TryGetValue(keys[i], out var predictedImageOnly) && predictedImageOnly
-							? PdfTextLayerMark.NeedsOcr
-							: PdfTextLayerMark.HasText;
+							? PdfTextLayerMark.RemovedOnSave
+							: PdfTextLayerMark.Present;
 				}
 			}
 		}
@@ -114,46 +114,4 @@ public sealed partial class PdfEditViewModel : ObservableObject
 			cts.Dispose();
 		}
 	}
-
-	[ObservableProperty] public partial bool IsBookmarkModeActive { get; set; }
-	[ObservableProperty] public partial EvidenceStamper.Core.Services.PdfRedactionGeometry.NormalizedRect? ClipRect { get; set; }
-	[ObservableProperty] public partial Guid? ClipPatchId { get; set; }
-	// The clip glyph for the page overlay's clipboard chip.
-	[ObservableProperty] public partial Bitmap? ClipImage { get; set; }
-	// The thumbnail for the clipboard tool's card.
-	[ObservableProperty] public partial Bitmap? ClipClipboardThumbnail { get; set; }
-
-	// The combine plan; the strip's labels are derived from it.
-
-	[ObservableProperty]
-	[NotifyPropertyChangedFor(nameof(HasCombinePlan))]
-	[NotifyPropertyChangedFor(nameof(CombinePlanTitle))]
-	[NotifyPropertyChangedFor(nameof(CombinePlanDetail))]
-	[NotifyPropertyChangedFor(nameof(CombinePaperLabel))]
-	public partial EvidenceStamper.Core.Services.PdfCombineLayout CombinePlan { get; set; }
-	[ObservableProperty] public partial string CombineFirstNumber { get; set; }
-	[ObservableProperty] public partial string CombineSecondNumber { get; set; }
-
-	[ObservableProperty] public partial PdfEditDocumentTabViewModel? SelectedDocument { get; set; }
-	[ObservableProperty] public partial bool HasPages { get; set; }
-	[ObservableProperty, NotifyPropertyChangedFor(nameof(ShowStatusToast))] public partial bool IsStatusMessageProblem { get; set; }
-	[ObservableProperty, NotifyPropertyChangedFor(nameof(ShowStatusToast))] public partial bool IsStatusMessageFresh { get; set; }
-	[ObservableProperty] public partial bool IsBusy { get; set; }
-	[ObservableProperty] public partial bool CanUndo { get; set; }
-	[ObservableProperty] public partial bool CanRedo { get; set; }
-	[ObservableProperty] public partial bool IsEditingPage { get; set; }
-	[ObservableProperty] public partial PdfEditPageViewModel? EditingPage { get; set; }
-	[ObservableProperty] public partial Bitmap? EditingPreview { get; set; }
-	[ObservableProperty] public partial EvidenceStamper.Core.Services.PdfPaperPlacement.Placement? PaperPreview { get; set; }
-	[ObservableProperty] public partial PdfPreviewZoomMode PreviewZoomMode { get; set; }
-	[ObservableProperty] public partial string? OpenFeatureKey { get; set; }
-	[ObservableProperty] public partial PdfEditPaperModeOption SelectedPaperModeOption { get; set; }
-	[ObservableProperty] public partial bool FitImageToPage { get; set; }
-
-	[ObservableProperty]
-	[NotifyPropertyChangedFor(nameof(IsRedactionFillBlack))]
-	[NotifyPropertyChangedFor(nameof(IsRedactionFillWhite))]
-	public partial bool RedactionFillWhite { get; set; }
-	[ObservableProperty] public partial uint MarkerColor { get; set; }
-	[ObservableProperty] public partial Color MarkerCustomColor { get; set; }
 }

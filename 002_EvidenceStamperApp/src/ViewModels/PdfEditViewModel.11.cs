@@ -1,105 +1,22 @@
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EvidenceStamper.Core.Monitoring;
 using EvidenceStamper.Core.Services;
-using EvidenceStamper.Core.Services.PdfRedactionGeometry;
+using static EvidenceStamper.Core.Services.PdfRedactionGeometry;
 
 namespace EvidenceStamper.App.ViewModels;
 
 public sealed partial class PdfEditViewModel : ObservableObject
 {
     [ObservableProperty]
-    private double textFontSize = PdfEditTextDefaults.FontSize;
-
-    [ObservableProperty]
-    private uint textColor = PdfEditTextDefaults.ColorRgb;
-
-    [ObservableProperty]
-    private Avalonia.Media.Color textCustomColor = Core.Models.StampTextColorPalette.Custom.ToAvaloniaColor();
-
-    [ObservableProperty]
-    private Guid? selectedTextId;
-
-    [ObservableProperty]
-    private double spreadCutPosition = 0.5;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSpreadLeftFirst))]
-    [NotifyPropertyChangedFor(nameof(IsSpreadRightFirst))]
-    private bool spreadLeftFirst;
-
-    [ObservableProperty]
-    private bool spreadApplyToAll;
-
-    [ObservableProperty]
-    private NormalizedRect? trimRect;
-
-    [ObservableProperty]
-    private bool isSplitModeActive;
-
-    [ObservableProperty]
-    private string alertMessage = string.Empty;
-
-    [ObservableProperty]
-    private bool isAlertWarning;
-
-    [ObservableProperty]
     private bool isTocPaneShown;
-
-    [ObservableProperty]
-    private string openDocumentPanelKey = ToolRailPanelKeys.Pages;
-
-    [ObservableProperty]
-    private string compressionEstimateText = string.Empty;
-
-    [ObservableProperty]
-    private string compressionEstimateNote = string.Empty;
-
-    [ObservableProperty]
-    private string compressedPreviewLabel = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsPagePreviewMode))]
-    [NotifyPropertyChangedFor(nameof(IsThumbnailViewChosen))]
-    [NotifyPropertyChangedFor(nameof(IsOnePageViewChosen))]
-    [NotifyPropertyChangedFor(nameof(IsFourPageViewChosen))]
-    [NotifyPropertyChangedFor(nameof(IsNinePageViewChosen))]
-    [NotifyPropertyChangedFor(nameof(ShowThumbnailGrid))]
-    [NotifyPropertyChangedFor(nameof(ShowPagePreviewList))]
-    [NotifyPropertyChangedFor(nameof(PageHintText))]
-    [NotifyPropertyChangedFor(nameof(BookmarkFooterText))]
-    private int pagePreviewColumns = Core.Services.PdfPreviewThumbnailGridProvider.DefaultColumns;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PagePreviewZoomLabel))]
-    [NotifyPropertyChangedFor(nameof(IsPagePreviewFitWidth))]
-    private double pagePreviewZoomPercent = PdfEditPagePreviewGridMetrics.DefaultZoomPercent;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPagePreviewFitWidth))]
     private bool isPagePreviewFitPage = true;
 
     [ObservableProperty]
-    private PdfBookmarkRowViewModel? readingBookmarkRow;
-
-    [ObservableProperty]
-    private string searchQuery = string.Empty;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(RedactSearchHitsCommand))]
-    [NotifyCanExecuteChangedFor(nameof(MarkSearchHitsCommand))]
-    private bool isSearching;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSearchSummary))]
-    private string searchSummary = string.Empty;
-
-    [ObservableProperty]
     private PdfTextLayer? editingTextLayer;
-
-    [ObservableProperty]
-    private bool showTextLayer;
 
     /// <summary>
     /// Bookmark mode and split mode are exclusive, so turning bookmark mode on turns split mode

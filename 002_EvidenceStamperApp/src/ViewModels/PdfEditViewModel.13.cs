@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EvidenceStamper.App.Localization;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 

@@ -110,9 +110,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
                 return;
             }
             Guid? added = null;
-            // The service reports the new bookmark's id through the ref parameter, and that id
+            // The service reports the new bookmark's id through the out parameter, and that id
             // becomes the selection.
-            ApplyDocumentChange(d => PdfEditBookmarkService.Add(d, draft.PageId, text, ref added));
+            ApplyDocumentChange(d => PdfEditBookmarkService.Add(d, draft.PageId, text, out added));
             _selectedBookmarkId = added;
             RefreshBookmarkRows();
             return;
@@ -303,6 +303,51 @@ public sealed partial class PdfEditViewModel : ObservableObject
             SetClipSelection(new ClipSelectionState(page.Id, id, EditingDisplayRotation, patch.Rect));
         else
             ClearClipSelection();
+    }
+
+    /// <summary>
+    /// 表示専用 Canvas で選択をドラッグした量（ページに対する割合）だけ動かす。
+    /// 差し込みはその位置を変え、囲った範囲は元の所を白で塗ってから切り抜きを移した先へ貼る。
+    /// </summary>
+    public async Task MoveClipByDisplayAsync(double deltaX, double deltaY)
+    {
+        if (!IsClipModeActive || _clipSelection is not { } selection
+            || EditingPage is not { } page || page.Id != selection.PageId) return;
+        var origin = selection.DisplayRect;
+        // The moved rectangle keeps its size and stays on the page.
+        var moved = origin with
+        {
+            X = Math.Clamp(origin.X + deltaX, 0, Math.Max(0, 1 - origin.Width)),
+            Y = Math.Clamp(origin.Y + deltaY, 0, Math.Max(0, 1 - origin.Height)),
+        };
+        if (moved == origin) return;
+
+        if (selection.PatchId is { } patchId)
+        {
+            // Patches are stored on the source page, so the new corner is turned back from the
+            // display rotation.
+            var source = PdfRedactionGeometry.FromDisplay(moved, selection.Rotation);
+            ApplyDocumentPagesChange(pages => PdfEditDocumentService.MovePatch(pages, page.Id, patchId, source.X, source.Y));
+            RevalidateClipSelection();
+            return;
+        }
+
+        var clip = await GetRegionClipAsync(selection).ConfigureAwait(true);
+        // The selection may have been replaced while the clip was cut out; the move is then
+        // dropped.
+        if (!ReferenceEquals(_clipSelection, selection) || EditingPage is not { } current || current.Id != page.Id)
+            return;
+        if (clip == null)
+        {
+            ShowProblemStatus("この範囲は動かせませんでした（小さすぎるか、元のファイルを読めません）");
+            return;
+        }
+        var patch = PdfClipService.ToPatch(clip, moved, selection.Rotation);
+        var sourceRect = PdfRedactionGeometry.FromDisplay(origin, selection.Rotation);
+        ApplyDocumentPagesChange(pages => PdfEditDocumentService.MoveClip(pages, page.Id, sourceRect, patch));
+        // The moved clip is now a patch, and stays selected so it can be moved again.
+        SetClipSelection(new ClipSelectionState(page.Id, patch.Id, selection.Rotation, moved));
+        RevalidateClipSelection();
     }
 
     private bool CanCopyClip() => IsClipModeActive && _clipSelection != null;

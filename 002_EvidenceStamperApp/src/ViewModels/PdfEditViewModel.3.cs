@@ -211,6 +211,53 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private bool CanCombineSelectedPages()
         => !IsBusy && SelectedDocument != null && Pages.Count(p => p.IsSelected) == 2;
 
+    /// <summary>チェックした 2 ページを、説明どおりの配置で 1 枚の紙面にまとめる（1件の変更）。</summary>
+    [RelayCommand(CanExecute = nameof(CanCombineSelectedPages))]
+    private async Task CombineSelectedPagesAsync()
+    {
+        var chosen = SelectedPagesInOrder();
+        if (chosen.Count != 2 || SelectedDocument is not { } tab)
+        {
+            return;
+        }
+        var first = chosen[0];
+        var second = chosen[1];
+        IsBusy = true;
+        try
+        {
+            var outputPath = Path.Combine(WorkingDirectory, $"combined-{Guid.NewGuid():N}.pdf");
+            var result = await PdfEditCombineService.CombineAsync(
+                first.Data, second.Data, outputPath, _pdfRenderer, _outsideContentInspector).ConfigureAwait(true);
+            // Another document may have been chosen while the sheet was being written; the pages
+            // then no longer belong to the selected one and nothing is changed.
+            if (!ReferenceEquals(SelectedDocument, tab))
+            {
+                return;
+            }
+            IReadOnlyDictionary<Guid, Guid>? replaced = null;
+            ApplyDocumentPagesChange(
+                pages => PdfEditDocumentService.ReplaceWithCombined(pages, first.Id, second.Id, result.Page, out replaced),
+                replacedPageIds: () => replaced!);
+            StatusMessage = $"{first.DisplayIndex}ページと{second.DisplayIndex}ページを1枚にまとめました（{ResultLabel(result.Layout)}）";
+        }
+        catch (PdfRedactionVerificationException ex)
+        {
+            ShowProblemStatus("まとめられませんでした（黒塗り・白塗りの検証：" + string.Join(" ／ ", ex.Problems) + "）");
+        }
+        catch (PdfEditSaveVerificationException ex)
+        {
+            ShowProblemStatus("まとめられませんでした（出力の検証：" + string.Join(" ／ ", ex.Problems) + "）");
+        }
+        catch (Exception ex)
+        {
+            ShowProblemStatus("まとめられませんでした: " + ex.Message);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     private static string PaperLabel(PdfCombinePaper paper) => paper switch
     {
         PdfCombinePaper.A3Landscape => "A3横",

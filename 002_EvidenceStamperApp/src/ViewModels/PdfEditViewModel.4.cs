@@ -156,6 +156,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public bool ShowPlainPreview => EditingPreview is not null && PaperPreview is null;
 
+    /// <summary>用紙に載せた見た目でプレビューしているか。</summary>
+    public bool HasPaperPreview => PaperPreview is not null;
+
     public double PaperPreviewPageWidth => PaperPreview?.PageWidth ?? 0;
 
     public double PaperPreviewPageHeight => PaperPreview?.PageHeight ?? 0;
@@ -380,6 +383,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
             _suppressFitPageSync = false;
         }
     }
+
+    /// <summary>「元のまま」以外の用紙を選んでいるか。</summary>
+    public bool IsPaperModeSelected => SelectedPaperModeOption.Size is not null;
 
     private void ApplyFitPageLayoutIfNeeded()
     {

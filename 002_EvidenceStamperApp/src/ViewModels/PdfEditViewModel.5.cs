@@ -538,10 +538,10 @@ public sealed partial class PdfEditViewModel : ObservableObject
         // The feature panel is closed before the change is applied, so the split runs while spread
         // mode is no longer active.
         OpenFeatureKey = null;
-        Dictionary<Guid, Guid> replaced = [];
+        IReadOnlyDictionary<Guid, Guid>? replaced = null;
         ApplyDocumentPagesChange(
-            pages => PdfEditDocumentService.SetSpreadSplit(pages, targets, cut, leftFirst),
-            onCommitted: () => replaced);
+            pages => PdfEditDocumentService.SplitSpread(pages, targets, cut, leftFirst, out replaced),
+            replacedPageIds: () => replaced!);
         // The shifted index is checked against the new page list before reopening, since the list
         // has changed by the time this runs.
         if (newPageIndex >= 0 && newPageIndex < Pages.Count)

@@ -58,6 +58,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     // ---------- 切り出して新しい文書にする（Feature104） ----------
 
+    private bool CanConfirmTrim() => IsTrimModeActive && TrimRect is not null;
+
     [RelayCommand(CanExecute = nameof(CanConfirmTrim))]
     private void ConfirmTrim()
     {
@@ -79,7 +81,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         // folded into the previous edit.
         ResetHistoryCoalescing();
         _history.RecordBeforeChange(previous);
-        ReplaceWorkspace(result.Workspace, selectedDocumentId: document.Id);
+        ReplaceWorkspace(result.Workspace, preferredSelectedId: document.Id);
         UpdateHistoryFlags();
         StatusMessage = "切り出して新しい文書を作りました（一覧に戻るとタブがあります。ファイルにするには［保存］）: "
             + result.Created.DisplayName;
@@ -89,7 +91,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         IReadOnlyList<string> paths,
         IReadOnlyList<string>? displayNames = null)
     {
-        return AddFilesCoreAsync(paths, displayNames, showLastAdded: false);
+        return ImportFilesAsync(paths, displayNames, showLastAdded: false);
     }
 
     /// <summary>
@@ -97,7 +99,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
     /// </summary>
     public Task<bool> OpenFilesToReadAsync(IReadOnlyList<string> paths)
     {
-        return AddFilesCoreAsync(paths, displayNames: null, showLastAdded: true);
+        return ImportFilesAsync(paths, displayNames: null, showLastAdded: true);
     }
 
     public Action? CommitPendingEdits { get; set; }
@@ -131,7 +133,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         insertIndex = Math.Clamp(insertIndex, 0, remaining.Count);
         remaining.Insert(insertIndex, merged);
 
-        ReplaceWorkspace(remaining, selectedDocumentId: merged.Id);
+        ReplaceWorkspace(remaining, preferredSelectedId: merged.Id);
         UpdateHistoryFlags();
         StatusMessage = $"{selected.Count}つの文書を1つに結合しました: {merged.DisplayName}";
     }
@@ -211,6 +213,26 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public void ClearSplitHover() => SetSplitHover(null, false);
 
+    /// <summary>
+    /// 切る位置の印を、ポインターの下のページの左右どちらかの端にだけ出す（分割モード以外では消す）。
+    /// </summary>
+    private void UpdateSplitMarkers()
+    {
+        foreach (var tab in Documents)
+        {
+            var current = ReferenceEquals(tab, SelectedDocument);
+            for (var i = 0; i < tab.Pages.Count; i++)
+            {
+                // A cut on the right half of page i lies before page i + 1, so the hovered page is
+                // the one before the cut when the pointer is on a right edge.
+                var hovered = current && IsSplitModeActive && _splitHoverIndex is { } location
+                    && i == (_splitHoverOnRightEdge ? location - 1 : location);
+                tab.Pages[i].ShowSplitMarkerRight = hovered && _splitHoverOnRightEdge;
+                tab.Pages[i].ShowSplitMarkerLeft = hovered && !_splitHoverOnRightEdge;
+            }
+        }
+    }
+
     [RelayCommand]
     private void ToggleSplitMode()
     {
@@ -267,7 +289,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         // Split mode is left before the workspace is replaced, so hover markers are not drawn
         // against the new page list.
         IsSplitModeActive = false;
-        ReplaceWorkspace(replaced, selectedDocumentId: targetId);
+        ReplaceWorkspace(replaced, preferredSelectedId: targetId);
         UpdateHistoryFlags();
         StatusMessage = "2つの文書に分割しました（後ろの分は新しいタブ）: " + afterDoc.DisplayName;
     }
@@ -425,6 +447,70 @@ public sealed partial class PdfEditViewModel : ObservableObject
         finally
         {
             // Runs on every path, including the early returns, so the busy state never sticks.
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// すべての文書を、選んだフォルダへ文書ごとの名前で保存する。問題のあった文書はファイルを作らず、
+    /// 帯にまとめて知らせる。
+    /// </summary>
+    public async Task SaveAllAsync(string folder)
+    {
+        var documents = _documents.Where(d => d.Pages.Count > 0).ToList();
+        if (documents.Count == 0)
+        {
+            StatusMessage = "保存できるページがありません";
+            return;
+        }
+
+        IsBusy = true;
+        AlertMessage = null;
+        try
+        {
+            var outcomes = new List<SaveOutcome>();
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var document in documents)
+            {
+                // Documents whose names give the same file name are numbered, so none overwrites
+                // another.
+                var stem = PdfEditOutputNaming.ToFileStem(document.DisplayName);
+                var name = stem;
+                for (var n = 2; !usedNames.Add(name); n++)
+                {
+                    name = $"{stem} ({n})";
+                }
+                outcomes.Add(await SaveDocumentAsync(document, Path.Combine(folder, name + ".pdf"), applyPassword: true)
+                    .ConfigureAwait(true));
+            }
+
+            var saved = outcomes.Where(o => o.Succeeded).ToList();
+            var failed = outcomes.Where(o => !o.Succeeded).ToList();
+            var alerts = new List<string>();
+            if (failed.Count > 0)
+            {
+                alerts.Add(DescribeFailures(
+                    $"次の{failed.Count}件は、パスワードの入力が済んでいないか出力の検証で問題が見つかったため、保存していません（ファイルは作っていません）。",
+                    failed));
+            }
+            alerts.AddRange(OutsideRemovedAlerts(saved, withNames: true));
+            alerts.AddRange(OversizeAlerts(saved));
+            if (saved.Count == 0)
+            {
+                ShowProblemStatus("保存を中止しました（パスワードの入力または出力の検証で問題あり）");
+            }
+            else if (failed.Count > 0)
+            {
+                ShowProblemStatus($"{saved.Count}件を保存しました（{failed.Count}件は保存していません）: {folder}");
+            }
+            else
+            {
+                StatusMessage = $"{saved.Count}件を保存しました{VerifiedNote(saved.Select(o => o.Document))}: {folder}";
+            }
+            ShowAlert(alerts, isWarning: failed.Count == 0);
+        }
+        finally
+        {
             IsBusy = false;
         }
     }

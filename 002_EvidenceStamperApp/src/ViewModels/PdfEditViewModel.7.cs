@@ -64,7 +64,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
                 var documentForSend = document with { Bookmarks = [] };
                 // Only the saved copy has its bookmarks cleared; the workspace document keeps
                 // them.
-                var outcome = await SaveDocumentAsync(documentForSend, path, showAlerts: false);
+                var outcome = await SaveDocumentAsync(documentForSend, path, applyPassword: false);
                 // 確認して送った文書が受け渡しに残る（命名変更などを正しく除く材料）。
                 outcomes.Add(outcome with { Document = document });
             }
@@ -77,7 +77,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
                     $"次の{failed.Count}件は、出力の検証で問題が見つかったため送っていません。",
                     failed));
             }
-            alerts.AddRange(OutsideRemovedAlerts(sent, includeTotal: true));
+            alerts.AddRange(OutsideRemovedAlerts(sent, withNames: true));
             alerts.AddRange(OversizeAlerts(sent));
             if (sent.Count > 0)
             {
@@ -102,9 +102,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
             {
                 ShowProblemStatus("送るのを中止しました（出力の検証で問題あり）");
             }
-            // The estimate alert is cleared only when nothing failed, so a failure message is not
-            // replaced by a size estimate.
-            ShowAlert(alerts, clearOnEstimate: failed.Count == 0);
+            // The alert is only a warning when nothing failed; a failure is shown as an error.
+            ShowAlert(alerts, isWarning: failed.Count == 0);
         }
         catch (Exception exception)
         {
@@ -547,7 +546,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         {
             return;
         }
-        RenameDocument(tab, name);
+        RenameDocument(tab, name, null);
     }
 
     public void CancelDocumentRename(PdfEditDocumentTabViewModel tab)

@@ -712,7 +712,7 @@ public sealed partial class PdfEditViewModel
     }
 
     [RelayCommand]
-    private Task Search() => RunSearchAsync(SearchQuery);
+    private Task Search() => RunSearchAsync(SearchQuery, null);
 
     /// <summary>一枚ずつの表示で、いま読んでいるページが属する目次の行に印を付ける</summary>
     private void UpdateReadingBookmark()
@@ -756,11 +756,11 @@ public sealed partial class PdfEditViewModel
         ReadingBookmarkRow = reading;
     }
 
-    private PrintMethod CurrentPrintMethod => _printService?.Method ?? PrintMethod.None;
+    private PrintMethod CurrentPrintMethod => _printService?.Method ?? PrintMethod.Unsupported;
 
-    public bool CanPrint => CurrentPrintMethod != PrintMethod.None;
+    public bool CanPrint => CurrentPrintMethod != PrintMethod.Unsupported;
 
-    public string PrintToolTip => CurrentPrintMethod == PrintMethod.SendToPrintCenter
+    public string PrintToolTip => CurrentPrintMethod == PrintMethod.SystemViewer
         ? "選んでいる文書を、保存と同じ仕上がりの印刷用PDFにして「プレビュー」で開きます（プレビューで⌘Pを押すと印刷できます）"
         : "選んでいる文書を、保存と同じ仕上がり（黒塗り・ページ番号等を反映）で印刷します";
 
@@ -788,6 +788,55 @@ public sealed partial class PdfEditViewModel
             return;
         }
         await ExecutePrintAsync(document, settings, password);
+    }
+
+    /// <summary>
+    /// 印刷用のPDFを作って印刷方式に渡し、ダイアログで選んだ設定を次回のために覚える。
+    /// <paramref name="password"/> は保存のときに掛けるもので、印刷用の作業PDFには掛けない
+    /// （アプリ内印刷では印刷後に消し、ビューアでは開いてすぐ印刷するため）。
+    /// </summary>
+    private async Task ExecutePrintAsync(PdfEditDocument document, PrintJobSettings settings, string? password)
+    {
+        if (_printService is not { } printService || !CanPrint)
+        {
+            ShowProblemStatus("この環境では印刷できません。");
+            return;
+        }
+        IsBusy = true;
+        try
+        {
+            var outcome = await Task.Run(() => PdfEditPrinting.PrintAsync(
+                    document, _pdfRenderer, _outsideContentInspector!, printService, settings))
+                .ConfigureAwait(true);
+            PrintPreferencesStore.Save(new PrintPreferences
+            {
+                PrinterName = settings.PrinterName,
+                Copies = settings.Copies,
+                Color = settings.Color,
+                Duplex = settings.Duplex,
+                Orientation = settings.Orientation,
+                PaperSizeName = settings.PaperSizeName,
+            });
+            StatusMessage = outcome.ViewerFilePath is not null
+                ? "印刷用のPDFを開きました（開いたアプリから印刷してください）"
+                : $"印刷に送りました（{settings.PrinterName}・{settings.Copies}部）";
+        }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "印刷をキャンセルしました。";
+        }
+        catch (PdfEditSaveVerificationException ex)
+        {
+            ShowProblemStatus("印刷を中止しました（出力の検証で問題あり）: " + string.Join(" ／ ", ex.Problems));
+        }
+        catch (Exception ex)
+        {
+            ShowProblemStatus("印刷できませんでした: " + ex.Message);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     public bool HasSearchSummary => SearchSummary is not null;

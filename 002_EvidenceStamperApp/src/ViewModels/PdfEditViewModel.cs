@@ -46,63 +46,6 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private Guid? _editingBookmarkId;
     private Guid? _selectedBookmarkId;
 
-    [RelayCommand]
-    private void ToggleBookmarkMode()
-    {
-        // The toggle reads the current state once so the edit cancel and panel close below act on
-        // the same direction as the final assignment.
-        var opening = !IsBookmarkModeActive;
-        // An inline heading edit is cancelled before closing so no half-typed title survives after
-        // the mode is left.
-        if (!opening && IsEditingBookmark)
-            CancelEditingBookmark();
-        // Other feature panels are closed when opening so only one editing mode is active at a
-        // time.
-        if (opening)
-            CloseFeaturePanels();
-        IsBookmarkModeActive = opening;
-        if (opening)
-            StatusMessage = "見出しモード: 続けて行うにはページを選び、見出しを入力。見出し一覧はドラッグで並び替え。終了は「見出しをピン留めする」を解除。";
-    }
-
-    [RelayCommand]
-    private void ExitBookmarkMode() => IsBookmarkModeActive = false;
-
-    [RelayCommand]
-    private void AddBookmark(PdfEditPageViewModel? page)
-    {
-        // Only one heading may be drafted or edited at once; a null page, an open draft or an edit
-        // in progress makes this a no-op.
-        if (page == null || _bookmarkDraft != null || IsEditingBookmark)
-            return;
-        var target = page.Source;
-        // Each page carries at most one heading, so a second one for the same page is refused with
-        // a status message instead.
-        if (CurrentDocument.Bookmarks.Any(b => b.TargetPageId == target.Id)) {
-            StatusMessage = "このページには既に見出しがあります。";
-            return;
-        }
-        var bookmark = new PdfEditBookmark { TargetPageId = target.Id };
-        // The new heading is held as a draft and no existing heading is marked as being edited, so
-        // the inline edit below starts on a fresh entry.
-        _bookmarkDraft = bookmark;
-        _editingBookmarkId = null;
-        // The draft is added to the document before the edit begins, so the bookmark list already
-        // shows its row when the inline editor opens.
-        CurrentDocument.Bookmarks.Add(bookmark);
-        SelectedPage = page;
-        HasSelection = true;
-        // Spread start pages are rebuilt because adding a heading to the document can change how
-        // pages are grouped.
-        RebuildSpreadStartPageViews();
-        // Page overlays are cleared so no leftover drawing from another mode stays on the visible
-        // pages while a heading is typed.
-        foreach (var p in VisiblePages)
-            p.ClearOverlay();
-        RaisePageHintState();
-        BeginInlineBookmarkEdit(bookmark.Id);
-    }
-
     public const string ClipFeatureKey = "clip";
 
     private const double SamePagePasteOffsetPt = 12;
@@ -126,7 +69,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         PdfEditPage Page,
         PdfRedactionGeometry.NormalizedRect Rect,
         int Rotation,
-        Task<PdfClip> Clip
+        Task<PdfClip?> Task
     )? _clipCapture;
 
     private ClipClipboard _clipClipboard;
@@ -152,11 +95,11 @@ public sealed partial class PdfEditViewModel : ObservableObject
     )? _combinePlanCache;
 
     private readonly IPdfRenderer _pdfRenderer;
-    private readonly IPdfOutsideContentInspector _outsideContentInspector;
+    private readonly IPdfOutsideContentInspector? _outsideContentInspector;
     private bool _suppressFitPageSync;
     private const int ThumbnailWidthPixels = 240;
     private const int EditPreviewWidthPixels = 900;
-    private readonly EvidenceConversionService _conversionService = new();
+    private readonly EvidenceConversionService _conversionService;
 
     [ObservableProperty]
     private PdfEditDocumentTabViewModel? selectedDocument;
@@ -190,16 +133,16 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private Bitmap? editingPreview;
     private int _previewGeneration;
     /// <summary>
-    /// The baked preview base is keyed by path, page index, DPI scale, crop and rotation; any
+    /// The rendered preview base is keyed by path, page index, rotation, crop and width; any
     /// change to one of these needs a new render.
     /// </summary>
     private (
         string Path,
-        int PageIndex,
-        int DpiScale,
-        PdfSpreadCrop Crop,
+        int Page,
         int Rotation,
-        byte[] Baked
+        PdfSpreadCrop Crop,
+        int Width,
+        byte[] Png
     )? _previewBaseCache;
     private PdfEditPreviewLayout.Preview? _editingPreviewInfo;
     private Guid? _editingPreviewPageId;
@@ -278,9 +221,6 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private string? _coalesceKey;
     private DateTime _coalesceAt;
 
-    [ObservableProperty]
-    private bool isTocPaneShown = true;
-
     public const string CompressFeatureKey = "compress";
     public const string PasswordFeatureKey = "password";
 
@@ -297,8 +237,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private (
         System.Collections.Generic.IReadOnlyList<PdfEditPage> Pages,
         PdfPageNumberSettings PageNumbers,
-        int Index,
-        string Text,
+        int Dpi,
+        string Current,
         string Note
     )? _compressionEstimateCache;
 
@@ -317,9 +257,6 @@ public sealed partial class PdfEditViewModel : ObservableObject
         nameof(IsFourPageViewChosen), nameof(IsNinePageViewChosen), nameof(ShowThumbnailGrid),
         nameof(ShowPagePreviewList), nameof(PageHintText), nameof(BookmarkFooterText))]
     private int pagePreviewColumns;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPagePreviewFitWidth))]
-    private bool isPagePreviewFitPage;
 
     internal const double PagePreviewFrameExtra = 10;
     internal const double MinPagePreviewFitPercent = 10;
@@ -343,8 +280,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
     [ObservableProperty]
     private PdfBookmarkRowViewModel? readingBookmarkRow;
 
-    private readonly IPrintService _printService = CreatePrintService();
-    private readonly PdfPageTextCache _textCache = new();
+    private readonly IPrintService? _printService;
+    private readonly PdfPageTextCache _textCache;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RedactSearchHitsCommand), nameof(MarkSearchHitsCommand))]
     private bool isSearching;
@@ -360,9 +297,6 @@ public sealed partial class PdfEditViewModel : ObservableObject
     public const string SearchingText = "検索中…";
     public const string NoTextAnywhereText = "文字情報が見つかりません。";
 
-    [ObservableProperty]
-    private PdfTextLayer editingTextLayer = PdfTextLayer.Empty;
-
     private int _textLayerGeneration;
     /// <summary>
     /// The text layer is keyed by page id, path, page index, trim state and rotation; a change in
@@ -376,5 +310,4 @@ public sealed partial class PdfEditViewModel : ObservableObject
     private const int MaxTextLayerPredictions = 5000;
 
     private System.Threading.CancellationTokenSource? _textLayerCts;
-    private CachingOutsideContentInspector? _textLayerInspector;
 }
