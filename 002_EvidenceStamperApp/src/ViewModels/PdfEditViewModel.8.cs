@@ -808,6 +808,12 @@ public sealed partial class PdfEditViewModel
             var outcome = await Task.Run(() => PdfEditPrinting.PrintAsync(
                     document, _pdfRenderer, _outsideContentInspector!, printService, settings))
                 .ConfigureAwait(true);
+            if (outcome.ViewerFilePath is not null)
+            {
+                StatusMessage = "印刷用のPDFを開きました（開いたアプリから印刷してください）";
+                return;
+            }
+            // Only the app's own dialog uses these settings, so only that path remembers them.
             PrintPreferencesStore.Save(new PrintPreferences
             {
                 PrinterName = settings.PrinterName,
@@ -817,9 +823,7 @@ public sealed partial class PdfEditViewModel
                 Orientation = settings.Orientation,
                 PaperSizeName = settings.PaperSizeName,
             });
-            StatusMessage = outcome.ViewerFilePath is not null
-                ? "印刷用のPDFを開きました（開いたアプリから印刷してください）"
-                : $"印刷に送りました（{settings.PrinterName}・{settings.Copies}部）";
+            StatusMessage = $"印刷に送りました（{settings.PrinterName}・{settings.Copies}部）";
         }
         catch (OperationCanceledException)
         {
