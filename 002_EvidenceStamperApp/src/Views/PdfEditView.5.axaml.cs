@@ -15,16 +15,6 @@ namespace EvidenceStamper.App.Views;
 
 public partial class PdfEditView : UserControl
 {
-    private PdfEditPageViewModel? _currentViewModel;
-
-    public PdfEditView()
-    {
-        InitializeComponent();
-        DataContextChanged += PdfEditView_DataContextChanged;
-        PdfView.PageWidthChanging += PdfView_PageWidthChanging;
-        RotateRendering = true;
-    }
-
     /// <summary>しおり一覧の1行（見出し・ページ番号・階層の上げ下げと削除）。</summary>
     private Control CreateBookmarkRow()
     {
@@ -151,97 +141,10 @@ public partial class PdfEditView : UserControl
         return button;
     }
 
-    private void BookmarkEditor_KeyDown(object? sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter)
-        {
-            // The key is marked handled so Enter and Escape do not bubble to the list or the
-            // window.
-            e.Handled = true;
-            CommitInlineEdit(sender);
-        }
-        else if (e.Key == Key.Escape)
-        {
-            e.Handled = true;
-            // Escape leaves edit mode through the page view model rather than through the row.
-            // Nothing is committed, so the typed text is not saved.
-            if (_currentViewModel is not null)
-                _currentViewModel.IsEditing = false;
-        }
-    }
-
-    /// <summary>
-    /// Leaving the box also commits. So after Enter the commit can run a second time when focus
-    /// moves away, and CommitCommand has to tolerate repeated calls.
-    /// </summary>
-    private void BookmarkEditor_LostFocus(object? sender, RoutedEventArgs e) => CommitInlineEdit(sender);
-
-    /// <summary>表示モードの見出しをクリック=選択、ダブルクリック=編集開始。</summary>
-    private void BookmarkRow_Tapped(object? sender, TappedEventArgs e)
-    {
-        // Taps on a row whose DataContext is not a BookmarkRowViewModel are ignored.
-        if (sender is Control { DataContext: BookmarkRowViewModel row })
-            _currentViewModel?.SelectBookmark(row);
-    }
-
-    private void BookmarkRow_DoubleTapped(object? sender, TappedEventArgs e)
-    {
-        if (sender is Control { DataContext: BookmarkRowViewModel row })
-            _currentViewModel?.BeginEditBookmarkCommand.Execute(row);
-    }
-
     /// <summary>編集欄を表示にしたタイミングでカーソルを当て、全体を選択する。</summary>
     private void InlineEditor_Loaded(object? sender, RoutedEventArgs e)
     {
         if (sender is TextBox textBox)
             Dispatcher.UIThread.Post(() => { textBox.Focus(); textBox.SelectAll(); });
-    }
-
-    private static void CommitInlineEdit(object? sender)
-    {
-        if (sender is TextBox { DataContext: BookmarkRowViewModel row } textBox)
-        {
-            row.CommitCommand.Execute(null);
-            // After the commit, the box is set to the text the row now holds. This covers a commit
-            // that trims or rejects the input.
-            textBox.Text = row.EditText;
-        }
-    }
-
-    private void PdfEditView_DataContextChanged(object? sender, EventArgs e)
-    {
-        // Before switching to the new view model, the old one's document is detached and then
-        // disposed. Doing it in this order leaves the old view model holding no reference to a
-        // disposed document.
-        if (_currentViewModel is not null)
-        {
-            if (_currentViewModel.Pdf is { Document: { } oldDocument })
-            {
-                _currentViewModel.Pdf.DetachDocumentForRelease();
-                oldDocument.Dispose();
-            }
-
-            // Unsubscribing here keeps a replaced view model from pushing RotateRendering into
-            // this view. RotateRendering is reset to false until the next view model supplies its
-            // own value.
-            _currentViewModel.PropertyChanged -= ViewModel_PropertyChanged;
-            RotateRendering = false;
-        }
-
-        _currentViewModel = DataContext as PdfEditPageViewModel;
-
-        if (_currentViewModel is not null)
-        {
-            _currentViewModel.PropertyChanged += ViewModel_PropertyChanged;
-            // This copies the current value once. Later changes arrive only through
-            // ViewModel_PropertyChanged.
-            RotateRendering = _currentViewModel.RotateRendering;
-        }
-    }
-
-    private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(PdfEditPageViewModel.RotateRendering))
-            RotateRendering = _currentViewModel?.RotateRendering ?? false;
     }
 }
