@@ -1,0 +1,113 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using EvidenceStamper.App;
+using EvidenceStamper.App.ViewModels;
+using EvidenceStamper.App.Views;
+using EvidenceStamper.Core.Services;
+using EvidenceStamper.Desktop.Services;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+
+[assembly: AvaloniaTestApplication(typeof(EvidenceStamper.Tests.TestAppBuilder))]
+
+namespace EvidenceStamper.Tests;
+
+/// <summary>
+/// The headless application of the view tests: the program's own App (its theme and resources),
+/// with the main view model built from the Desktop's PDFium services.
+/// </summary>
+public static class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Program.CreateMainViewModel (the program's composition) is not written yet; this is the
+        // same set of services the table in PROJECT.md gives for Linux.
+        App.App.MainViewModelFactory = () => new MainViewModel(
+            new PdfiumPdfRenderer(),
+            new UnsupportedDocumentConverter(),
+            new UnsupportedHeicDecoder(),
+            new PdfiumTextExtractor(),
+            new PdfiumOutsideContentInspector(),
+            new PdfiumStructureRepairer());
+        return AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+/// <summary>The PDF編集 tab as the shell shows it.</summary>
+public sealed class PdfEditViewTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("pdfedit-view-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private string MakePdf(int pages)
+    {
+        using var document = new PdfDocument();
+        for (var i = 0; i < pages; i++)
+        {
+            var page = document.AddPage();
+            using var graphics = XGraphics.FromPdfPage(page);
+            graphics.DrawRectangle(XBrushes.SteelBlue, 100, 100 + i * 50, 300, 200);
+        }
+        var path = Path.Combine(_folder, "two-pages.pdf");
+        document.Save(path);
+        return path;
+    }
+
+    private static void Settle()
+    {
+        Dispatcher.UIThread.RunJobs();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static List<Border> Tiles(ListBox list, string tileClass)
+        => list.GetRealizedContainers()
+            .SelectMany(c => c.GetVisualDescendants())
+            .OfType<Border>()
+            .Where(b => b.Classes.Contains(tileClass) && b.IsEffectivelyVisible)
+            .ToList();
+
+    [AvaloniaFact]
+    public async Task Opened_pdf_shows_its_pages_and_a_drag_on_the_page_adds_a_redaction()
+    {
+        var shell = new ShellViewModel(App.App.MainViewModelFactory!());
+        var window = new Window { Width = 1400, Height = 900, Content = new ShellView { DataContext = shell } };
+        window.Show();
+
+        // Opened from the system, the file comes up on the PDF編集 tab, one page at a time.
+        await shell.OpenFilesFromSystemAsync([MakePdf(2)]);
+        Settle();
+        Assert.Equal(ShellViewModel.PdfEditTabIndex, shell.SelectedTabIndex);
+        var view = window.GetVisualDescendants().OfType<PdfEditView>().Single();
+        var vm = shell.PdfEdit;
+        Assert.Equal(2, vm.Pages.Count);
+        Assert.Same(vm.Pages[0], Tiles(view.FindControl<ListBox>("PagePreviewList")!, "pdfEditPreviewPage")[0].DataContext);
+
+        // The thumbnail view lays the same pages out as tiles.
+        vm.ShowThumbnailViewCommand.Execute(null);
+        Settle();
+        Assert.Equal(vm.Pages, Tiles(view.FindControl<ListBox>("ThumbnailsList")!, "pdfEditThumb").Select(t => t.DataContext));
+
+        // With the redaction panel open, a drag across the page becomes a redaction of that page.
+        await vm.OpenEditScreenAsync(vm.Pages[0]);
+        vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.RedactFeatureKey);
+        Settle();
+        var overlay = view.FindControl<PdfPageOverlay>("PlainOverlay")!;
+        Assert.True(overlay.IsEffectivelyVisible);
+        var from = overlay.TranslatePoint(new Point(overlay.Bounds.Width * 0.2, overlay.Bounds.Height * 0.2), window)!.Value;
+        var to = overlay.TranslatePoint(new Point(overlay.Bounds.Width * 0.6, overlay.Bounds.Height * 0.4), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
+        Settle();
+
+        Assert.Equal(1, vm.Pages[0].RedactionCount);
+        Assert.Equal(0, vm.Pages[1].RedactionCount);
+        window.Close();
+    }
+}
