@@ -54,7 +54,7 @@ public sealed class PdfEditViewTests : IDisposable
             using var graphics = XGraphics.FromPdfPage(page);
             graphics.DrawRectangle(XBrushes.SteelBlue, 100, 100 + i * 50, 300, 200);
         }
-        var path = Path.Combine(_folder, "two-pages.pdf");
+        var path = Path.Combine(_folder, $"{pages}-pages.pdf");
         document.Save(path);
         return path;
     }
@@ -72,12 +72,25 @@ public sealed class PdfEditViewTests : IDisposable
             .Where(b => b.Classes.Contains(tileClass) && b.IsEffectivelyVisible)
             .ToList();
 
-    [AvaloniaFact]
-    public async Task Opened_pdf_shows_its_pages_and_a_drag_on_the_page_adds_a_redaction()
+    private static (ShellViewModel Shell, Window Window) ShowShell()
     {
         var shell = new ShellViewModel(App.App.MainViewModelFactory!());
         var window = new Window { Width = 1400, Height = 900, Content = new ShellView { DataContext = shell } };
         window.Show();
+        return (shell, window);
+    }
+
+    private static void Click(Window window, Point point)
+    {
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Settle();
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_pdf_shows_its_pages_and_a_drag_on_the_page_adds_a_redaction()
+    {
+        var (shell, window) = ShowShell();
 
         // Opened from the system, the file comes up on the PDF編集 tab, one page at a time.
         await shell.OpenFilesFromSystemAsync([MakePdf(2)]);
@@ -108,6 +121,25 @@ public sealed class PdfEditViewTests : IDisposable
 
         Assert.Equal(1, vm.Pages[0].RedactionCount);
         Assert.Equal(0, vm.Pages[1].RedactionCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task In_split_mode_a_click_on_the_right_half_of_a_tile_splits_the_document_after_it()
+    {
+        var (shell, window) = ShowShell();
+        var vm = shell.PdfEdit;
+        shell.SelectedTabIndex = ShellViewModel.PdfEditTabIndex;
+        await vm.AddFilesAsync([MakePdf(3)]);
+        Settle();
+        var view = window.GetVisualDescendants().OfType<PdfEditView>().Single();
+
+        vm.ToggleSplitModeCommand.Execute(null);
+        var first = Tiles(view.FindControl<ListBox>("ThumbnailsList")!, "pdfEditThumb")[0];
+        Click(window, first.TranslatePoint(new Point(first.Bounds.Width * 0.8, first.Bounds.Height / 2), window)!.Value);
+
+        Assert.Equal([1, 2], vm.Documents.Select(d => d.Pages.Count));
+        Assert.False(vm.IsSplitModeActive);
         window.Close();
     }
 }
