@@ -156,6 +156,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public bool ShowPlainPreview => EditingPreview is not null && PaperPreview is null;
 
+    /// <summary>用紙に載せた見た目でプレビューしているか。</summary>
+    public bool HasPaperPreview => PaperPreview is not null;
+
     public double PaperPreviewPageWidth => PaperPreview?.PageWidth ?? 0;
 
     public double PaperPreviewPageHeight => PaperPreview?.PageHeight ?? 0;
@@ -381,6 +384,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
         }
     }
 
+    /// <summary>「元のまま」以外の用紙を選んでいるか。</summary>
+    public bool IsPaperModeSelected => SelectedPaperModeOption.Size is not null;
+
     private void ApplyFitPageLayoutIfNeeded()
     {
         if (_suppressFitPageSync || EditingPage == null)
@@ -537,7 +543,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     public bool IsMarkerCustomColor => MarkerSwatches.All(s => !s.IsSelected);
 
-    public IBrush MarkerColorBrush => ColorSwatchViewModel.CreateBrush(MarkerColor, filled: true);
+    public IBrush MarkerColorBrush => ColorSwatchViewModel.CreateBrush(MarkerColor, isMarker: true);
 
     [RelayCommand]
     private void SelectMarkerColor(ColorSwatchViewModel? swatch)
