@@ -42,14 +42,14 @@ internal sealed class CachingOutsideContentInspector : IPdfOutsideContentInspect
             IReadOnlyList<PdfOutsideContentStatus> statuses = await _inner.InspectAsync(
                 pdfPath, missing, cancellationToken).ConfigureAwait(false);
             // A count mismatch means statuses cannot be paired with windows by index, so nothing
-            // is cached and every window reports Failed.
+            // is cached and every window reports Unknown.
             if (statuses.Count == missing.Count)
             {
                 for (int i = 0; i < missing.Count; i++)
                 {
-                    // Failed results stay uncached so the next call for that window retries the
+                    // Unknown results stay uncached so the next call for that window retries the
                     // inner inspector.
-                    if (statuses[i] != PdfOutsideContentStatus.Failed)
+                    if (statuses[i] != PdfOutsideContentStatus.Unknown)
                     {
                         _cache[(pdfPath, missing[i])] = statuses[i];
                     }
@@ -57,7 +57,7 @@ internal sealed class CachingOutsideContentInspector : IPdfOutsideContentInspect
             }
             else
             {
-                return windows.Select(_ => PdfOutsideContentStatus.Failed).ToList();
+                return windows.Select(_ => PdfOutsideContentStatus.Unknown).ToList();
             }
 
             return windows.Select(w =>
@@ -67,10 +67,10 @@ internal sealed class CachingOutsideContentInspector : IPdfOutsideContentInspect
                     return s;
                 }
 
-                // Failed statuses were not cached, so they are read back from this call's own
+                // Unknown statuses were not cached, so they are read back from this call's own
                 // result by position in the missing list.
                 int index = missing.IndexOf(w);
-                return index < 0 ? PdfOutsideContentStatus.Failed : statuses[index];
+                return index < 0 ? PdfOutsideContentStatus.Unknown : statuses[index];
             }).ToList();
         }
 
