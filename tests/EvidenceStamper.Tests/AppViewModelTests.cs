@@ -1,7 +1,12 @@
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ClosedXML.Excel;
 using EvidenceStamper.App.ViewModels;
+using EvidenceStamper.App.Views;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop.Services;
@@ -106,6 +111,25 @@ public sealed class AppViewModelTests : IDisposable
         main.Numbering.UseSimpleStampFormat = true;
 
         Assert.Equal(["乙5", "乙6-1", "乙6-2", "乙7"], items.Select(i => i.StampLabel));
+    }
+
+    [AvaloniaFact]
+    public void MainView_ListsCardsFromItsMarkup_AndZoomsThePreview()
+    {
+        var main = NewMainViewModel();
+        AddItems(main, ("契約書", false));
+        var view = new MainView { DataContext = main };
+        new Window { Content = view, Width = 1200, Height = 800 }.Show();
+        main.PreviewZoom = 1.5;
+        Dispatcher.UIThread.RunJobs();
+
+        var zoom = (ScaleTransform)view.GetVisualDescendants().OfType<LayoutTransformControl>().Single().LayoutTransform!;
+        Assert.Equal(1.5, zoom.ScaleX);
+        // The card (MainView.axaml) shows the item and reaches the view model's commands.
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "契約書");
+        var remove = view.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "削除");
+        remove.Command!.Execute(remove.CommandParameter);
+        Assert.Empty(main.Items);
     }
 
     private string AgentsPath => Path.Combine(_dir, "agents", SavedAgentsStore.FileName);
