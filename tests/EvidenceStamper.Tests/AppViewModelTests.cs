@@ -136,8 +136,7 @@ public sealed class AppViewModelTests : IDisposable
 
     private PartyListViewModel NewPartyList() => new(AgentsPath, AgentsPath);
 
-    private static MainViewModel NewMainViewModel()
-        => new(new PdfiumPdfRenderer(), new UnsupportedDocumentConverter(), new UnsupportedHeicDecoder());
+    private static MainViewModel NewMainViewModel() => Desktop.Program.CreateMainViewModel();
 
     private static List<EvidenceItemViewModel> AddItems(MainViewModel main, params (string Name, bool Branch)[] items)
     {

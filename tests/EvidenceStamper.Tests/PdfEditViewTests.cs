@@ -19,21 +19,14 @@ namespace EvidenceStamper.Tests;
 
 /// <summary>
 /// The headless application of the view tests: the program's own App (its theme and resources),
-/// with the main view model built from the Desktop's PDFium services.
+/// with the main view model built as the program builds it.
 /// </summary>
 public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp()
     {
-        // Program.CreateMainViewModel (the program's composition) is not written yet; this is the
-        // same set of services the table in PROJECT.md gives for Linux.
-        App.App.MainViewModelFactory = () => new MainViewModel(
-            new PdfiumPdfRenderer(),
-            new UnsupportedDocumentConverter(),
-            new UnsupportedHeicDecoder(),
-            new PdfiumTextExtractor(),
-            new PdfiumOutsideContentInspector(),
-            new PdfiumStructureRepairer());
+        // The program's own composition.
+        App.App.MainViewModelFactory = Desktop.Program.CreateMainViewModel;
         return AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }
