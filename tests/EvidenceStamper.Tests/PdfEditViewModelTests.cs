@@ -1,0 +1,111 @@
+using Avalonia.Headless.XUnit;
+using EvidenceStamper.App.Services;
+using EvidenceStamper.App.ViewModels;
+using EvidenceStamper.Core.Models;
+using EvidenceStamper.Core.Services;
+using EvidenceStamper.Desktop.Services;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace EvidenceStamper.Tests;
+
+/// <summary>The PDF編集 view model's own rules that its jobs rest on: the undo history and the preview cache key.</summary>
+public sealed class PdfEditViewModelTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("pdfedit-vm").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private string MakePdf(string name, int pages)
+    {
+        using var document = new PdfDocument();
+        for (var i = 0; i < pages; i++)
+        {
+            using var graphics = XGraphics.FromPdfPage(document.AddPage());
+            graphics.DrawRectangle(XBrushes.Black, 50, 50, 100, 100);
+        }
+        var path = Path.Combine(_dir, name);
+        document.Save(path);
+        return path;
+    }
+
+    private static PdfEditViewModel NewViewModel() => new(new PdfiumPdfRenderer());
+
+    // The view model makes Avalonia brushes, so it lives on the UI thread.
+    [AvaloniaFact]
+    public async Task UndoAndRedoWalkTheHistoryAndSliderMovesFoldIntoOneStep()
+    {
+        var vm = NewViewModel();
+        await vm.AddFilesAsync([MakePdf("two.pdf", 2)]);
+        vm.Pages[0].IsSelected = true;
+        vm.RotateClockwiseCommand.Execute(null);
+        Assert.Equal(90, vm.Pages[0].RotationDegrees);
+
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(0, vm.Pages[0].RotationDegrees);
+        Assert.True(vm.CanRedo);
+        vm.RedoCommand.Execute(null);
+        Assert.Equal(90, vm.Pages[0].RotationDegrees);
+
+        // A run of threshold moves is one step; switching binarizing on is the step before it.
+        await vm.OpenEditScreenAsync(vm.Pages[1]);
+        vm.EditingPageBinarize = true;
+        foreach (var threshold in new[] { 100, 110, 120 })
+            vm.EditingPageBinarizeThreshold = threshold;
+        vm.UndoCommand.Execute(null);
+        Assert.Equal((true, 128), (vm.Pages[1].Data.Binarize, vm.Pages[1].Data.BinarizeThreshold));
+        vm.UndoCommand.Execute(null);
+        Assert.False(vm.Pages[1].Data.Binarize);
+
+        // A new change after undoing drops what could be redone; undoing the import empties the tab.
+        vm.Pages[1].IsSelected = true;
+        vm.DeleteSelectedCommand.Execute(null);
+        Assert.False(vm.CanRedo);
+        vm.UndoCommand.Execute(null);
+        vm.UndoCommand.Execute(null);
+        vm.UndoCommand.Execute(null);
+        Assert.Empty(vm.Documents);
+        Assert.False(vm.CanUndo);
+    }
+
+    public static TheoryData<string> RenderInputs() => ["rotation", "page", "spread", "binarize", "threshold"];
+
+    [Theory]
+    [MemberData(nameof(RenderInputs))]
+    public void PreviewKeyChangesWithEachRenderInput(string input)
+    {
+        var page = new PdfEditPage { SourcePdfPath = "a.pdf", SourcePageIndex = 0, Binarize = input == "threshold" };
+        var changed = input switch
+        {
+            "rotation" => page with { RotationDegrees = 90 },
+            "page" => page with { SourcePageIndex = 1 },
+            "spread" => page with { SpreadCrop = new PdfSpreadCrop(0, 0, 0, 0.5, 1) },
+            "binarize" => page with { Binarize = true },
+            _ => page with { BinarizeThreshold = 100 },
+        };
+
+        Assert.NotEqual(PagePreviewKey.For(page, 640), PagePreviewKey.For(changed, 640));
+        // Only the width differs between two renders of one page, so a key without it still matches.
+        Assert.Equal(PagePreviewKey.For(page, 640) with { Width = 0 }, PagePreviewKey.For(page, 960) with { Width = 0 });
+    }
+
+    [AvaloniaFact]
+    public async Task SaveAllWritesEachDocumentUnderItsOwnNameAndSkipsAnUnreadyPassword()
+    {
+        var vm = NewViewModel();
+        await vm.AddFilesAsync([MakePdf("a.pdf", 1), MakePdf("b.pdf", 2), MakePdf("c.pdf", 1)], ["同じ", "同じ", "鍵"]);
+        vm.SelectedDocument = vm.Documents[2];
+        vm.PasswordEnabled = true;
+        vm.PasswordText = "pw";
+        vm.PasswordConfirmText = "wp";
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "out")).FullName;
+
+        await vm.SaveAllAsync(folder);
+
+        Assert.Equal(["同じ (2).pdf", "同じ.pdf"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        using (var second = PdfReader.Open(Path.Combine(folder, "同じ (2).pdf"), PdfDocumentOpenMode.Import))
+            Assert.Equal(2, second.PageCount);
+        Assert.Contains("鍵", vm.AlertMessage);
+    }
+}
