@@ -58,6 +58,16 @@ public sealed class PdfEditViewTests : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
+    // The page image is rendered off the UI thread, so what it shows comes a moment later.
+    private static async Task SettleUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+        {
+            await Task.Delay(25);
+            Settle();
+        }
+    }
+
     private static List<Border> Tiles(ListBox list, string tileClass)
         => list.GetRealizedContainers()
             .SelectMany(c => c.GetVisualDescendants())
@@ -102,8 +112,8 @@ public sealed class PdfEditViewTests : IDisposable
         // With the redaction panel open, a drag across the page becomes a redaction of that page.
         await vm.OpenEditScreenAsync(vm.Pages[0]);
         vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.RedactFeatureKey);
-        Settle();
         var overlay = view.FindControl<PdfPageOverlay>("PlainOverlay")!;
+        await SettleUntil(() => overlay.IsEffectivelyVisible && overlay.Bounds.Width > 0);
         Assert.True(overlay.IsEffectivelyVisible);
         var from = overlay.TranslatePoint(new Point(overlay.Bounds.Width * 0.2, overlay.Bounds.Height * 0.2), window)!.Value;
         var to = overlay.TranslatePoint(new Point(overlay.Bounds.Width * 0.6, overlay.Bounds.Height * 0.4), window)!.Value;
@@ -128,7 +138,9 @@ public sealed class PdfEditViewTests : IDisposable
         var view = window.GetVisualDescendants().OfType<PdfEditView>().Single();
 
         vm.ToggleSplitModeCommand.Execute(null);
-        var first = Tiles(view.FindControl<ListBox>("ThumbnailsList")!, "pdfEditThumb")[0];
+        var list = view.FindControl<ListBox>("ThumbnailsList")!;
+        await SettleUntil(() => Tiles(list, "pdfEditThumb") is [{ Bounds.Width: > 0 }, ..]);
+        var first = Tiles(list, "pdfEditThumb")[0];
         Click(window, first.TranslatePoint(new Point(first.Bounds.Width * 0.8, first.Bounds.Height / 2), window)!.Value);
 
         Assert.Equal([1, 2], vm.Documents.Select(d => d.Pages.Count));

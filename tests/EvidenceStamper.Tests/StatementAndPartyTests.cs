@@ -4,6 +4,10 @@ using ClosedXML.Excel;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 
+// Some tests point the process's data folder (an environment variable) at a temp folder, so the
+// test classes run one after another rather than side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvidenceStamper.Tests;
 
 public sealed class StatementAndPartyTests : IDisposable
