@@ -1,6 +1,7 @@
 using System.Text;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
+using EvidenceStamper.Desktop.Services;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -116,6 +117,28 @@ public sealed class PdfEditJobsTests : IDisposable
         Assert.Equal(1, saved.PageCount);
         Assert.Equal(1190.55, saved.Pages[0].Width.Point, 0.5);
         Assert.Equal(841.89, saved.Pages[0].Height.Point, 0.5);
+    }
+
+    [Fact]
+    public async Task RedactionOverTextOnACombinedSheetSaves()
+    {
+        // PDFium, as in the program: the A3 sheet is checked at 1000 px, where this box is 18 px high
+        // and its top edge falls a quarter pixel into a row.
+        var renderer = new PdfiumPdfRenderer();
+        var inspector = new PdfiumOutsideContentInspector();
+        var pages = PdfEditDocumentService.Load(TextPdf("two.pdf", "SECRET", "PUBLIC"));
+        var sheet = (await PdfEditCombineService.CombineAsync(pages[0], pages[1], Path.Combine(_dir, "sheet.pdf"), renderer, inspector)).Page;
+        var document = new PdfEditDocument
+        {
+            DisplayName = "sheet",
+            Pages = PdfEditDocumentService.AddRedaction([sheet], sheet.Id, new(0.05, 0.146, 0.1, 0.025), PdfRedactionFill.Black),
+        };
+        var output = Path.Combine(_dir, "redacted.pdf");
+
+        await PdfEditSaveService.SaveAsync(document, output, renderer, inspector);
+
+        using var saved = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        Assert.Single(PdfImageBoundsService.GetImagePlacements(saved.Pages[0]));
     }
 
     [Fact]

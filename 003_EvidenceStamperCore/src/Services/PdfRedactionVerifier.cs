@@ -24,6 +24,8 @@ public static class PdfRedactionVerifier
     private const double WhiteLuminanceThreshold = 210.0;
     /// <summary>塗り矩形の端を画素照合の対象から外す幅の、矩形の一辺に対する割合</summary>
     private const double EdgeInset = 0.04;
+    /// <summary>塗り矩形の端を外す幅の下限（照合用の画像の画素数）。細い塗りでも、縮小描画でぼける縁を照合しない</summary>
+    private const double EdgeInsetMinPixels = 2.0;
     /// <summary>照合用の画像の横幅画素数</summary>
     private const int CheckRenderWidth = 1000;
     /// <summary>文字・ページ番号の置き場を描く画像の横幅画素数</summary>
@@ -537,10 +539,11 @@ public static class PdfRedactionVerifier
     /// </summary>
     internal static bool IsRegionProperlyFilled(SKBitmap bitmap, PdfRedactionGeometry.NormalizedRect rect, PdfRedactionFill fill)
     {
-        var insetX = rect.Width * EdgeInset;
-        var insetY = rect.Height * EdgeInset;
-        // The rectangle is shrunk by 4% of its own size on each side, to allow for antialiasing at
-        // the fill edges. Example: a width of 0.2 on a 1000 px render loses 8 px on each side.
+        var insetX = Math.Max(rect.Width * EdgeInset, EdgeInsetMinPixels / bitmap.Width);
+        var insetY = Math.Max(rect.Height * EdgeInset, EdgeInsetMinPixels / bitmap.Height);
+        // The rectangle is shrunk by 4% of its own size on each side, but at least 2 px, to allow
+        // for antialiasing at the fill edges. Example: a width of 0.2 on a 1000 px render loses 8
+        // px on each side; a text band 13 px high loses 2 px at the top and bottom.
         var left = Math.Clamp((int)Math.Floor((rect.X + insetX) * bitmap.Width), 0, bitmap.Width - 1);
         var top = Math.Clamp((int)Math.Floor((rect.Y + insetY) * bitmap.Height), 0, bitmap.Height - 1);
         // Right and bottom are exclusive bounds. Left and top are clamped to at most size-1 and
@@ -655,8 +658,8 @@ public static class PdfRedactionVerifier
         SKBitmap? pageNumberMask = null,
         IReadOnlyList<PdfRedactionGeometry.NormalizedRect>? coveredAreas = null)
     {
-        var insetX = rect.Width * EdgeInset;
-        var insetY = rect.Height * EdgeInset;
+        var insetX = Math.Max(rect.Width * EdgeInset, EdgeInsetMinPixels / bitmap.Width);
+        var insetY = Math.Max(rect.Height * EdgeInset, EdgeInsetMinPixels / bitmap.Height);
         var left = Math.Clamp((int)Math.Floor((rect.X + insetX) * bitmap.Width), 0, bitmap.Width - 1);
         var top = Math.Clamp((int)Math.Floor((rect.Y + insetY) * bitmap.Height), 0, bitmap.Height - 1);
         var right = Math.Clamp((int)Math.Ceiling((rect.X + rect.Width - insetX) * bitmap.Width), 1, bitmap.Width);
