@@ -73,20 +73,20 @@ public static class AppPalette
     internal static IReadOnlyList<(string BrushKey, string Hex)> ResourceColors(Palette palette) => new[]
     {
         ("AccentBrush", palette.Accent),
-        ("AccentDarkBrush", palette.AccentDark),
+        ("AccentHoverBrush", palette.AccentDark),
         ("AccentDisabledBrush", palette.AccentDisabled),
-        ("AccentStrongTextBrush", palette.AccentStrongText),
-        ("AccentSoftBrush", palette.AccentSoft),
-        ("AccentPaleBrush", palette.AccentPale),
-        ("AccentSoftBorderBrush", palette.AccentSoftBorder),
+        ("AccentPressedBrush", palette.AccentStrongText),
+        ("AccentSubtleBrush", palette.AccentSoft),
+        ("AccentSoftBrush", palette.AccentPale),
+        ("AccentBorderBrush", palette.AccentSoftBorder),
         // アクセント色の半透明の薄塗り
-        ("AccentTintBrush", WithAlpha(palette.Accent, AccentTintAlpha)),
-        ("AccentFaintTintBrush", WithAlpha(palette.Accent, AccentFaintTintAlpha)),
+        ("AccentTint20Brush", WithAlpha(palette.Accent, AccentTintAlpha)),
+        ("AccentTint8Brush", WithAlpha(palette.Accent, AccentFaintTintAlpha)),
         ("MutedTextBrush", palette.MutedText),
         ("BorderBrush2", palette.Border),
         ("PageBgBrush", palette.PageBackground),
         ("ErrorBrush", palette.Error),
-        ("ErrorDarkBrush", palette.ErrorDark),
+        ("DangerPressedBrush", palette.ErrorDark),
     };
 
     /// <summary>16 進色 '#RRGGBB' の前に指定の不透明度を付けて '#AARRGGBB' を返す。</summary>
