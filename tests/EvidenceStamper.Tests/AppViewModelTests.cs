@@ -111,6 +111,12 @@ public sealed class AppViewModelTests : IDisposable
         main.Numbering.UseSimpleStampFormat = true;
 
         Assert.Equal(["乙5", "乙6-1", "乙6-2", "乙7"], items.Select(i => i.StampLabel));
+
+        // A typed symbol is used only while the free-entry choice is selected.
+        main.Numbering.CustomSymbolValue = "疎甲";
+        Assert.Equal("乙5", items[0].StampLabel);
+        main.Numbering.SelectedSymbol = NumberingSettingsData.AvailableSymbols[^1];
+        Assert.Equal(["疎甲5", "疎甲6-1", "疎甲6-2", "疎甲7"], items.Select(i => i.StampLabel));
     }
 
     [AvaloniaFact]

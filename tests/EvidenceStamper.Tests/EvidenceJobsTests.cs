@@ -103,16 +103,6 @@ public sealed class EvidenceJobsTests : IDisposable
     }
 
     [Fact]
-    public void CustomSymbolIsUsedOnlyWhileChosen()
-    {
-        var settings = new NumberingSettingsData { CustomSymbolValue = "疎甲" };
-        Assert.Equal("甲", settings.EffectiveSymbol);
-        settings.SelectedSymbol = NumberingSettingsData.AvailableSymbols[^1];
-        Assert.True(settings.IsCustomSymbolSelected);
-        Assert.Equal("疎甲", settings.EffectiveSymbol);
-    }
-
-    [Fact]
     public async Task MergedFilesAreStampedWithBranchNumbersOnTheirFirstPages()
     {
         var service = new EvidenceConversionService(new UnsupportedDocumentConverter(), new UnsupportedHeicDecoder());

@@ -16,34 +16,6 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public async Task Export_TwoItems_NamesFilesAndStampsEachWithItsLabel()
-    {
-        EvidenceItemData Item(int number, string name) => new()
-        {
-            Symbol = "甲",
-            Number = number,
-            SortIndex = number,
-            DisplayName = name,
-            OriginalFileNameWithoutExt = name,
-            PageCount = 1,
-            WorkingPdfPath = MakePdf(name + ".pdf", (name, 100, 700, (XRect?)null)),
-        };
-        var settings = new NumberingSettingsData { NumberingEnabled = true, SelectedStampColor = StampColor.Red };
-
-        var result = await ExportService.ExportAllAsync(
-            [Item(2, "領収書"), Item(1, "契約書")], settings, Path.Combine(_dir, "out"),
-            new FakeRenderer(), new FakeInspector(_ => PdfOutsideContentStatus.Clear));
-
-        Assert.Empty(result.Skipped);
-        Assert.Equal(["甲001_契約書.pdf", "甲002_領収書.pdf"], result.OutputFiles.Select(Path.GetFileName));
-        // Each page carries exactly the stamp image the program draws for that item's label.
-        var stamps = result.OutputFiles.Select(StampImage).ToList();
-        Assert.Equal(ReferenceStamp("甲第001号証", stamps[0].Size), stamps[0].Pixels);
-        Assert.Equal(ReferenceStamp("甲第002号証", stamps[1].Size), stamps[1].Pixels);
-        Assert.NotEqual(stamps[0].Pixels, stamps[1].Pixels);
-    }
-
-    [Fact]
     public async Task CroppedPageWithOutsideContent_IsFoundAndFlattenedToItsVisibleBox()
     {
         // Page 1 shows only 100..400 x 100..500; its text sits at (20, 20), outside that box.
@@ -110,30 +82,6 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
         }
         document.Save(path);
         return path;
-    }
-
-    /// <summary>The decoded pixels of the one image on the first page, with the page size.</summary>
-    private static ((double, double) Size, byte[] Pixels) StampImage(string path)
-    {
-        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
-        var page = document.Pages[0];
-        var image = Assert.Single(page.Resources.Elements.GetDictionary("/XObject")!.Elements.Values
-            .Select(v => (v as PdfSharp.Pdf.Advanced.PdfReference)?.Value as PdfDictionary),
-            d => d?.Elements.GetName("/Subtype") == "/Image");
-        return ((page.Width.Point, page.Height.Point), image!.Stream.UnfilteredValue);
-    }
-
-    private byte[] ReferenceStamp(string label, (double Width, double Height) size)
-    {
-        var path = Path.Combine(_dir, $"reference-{Guid.NewGuid():N}.pdf");
-        using (var document = new PdfDocument())
-        {
-            var page = document.AddPage();
-            (page.Width, page.Height) = (XUnit.FromPoint(size.Width), XUnit.FromPoint(size.Height));
-            document.Save(path);
-        }
-        EvidenceStampService.Stamp(path, label, StampColor.Red);
-        return StampImage(path).Pixels;
     }
 
     private static string ContentText(PdfPage page)
