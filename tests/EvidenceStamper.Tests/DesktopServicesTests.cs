@@ -3,7 +3,6 @@ using System.Text;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop.Services;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;
 
@@ -16,30 +15,8 @@ public sealed class DesktopServicesTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    /// <summary>Writes a PDF whose pages are the given raw content streams (Helvetica as /F1).</summary>
     private string MakePdf(string name, double width, double height, params string[] contents)
-    {
-        using var document = new PdfDocument();
-        var font = new PdfDictionary(document);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        document.Internals.AddObject(font);
-        foreach (var content in contents)
-        {
-            var page = document.AddPage();
-            page.Width = PdfSharp.Drawing.XUnit.FromPoint(width);
-            page.Height = PdfSharp.Drawing.XUnit.FromPoint(height);
-            var fonts = new PdfDictionary(document);
-            fonts.Elements["/F1"] = font.Reference;
-            page.Resources.Elements["/Font"] = fonts;
-            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(content));
-        }
-
-        var path = Path.Combine(_folder, name);
-        document.Save(path);
-        return path;
-    }
+        => TestFiles.HelveticaPdf(Path.Combine(_folder, name), width, height, contents);
 
     [Theory]
     [InlineData(0, 400, 200)] // the red left half stays on the left
@@ -135,13 +112,7 @@ public sealed class DesktopServicesTests : IDisposable
     [Fact]
     public void Heic_decoder_turns_a_heic_photo_into_jpeg()
     {
-        var png = Path.Combine(_folder, "photo.png");
-        using (var bitmap = new SKBitmap(64, 32))
-        {
-            bitmap.Erase(SKColors.Red);
-            using var file = File.Create(png);
-            bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
-        }
+        var png = TestFiles.Png(Path.Combine(_folder, "photo.png"), 64, 32, SKColors.Red);
 
         var heic = Path.Combine(_folder, "photo.heic");
         using (var encoder = Process.Start("heif-enc", ["-q", "90", png, "-o", heic])!)

@@ -54,7 +54,7 @@ public sealed class EvidenceJobsTests : IDisposable
         var work = Path.Combine(_dir, "work");
 
         // Only editing is restricted: taken in without asking.
-        var prompt = new Prompt();
+        var prompt = new PasswordPrompt();
         var item = NewItem(restricted);
         await service.ProcessAsync(item, work, passwordPrompt: prompt);
         Assert.Equal(ProcessingStatus.Ready, item.Status);
@@ -62,17 +62,17 @@ public sealed class EvidenceJobsTests : IDisposable
         Assert.Equal(PdfProtection.None, PdfPasswordUnlocker.Inspect(item.WorkingPdfPath!));
 
         // A wrong password is asked again; the right one unlocks all pages.
-        prompt = new Prompt("wrong", "open");
+        prompt = new PasswordPrompt("wrong", "open");
         item = NewItem(locked);
         await service.ProcessAsync(item, work, passwordPrompt: prompt);
         Assert.Equal(ProcessingStatus.Ready, item.Status);
         Assert.Equal(3, item.PageCount);
-        Assert.Equal([false, true], prompt.Asked);
+        Assert.Equal([false, true], prompt.Asked.Select(a => a.PreviousAttemptWasWrong));
         Assert.Equal(PdfProtection.None, PdfPasswordUnlocker.Inspect(item.WorkingPdfPath!));
 
         // Cancelling the prompt fails the item with the cancellation message.
         item = NewItem(locked);
-        await service.ProcessAsync(item, work, passwordPrompt: new Prompt());
+        await service.ProcessAsync(item, work, passwordPrompt: new PasswordPrompt());
         Assert.True(item.HasError);
         Assert.Equal(new PdfPasswordCancelledException().Message, item.ErrorMessage);
     }
@@ -211,25 +211,5 @@ public sealed class EvidenceJobsTests : IDisposable
         return path;
     }
 
-    private string MakePng(string name)
-    {
-        var path = Path.Combine(_dir, name);
-        using var bitmap = new SKBitmap(300, 200);
-        bitmap.Erase(SKColors.SteelBlue);
-        using var data = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Png, 100);
-        File.WriteAllBytes(path, data.ToArray());
-        return path;
-    }
-
-    /// <summary>Answers with the given passwords in turn, then cancels; records each retrying flag.</summary>
-    private sealed class Prompt(params string[] answers) : IPdfPasswordPrompt
-    {
-        public List<bool> Asked { get; } = [];
-
-        public Task<string?> AskAsync(string fileName, bool previousAttemptWasWrong, CancellationToken cancellationToken = default)
-        {
-            Asked.Add(previousAttemptWasWrong);
-            return Task.FromResult(Asked.Count <= answers.Length ? answers[Asked.Count - 1] : null);
-        }
-    }
+    private string MakePng(string name) => TestFiles.Png(Path.Combine(_dir, name), 300, 200, SKColors.SteelBlue);
 }

@@ -18,8 +18,13 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
     [Fact]
     public async Task CroppedPageWithOutsideContent_IsFoundAndFlattenedToItsVisibleBox()
     {
-        // Page 1 shows only 100..400 x 100..500; its text sits at (20, 20), outside that box.
-        var path = MakePdf("cropped.pdf", ("INSIDE", 100, 700, (XRect?)null), ("SECRET", 20, 20, new XRect(100, 100, 300, 400)));
+        // Page 1 shows only 100..400 x 100..500; its text sits at (72, 700), outside that box.
+        var path = TextPdf("cropped.pdf", "INSIDE", "SECRET");
+        using (var cropped = PdfReader.Open(path, PdfDocumentOpenMode.Modify))
+        {
+            cropped.Pages[1].CropBox = new PdfRectangle(new XRect(100, 100, 300, 400));
+            cropped.Save(path);
+        }
         var inspector = new FakeInspector(w => w.PageIndex == 1 ? PdfOutsideContentStatus.Found : PdfOutsideContentStatus.Clear);
 
         Assert.Equal([1], PdfOutsideVisibleArea.FindCroppedPages(path, out var pageCount));
@@ -46,7 +51,7 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
     [Fact]
     public void Outlines_WriteReadVerify_RoundTrip()
     {
-        var path = MakePdf("outline.pdf", ("1", 10, 10, (XRect?)null), ("2", 10, 10, null), ("3", 10, 10, null));
+        var path = TextPdf("outline.pdf", "1", "2", "3");
         PdfOutlineEntry[] entries =
             [new("第1章", 0, 0), new("1-1", 1, 1), new("1-1-1", 2, 2), new("第2章", 0, 2)];
 
@@ -58,31 +63,7 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
         Assert.NotEmpty(PdfOutlines.Verify(path, entries[..3]));
     }
 
-    /// <summary>A4 pages, each with one line of Helvetica text and an optional /CropBox.</summary>
-    private string MakePdf(string name, params (string Text, int X, int Y, XRect? CropBox)[] pages)
-    {
-        var path = Path.Combine(_dir, name);
-        using var document = new PdfDocument();
-        foreach (var (text, x, y, cropBox) in pages)
-        {
-            var page = document.AddPage();
-            var font = new PdfDictionary(document);
-            font.Elements.SetName("/Type", "/Font");
-            font.Elements.SetName("/Subtype", "/Type1");
-            font.Elements.SetName("/BaseFont", "/Helvetica");
-            var fonts = new PdfDictionary(document);
-            fonts.Elements["/F1"] = font;
-            page.Resources.Elements["/Font"] = fonts;
-            var content = new PdfDictionary(document);
-            content.CreateStream(Encoding.ASCII.GetBytes($"BT /F1 12 Tf {x} {y} Td ({text}) Tj ET"));
-            document.Internals.AddObject(content);
-            page.Elements["/Contents"] = content.Reference;
-            if (cropBox is { } box)
-                page.Elements["/CropBox"] = new PdfRectangle(box);
-        }
-        document.Save(path);
-        return path;
-    }
+    private string TextPdf(string name, params string[] texts) => TestFiles.TextPdf(Path.Combine(_dir, name), texts);
 
     private static string ContentText(PdfPage page)
     {
@@ -90,18 +71,6 @@ public sealed class ExportAndOutsideAreaTests : IDisposable
         foreach (PdfSharp.Pdf.Advanced.PdfContent content in page.Contents)
             text.Append(Encoding.ASCII.GetString(content.Stream.UnfilteredValue));
         return text.ToString();
-    }
-
-    private sealed class FakeInspector(Func<PdfPageWindow, PdfOutsideContentStatus> status) : IPdfOutsideContentInspector
-    {
-        public List<PdfPageWindow> Seen { get; } = [];
-
-        public Task<IReadOnlyList<PdfOutsideContentStatus>> InspectAsync(
-            string pdfPath, IReadOnlyList<PdfPageWindow> windows, CancellationToken cancellationToken = default)
-        {
-            Seen.AddRange(windows);
-            return Task.FromResult<IReadOnlyList<PdfOutsideContentStatus>>(windows.Select(status).ToList());
-        }
     }
 
     /// <summary>Renders every page as a plain white square PNG of the asked width.</summary>

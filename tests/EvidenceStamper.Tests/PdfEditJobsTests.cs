@@ -1,4 +1,3 @@
-using System.Text;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop.Services;
@@ -194,7 +193,7 @@ public sealed class PdfEditJobsTests : IDisposable
         var document = new PdfEditDocument { DisplayName = "印刷", Pages = PdfEditDocumentService.Load(TextPdf("print.pdf", "A", "B")) };
         var printer = new FakePrintService(PrintMethod.SystemViewer);
 
-        var outcome = await PdfEditPrinting.PrintAsync(document, Renderer, new ClearInspector(), printer, null);
+        var outcome = await PdfEditPrinting.PrintAsync(document, Renderer, new FakeInspector(_ => PdfOutsideContentStatus.Clear), printer, null);
 
         try
         {
@@ -217,7 +216,7 @@ public sealed class PdfEditJobsTests : IDisposable
         var document = new PdfEditDocument { DisplayName = "印刷", Pages = PdfEditDocumentService.Load(TextPdf("print.pdf", "A")) };
 
         var error = await Record.ExceptionAsync(() =>
-            PdfEditPrinting.PrintAsync(document, Renderer, new ClearInspector(), new FakePrintService(method), null));
+            PdfEditPrinting.PrintAsync(document, Renderer, new FakeInspector(_ => PdfOutsideContentStatus.Clear), new FakePrintService(method), null));
 
         Assert.IsType(expected, error);
     }
@@ -240,30 +239,7 @@ public sealed class PdfEditJobsTests : IDisposable
         Assert.True(Math.Abs(expected.Red - actual.Red) + Math.Abs(expected.Green - actual.Green) + Math.Abs(expected.Blue - actual.Blue) < 60,
             $"{actual} is not near {expected}");
 
-    /// <summary>A4 pages, each showing one string in Helvetica.</summary>
-    private string TextPdf(string name, params string[] texts)
-    {
-        using var document = new PdfDocument();
-        var font = new PdfDictionary(document);
-        font.Elements["/Type"] = new PdfName("/Font");
-        font.Elements["/Subtype"] = new PdfName("/Type1");
-        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        document.Internals.AddObject(font);
-        foreach (var text in texts)
-        {
-            var page = document.AddPage();
-            page.Width = XUnit.FromPoint(595.28);
-            page.Height = XUnit.FromPoint(841.89);
-            var fonts = new PdfDictionary(document);
-            fonts.Elements["/F1"] = font.Reference;
-            page.Resources.Elements["/Font"] = fonts;
-            var content = new PdfDictionary(document);
-            content.CreateStream(Encoding.ASCII.GetBytes($"BT /F1 24 Tf 72 700 Td ({text}) Tj ET"));
-            document.Internals.AddObject(content);
-            page.Elements["/Contents"] = content.Reference;
-        }
-        return Save(document, name);
-    }
+    private string TextPdf(string name, params string[] texts) => TestFiles.TextPdf(Path.Combine(_dir, name), texts);
 
     /// <summary>Pages of the given size, each filled by one picture.</summary>
     private string ImagePdf(string name, double widthPt, double heightPt, params SKBitmap[] pictures)
@@ -383,13 +359,6 @@ public sealed class PdfEditJobsTests : IDisposable
 
             public ValueTask DisposeAsync() => ValueTask.CompletedTask;
         }
-    }
-
-    private sealed class ClearInspector : IPdfOutsideContentInspector
-    {
-        public Task<IReadOnlyList<PdfOutsideContentStatus>> InspectAsync(
-            string pdfPath, IReadOnlyList<PdfPageWindow> windows, CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyList<PdfOutsideContentStatus>>(windows.Select(_ => PdfOutsideContentStatus.Clear).ToList());
     }
 
     private sealed class FakePrintService(PrintMethod method) : IPrintService

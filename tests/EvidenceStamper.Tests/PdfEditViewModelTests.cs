@@ -4,8 +4,6 @@ using EvidenceStamper.App.ViewModels;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop.Services;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 
 namespace EvidenceStamper.Tests;
@@ -17,18 +15,7 @@ public sealed class PdfEditViewModelTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private string MakePdf(string name, int pages)
-    {
-        using var document = new PdfDocument();
-        for (var i = 0; i < pages; i++)
-        {
-            using var graphics = XGraphics.FromPdfPage(document.AddPage());
-            graphics.DrawRectangle(XBrushes.Black, 50, 50, 100, 100);
-        }
-        var path = Path.Combine(_dir, name);
-        document.Save(path);
-        return path;
-    }
+    private string MakePdf(string name, int pages) => TestFiles.BoxPdf(Path.Combine(_dir, name), pages);
 
     private static PdfEditViewModel NewViewModel() => new(new PdfiumPdfRenderer());
 

@@ -10,8 +10,6 @@ using EvidenceStamper.App.ViewModels;
 using EvidenceStamper.App.Views;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop.Services;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 
 [assembly: AvaloniaTestApplication(typeof(EvidenceStamper.Tests.TestAppBuilder))]
 
@@ -38,19 +36,7 @@ public sealed class PdfEditViewTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    private string MakePdf(int pages)
-    {
-        using var document = new PdfDocument();
-        for (var i = 0; i < pages; i++)
-        {
-            var page = document.AddPage();
-            using var graphics = XGraphics.FromPdfPage(page);
-            graphics.DrawRectangle(XBrushes.SteelBlue, 100, 100 + i * 50, 300, 200);
-        }
-        var path = Path.Combine(_folder, $"{pages}-pages.pdf");
-        document.Save(path);
-        return path;
-    }
+    private string MakePdf(int pages) => TestFiles.BoxPdf(Path.Combine(_folder, $"{pages}-pages.pdf"), pages);
 
     private static void Settle()
     {

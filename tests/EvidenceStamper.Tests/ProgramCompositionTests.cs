@@ -1,11 +1,9 @@
-using System.Text;
 using Avalonia.Headless.XUnit;
 using EvidenceStamper.App.ViewModels;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using EvidenceStamper.Desktop;
 using EvidenceStamper.Desktop.Services;
-using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;
@@ -128,7 +126,7 @@ public sealed class ProgramCompositionTests : IDisposable
     [AvaloniaFact]
     public async Task Pdf_edit_opens_a_password_protected_pdf_through_the_shell_prompt()
     {
-        var prompt = new Prompt("open");
+        var prompt = new PasswordPrompt("open");
         var edit = NewShell(prompt).PdfEdit;
 
         var locked = TextPdf("locked.pdf", "A", "B");
@@ -136,7 +134,7 @@ public sealed class ProgramCompositionTests : IDisposable
 
         await edit.AddFilesAsync([locked]);
 
-        Assert.Equal(["locked.pdf"], prompt.Asked);
+        Assert.Equal(["locked.pdf"], prompt.Asked.Select(a => a.FileName));
         Assert.Equal(2, edit.Pages.Count);
     }
 
@@ -179,26 +177,7 @@ public sealed class ProgramCompositionTests : IDisposable
             .ToList();
     }
 
-    /// <summary>A4 pages, each showing one line in Helvetica.</summary>
-    private string TextPdf(string name, params string[] texts)
-    {
-        using var document = new PdfDocument();
-        foreach (var text in texts)
-        {
-            var page = document.AddPage();
-            var font = new PdfDictionary(document);
-            font.Elements["/Type"] = new PdfName("/Font");
-            font.Elements["/Subtype"] = new PdfName("/Type1");
-            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
-            var fonts = new PdfDictionary(document);
-            fonts.Elements["/F1"] = font;
-            page.Resources.Elements["/Font"] = fonts;
-            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes($"BT /F1 24 Tf 72 700 Td ({text}) Tj ET"));
-        }
-        var path = Path.Combine(_dir, name);
-        document.Save(path);
-        return path;
-    }
+    private string TextPdf(string name, params string[] texts) => TestFiles.TextPdf(Path.Combine(_dir, name), texts);
 
     private static void Lock(string path, string password)
     {
@@ -208,24 +187,5 @@ public sealed class ProgramCompositionTests : IDisposable
         document.Save(path);
     }
 
-    private string MakePng(string name)
-    {
-        var path = Path.Combine(_dir, name);
-        using var bitmap = new SKBitmap(300, 200);
-        bitmap.Erase(SKColors.SteelBlue);
-        File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        return path;
-    }
-
-    /// <summary>Answers with the given passwords in turn, then cancels; records the file names asked for.</summary>
-    private sealed class Prompt(params string[] answers) : IPdfPasswordPrompt
-    {
-        public List<string> Asked { get; } = [];
-
-        public Task<string?> AskAsync(string fileName, bool previousAttemptWasWrong, CancellationToken cancellationToken = default)
-        {
-            Asked.Add(fileName);
-            return Task.FromResult(Asked.Count <= answers.Length ? answers[Asked.Count - 1] : null);
-        }
-    }
+    private string MakePng(string name) => TestFiles.Png(Path.Combine(_dir, name), 300, 200, SKColors.SteelBlue);
 }
