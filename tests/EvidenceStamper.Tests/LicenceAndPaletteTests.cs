@@ -31,21 +31,30 @@ public sealed class LicenceAndPaletteTests
     [AvaloniaFact]
     public void Palette_choice_is_saved_loaded_and_written_to_the_brushes_the_app_defines()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("palette-").FullName, "palette.txt");
-        var chosen = AppPalette.All[3];
-        AppPalette.Save(chosen, path);
-        Assert.Same(chosen, AppPalette.Load(path));
-        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
-
-        // Every brush the palette writes is one that App.axaml defines and the views read.
-        var appResources = Application.Current!.Resources;
+        var folder = Directory.CreateTempSubdirectory("palette-").FullName;
+        var before = AppPalette.Current;
         var resources = new ResourceDictionary();
-        AppPalette.Apply(resources, chosen);
-        foreach (var (key, hex) in AppPalette.ResourceColors(chosen))
+        try
         {
-            Assert.True(appResources.ContainsKey(key), key);
-            Assert.Equal(Avalonia.Media.Color.Parse(hex), ((Avalonia.Media.ISolidColorBrush)resources[key]!).Color);
+            var path = Path.Combine(folder, "palette.txt");
+            var chosen = AppPalette.All[3];
+            AppPalette.Save(chosen, path);
+            Assert.Same(chosen, AppPalette.Load(path));
+
+            // Every brush the palette writes is one that App.axaml defines and the views read.
+            var appResources = Application.Current!.Resources;
+            AppPalette.Apply(resources, chosen);
+            foreach (var (key, hex) in AppPalette.ResourceColors(chosen))
+            {
+                Assert.True(appResources.ContainsKey(key), key);
+                Assert.Equal(Avalonia.Media.Color.Parse(hex), ((Avalonia.Media.ISolidColorBrush)resources[key]!).Color);
+            }
         }
-        AppPalette.Apply(resources, AppPalette.Default);
+        finally
+        {
+            // Apply also switches AppPalette.Current, which the views read: put back the one in force.
+            AppPalette.Apply(resources, before);
+            Directory.Delete(folder, recursive: true);
+        }
     }
 }

@@ -38,21 +38,19 @@ public sealed class PdfEditViewTests : IDisposable
 
     private string MakePdf(int pages) => TestFiles.BoxPdf(Path.Combine(_folder, $"{pages}-pages.pdf"), pages);
 
-    private static void Settle()
-    {
-        Dispatcher.UIThread.RunJobs();
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    // The page image is rendered off the UI thread, so what it shows comes a moment later.
+    // Layout, the page images (rendered off the UI thread) and what follows them come a moment
+    // later, so each step waits until what it needs is there rather than for a fixed number of jobs.
     private static async Task SettleUntil(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++)
+        for (var i = 0; i < 400 && !condition(); i++)
         {
             await Task.Delay(25);
-            Settle();
+            Dispatcher.UIThread.RunJobs();
         }
     }
+
+    private static PdfEditView? FindPdfEditView(Window window)
+        => window.GetVisualDescendants().OfType<PdfEditView>().SingleOrDefault();
 
     private static List<Border> Tiles(ListBox list, string tileClass)
         => list.GetRealizedContainers()
@@ -69,13 +67,6 @@ public sealed class PdfEditViewTests : IDisposable
         return (shell, window);
     }
 
-    private static void Click(Window window, Point point)
-    {
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
-        Settle();
-    }
-
     [AvaloniaFact]
     public async Task Opened_pdf_shows_its_pages_and_a_drag_on_the_page_adds_a_redaction()
     {
@@ -83,17 +74,20 @@ public sealed class PdfEditViewTests : IDisposable
 
         // Opened from the system, the file comes up on the PDF編集 tab, one page at a time.
         await shell.OpenFilesFromSystemAsync([MakePdf(2)]);
-        Settle();
+        await SettleUntil(() => FindPdfEditView(window) is not null);
         Assert.Equal(ShellViewModel.PdfEditTabIndex, shell.SelectedTabIndex);
-        var view = window.GetVisualDescendants().OfType<PdfEditView>().Single();
+        var view = FindPdfEditView(window)!;
         var vm = shell.PdfEdit;
         Assert.Equal(2, vm.Pages.Count);
-        Assert.Same(vm.Pages[0], Tiles(view.FindControl<ListBox>("PagePreviewList")!, "pdfEditPreviewPage")[0].DataContext);
+        var previews = view.FindControl<ListBox>("PagePreviewList")!;
+        await SettleUntil(() => Tiles(previews, "pdfEditPreviewPage").Count > 0);
+        Assert.Same(vm.Pages[0], Tiles(previews, "pdfEditPreviewPage")[0].DataContext);
 
         // The thumbnail view lays the same pages out as tiles.
         vm.ShowThumbnailViewCommand.Execute(null);
-        Settle();
-        Assert.Equal(vm.Pages, Tiles(view.FindControl<ListBox>("ThumbnailsList")!, "pdfEditThumb").Select(t => t.DataContext));
+        var thumbnails = view.FindControl<ListBox>("ThumbnailsList")!;
+        await SettleUntil(() => Tiles(thumbnails, "pdfEditThumb").Count == vm.Pages.Count);
+        Assert.Equal(vm.Pages, Tiles(thumbnails, "pdfEditThumb").Select(t => t.DataContext));
 
         // With the redaction panel open, a drag across the page becomes a redaction of that page.
         await vm.OpenEditScreenAsync(vm.Pages[0]);
@@ -106,7 +100,7 @@ public sealed class PdfEditViewTests : IDisposable
         window.MouseDown(from, MouseButton.Left);
         window.MouseMove(to);
         window.MouseUp(to, MouseButton.Left);
-        Settle();
+        await SettleUntil(() => vm.Pages[0].RedactionCount > 0);
 
         Assert.Equal(1, vm.Pages[0].RedactionCount);
         Assert.Equal(0, vm.Pages[1].RedactionCount);
@@ -120,14 +114,17 @@ public sealed class PdfEditViewTests : IDisposable
         var vm = shell.PdfEdit;
         shell.SelectedTabIndex = ShellViewModel.PdfEditTabIndex;
         await vm.AddFilesAsync([MakePdf(3)]);
-        Settle();
-        var view = window.GetVisualDescendants().OfType<PdfEditView>().Single();
+        await SettleUntil(() => FindPdfEditView(window) is not null);
+        var view = FindPdfEditView(window)!;
 
         vm.ToggleSplitModeCommand.Execute(null);
         var list = view.FindControl<ListBox>("ThumbnailsList")!;
         await SettleUntil(() => Tiles(list, "pdfEditThumb") is [{ Bounds.Width: > 0 }, ..]);
         var first = Tiles(list, "pdfEditThumb")[0];
-        Click(window, first.TranslatePoint(new Point(first.Bounds.Width * 0.8, first.Bounds.Height / 2), window)!.Value);
+        var rightHalf = first.TranslatePoint(new Point(first.Bounds.Width * 0.8, first.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(rightHalf, MouseButton.Left);
+        window.MouseUp(rightHalf, MouseButton.Left);
+        await SettleUntil(() => vm.Documents.Count > 1);
 
         Assert.Equal([1, 2], vm.Documents.Select(d => d.Pages.Count));
         Assert.False(vm.IsSplitModeActive);
