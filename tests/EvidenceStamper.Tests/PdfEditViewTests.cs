@@ -147,4 +147,38 @@ public sealed class PdfEditViewTests : IDisposable
         Assert.False(vm.IsSplitModeActive);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_drag_on_the_page_moves_the_spread_cut_and_the_clipped_area_with_the_pointer()
+    {
+        var (shell, window) = ShowShell();
+        var vm = shell.PdfEdit;
+        shell.SelectedTabIndex = ShellViewModel.PdfEditTabIndex;
+        await vm.AddFilesAsync([MakePdf(1)]);
+        await vm.OpenEditScreenAsync(vm.Pages[0]);
+        var overlay = window.GetVisualDescendants().OfType<PdfEditView>().Single().FindControl<PdfPageOverlay>("PlainOverlay")!;
+        Point At(double x, double y) => overlay.TranslatePoint(new Point(overlay.Bounds.Width * x, overlay.Bounds.Height * y), window)!.Value;
+        void Drag(Point from, Point to)
+        {
+            window.MouseDown(from, MouseButton.Left);
+            window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+            window.MouseUp(to, MouseButton.Left);
+            Settle();
+        }
+
+        vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.SpreadFeatureKey);
+        await SettleUntil(() => overlay.IsEffectivelyVisible && overlay.Bounds.Width > 0);
+        Drag(At(0.5, 0.5), At(0.3, 0.5));
+        Assert.Equal(0.3, vm.SpreadCutPosition, 3);
+
+        // The area drawn in clip mode follows the pointer when dragged, and lands as a patch.
+        vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.ClipFeatureKey);
+        Settle();
+        Drag(At(0.2, 0.2), At(0.6, 0.4));
+        Drag(At(0.4, 0.3), At(0.5, 0.6));
+        await SettleUntil(() => vm.ClipRect is { Y: > 0.45 });
+        Assert.Equal((0.3, 0.5), (Math.Round(vm.ClipRect!.Value.X, 3), Math.Round(vm.ClipRect.Value.Y, 3)));
+        Assert.Single(vm.Pages[0].Data.Patches);
+        window.Close();
+    }
 }

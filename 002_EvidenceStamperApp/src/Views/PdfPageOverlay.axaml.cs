@@ -1065,6 +1065,55 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         SpreadCutMoved?.Invoke(this, new SpreadCutMovedEventArgs(position.X / Bounds.Width));
     }
 
+    /// <summary>押した後の移動：分割線・切り出し・テキストの移動、文字選択、矩形を追い、押していない時はカーソルを変える。</summary>
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        var position = e.GetPosition(this);
+        var screen = e.GetPosition(TopLevel.GetTopLevel(this));
+        // A press becomes a move once the pointer has travelled the minimum on either axis.
+        static bool Travelled(Point from, Point to) =>
+            Math.Abs(to.X - from.X) >= MinimumDragScreenPixels || Math.Abs(to.Y - from.Y) >= MinimumDragScreenPixels;
+        if (_isDraggingSpreadCut)
+        {
+            RaiseSpreadCutMoved(ClampToBounds(position));
+        }
+        else if (_clipPressed)
+        {
+            _clipMoved |= Travelled(_clipDragStartOnScreen, screen);
+            _clipOffset = _clipMoved ? ClampClipOffset(position - _clipDragStart) : default;
+        }
+        else if (_pressedTextId != null)
+        {
+            _isMovingText |= Travelled(_moveStartOnScreen, screen);
+            _moveOffset = _isMovingText ? position - _moveStart : default;
+        }
+        else if (_isSelectingText && _selectionLayer is { } layer)
+        {
+            _selectionCurrent = NearestTextIndex(layer, position) ?? _selectionCurrent;
+        }
+        else if (_isDraggingRect)
+        {
+            _dragCurrent = ClampToBounds(position);
+        }
+        else
+        {
+            // Hover only: an I-beam over recognised text in Redact/Marker, a move cursor over the clip or a patch.
+            _pointerOverText = Mode is PdfOverlayMode.Redact or PdfOverlayMode.Marker
+                && TextLayer is { } hoverLayer && TextIndexAt(hoverLayer, position) != null;
+            _clipHoverMove = Mode == PdfOverlayMode.Clip
+                && ((ClipRect is { } clip && ToRect(clip, Bounds.Width, Bounds.Height).Contains(position)) || HitTestPatch(position) != null);
+            if (Mode is PdfOverlayMode.Redact or PdfOverlayMode.Marker or PdfOverlayMode.Clip)
+            {
+                Cursor = new Cursor(_pointerOverText ? StandardCursorType.Ibeam
+                    : _clipHoverMove ? StandardCursorType.SizeAll : StandardCursorType.Cross);
+            }
+            return;
+        }
+        e.Handled = true;
+        InvalidateVisual();
+    }
+
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);
