@@ -181,4 +181,23 @@ public sealed class PdfEditViewTests : IDisposable
         Assert.Single(vm.Pages[0].Data.Patches);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task After_binarizing_the_edited_page_its_button_applies_the_setting_to_all_pages()
+    {
+        var (shell, window) = ShowShell();
+        var vm = shell.PdfEdit;
+        shell.SelectedTabIndex = ShellViewModel.PdfEditTabIndex;
+        await vm.AddFilesAsync([MakePdf(3)]);
+        await vm.OpenEditScreenAsync(vm.Pages[0]);
+        vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.BinarizeFeatureKey);
+        vm.EditingPageBinarize = true;
+        Settle();
+
+        var button = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "全ページに同じ設定を使う");
+        Assert.True(button.IsEffectivelyEnabled);
+        Click(window, button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value);
+        Assert.All(vm.Pages, p => Assert.True(p.Data.Binarize));
+        window.Close();
+    }
 }

@@ -352,6 +352,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
         }
         UpdateSplitMarkers();
         NotifyPageNumberPanelChanged();
+        // The editing page's data changed while its page list was being refilled, so the
+        // "all pages" binarize button is asked again now that the list is whole.
+        NotifyBinarizePanelChanged();
         OnPropertyChanged(nameof(SelectedDocumentName));
         OnPropertyChanged(nameof(HasMultipleDocuments));
         OnWorkspaceReplacedForSearch();
