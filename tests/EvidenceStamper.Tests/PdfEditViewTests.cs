@@ -146,18 +146,19 @@ public sealed class PdfEditViewTests : IDisposable
             window.MouseDown(from, MouseButton.Left);
             window.MouseMove(to, RawInputModifiers.LeftMouseButton);
             window.MouseUp(to, MouseButton.Left);
-            Settle();
         }
 
         vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.SpreadFeatureKey);
         await SettleUntil(() => overlay.IsEffectivelyVisible && overlay.Bounds.Width > 0);
         Drag(At(0.5, 0.5), At(0.3, 0.5));
+        await SettleUntil(() => Math.Abs(vm.SpreadCutPosition - 0.3) < 0.001);
         Assert.Equal(0.3, vm.SpreadCutPosition, 3);
 
         // The area drawn in clip mode follows the pointer when dragged, and lands as a patch.
         vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.ClipFeatureKey);
-        Settle();
+        await SettleUntil(() => overlay.IsEffectivelyVisible && overlay.Bounds.Width > 0);
         Drag(At(0.2, 0.2), At(0.6, 0.4));
+        await SettleUntil(() => vm.ClipRect is not null);
         Drag(At(0.4, 0.3), At(0.5, 0.6));
         await SettleUntil(() => vm.ClipRect is { Y: > 0.45 });
         Assert.Equal((0.3, 0.5), (Math.Round(vm.ClipRect!.Value.X, 3), Math.Round(vm.ClipRect.Value.Y, 3)));
@@ -175,11 +176,15 @@ public sealed class PdfEditViewTests : IDisposable
         await vm.OpenEditScreenAsync(vm.Pages[0]);
         vm.ToggleFeaturePanelCommand.Execute(PdfEditViewModel.BinarizeFeatureKey);
         vm.EditingPageBinarize = true;
-        Settle();
+        Button? Apply() => window.GetVisualDescendants().OfType<Button>().SingleOrDefault(b => b.Content as string == "全ページに同じ設定を使う");
+        await SettleUntil(() => Apply() is { IsEffectivelyEnabled: true, Bounds.Width: > 0 });
 
-        var button = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "全ページに同じ設定を使う");
+        var button = Apply()!;
         Assert.True(button.IsEffectivelyEnabled);
-        Click(window, button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value);
+        var center = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
+        await SettleUntil(() => vm.Pages.All(p => p.Data.Binarize));
         Assert.All(vm.Pages, p => Assert.True(p.Data.Binarize));
         window.Close();
     }
