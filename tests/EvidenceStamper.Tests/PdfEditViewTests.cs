@@ -40,7 +40,7 @@ public sealed class PdfEditViewTests : IDisposable
 
     // Layout, the page images (rendered off the UI thread) and what follows them come a moment
     // later, so each step waits until what it needs is there rather than for a fixed number of jobs.
-    private static async Task SettleUntil(Func<bool> condition)
+    internal static async Task SettleUntil(Func<bool> condition)
     {
         for (var i = 0; i < 400 && !condition(); i++)
         {
@@ -59,7 +59,7 @@ public sealed class PdfEditViewTests : IDisposable
             .Where(b => b.Classes.Contains(tileClass) && b.IsEffectivelyVisible)
             .ToList();
 
-    private static (ShellViewModel Shell, Window Window) ShowShell()
+    internal static (ShellViewModel Shell, Window Window) ShowShell()
     {
         var shell = new ShellViewModel(App.App.MainViewModelFactory!());
         var window = new Window { Width = 1400, Height = 900, Content = new ShellView { DataContext = shell } };

@@ -1,4 +1,8 @@
+using System.Collections.Specialized;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using EvidenceStamper.App.ViewModels;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
@@ -63,6 +67,85 @@ public sealed class ProgramCompositionTests : IDisposable
         await main.SendToPdfEditCommand.ExecuteAsync(null);
         Assert.Equal(ShellViewModel.PdfEditTabIndex, shell.SelectedTabIndex);
         Assert.Equal("写真", Assert.Single(shell.PdfEdit.Documents).DisplayName);
+    }
+
+    [AvaloniaFact]
+    public async Task Evidence_tab_view_keeps_the_paper_set_on_a_card_when_another_card_is_selected()
+    {
+        var (shell, window) = PdfEditViewTests.ShowShell();
+        var main = shell.Main;
+        await main.AddFilesAsync([TextPdf("a.pdf", "A"), TextPdf("b.pdf", "B")]);
+        main.SelectedItem = main.Items[1];
+        Dispatcher.UIThread.RunJobs();
+        RadioButton Option(string content) => window.GetVisualDescendants().OfType<RadioButton>().Single(r => r.Content is string c && c == content);
+        Option("A3").IsChecked = Option("横").IsChecked = true;
+
+        main.SelectedItem = main.Items[0];
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal((true, true), (main.Items[1].IsA3, main.Items[1].IsLandscape));
+        Assert.True(Option("A4").IsChecked);
+        await main.ExportAsync(Path.Combine(_dir, "out"));
+        using var exported = PdfReader.Open(Path.Combine(_dir, "out", "甲002_b.pdf"), PdfDocumentOpenMode.Import);
+        Assert.Equal((1191, 842), ((int)Math.Round(exported.Pages[0].Width.Point), (int)Math.Round(exported.Pages[0].Height.Point)));
+    }
+
+    [AvaloniaFact]
+    public async Task Evidence_tab_view_merges_with_its_button_and_selects_the_neighbour_of_a_removed_card()
+    {
+        var (shell, window) = PdfEditViewTests.ShowShell();
+        var main = shell.Main;
+        await main.AddFilesAsync([TextPdf("a.pdf", "A"), TextPdf("b.pdf", "B"), TextPdf("c.pdf", "C")]);
+        main.Items[0].IsSelected = main.Items[1].IsSelected = true;
+        var merge = window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "選択したファイルを結合");
+        merge.Command!.Execute(merge.CommandParameter);
+        await PdfEditViewTests.SettleUntil(() => main.Items.Count == 2);
+        Assert.Equal(2, main.Items[0].ChildItems.Count);
+
+        main.SelectedItem = main.Items[0];
+        Dispatcher.UIThread.RunJobs();
+        main.RemoveItemCommand.Execute(main.Items[0]);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("c", main.SelectedItem?.DisplayName);
+    }
+
+    [AvaloniaFact]
+    public async Task Evidence_tab_rotating_a_merged_card_turns_every_page_and_its_preview_holds_only_its_own_pages()
+    {
+        var main = NewShell().Main;
+        await main.AddFilesAsync([TextPdf("a.pdf", "AAAAAAAA", "AAAAAAAA"), TextPdf("b.pdf", "BBBBBBBB"), TextPdf("c.pdf", "CCCCCCCC")]);
+        main.Items[0].IsSelected = main.Items[1].IsSelected = true;
+        await main.MergeSelectedCommand.ExecuteAsync(null);
+
+        // A card selected while the previous one is still rendering its next page shows its own page only.
+        main.SelectedItem = main.Items[0];
+        NotifyCollectionChangedEventHandler? onFirstPage = null;
+        onFirstPage = (_, _) =>
+        {
+            main.PreviewImages.CollectionChanged -= onFirstPage;
+            Dispatcher.UIThread.Post(() => main.SelectedItem = main.Items[1]);
+        };
+        main.PreviewImages.CollectionChanged += onFirstPage;
+        await PdfEditViewTests.SettleUntil(() => main.SelectedItem == main.Items[1] && main.PreviewImages.Count > 0);
+        await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(main.PreviewImages);
+
+        // With no branch row chosen, the rotation applies to all pages of the merged card.
+        main.SelectedItem = main.Items[0];
+        main.RotateSelectedClockwiseCommand.Execute(null);
+        await main.ExportAsync(Path.Combine(_dir, "out"));
+        var merged = Directory.GetFiles(Path.Combine(_dir, "out"), "甲001*").Single();
+        var pages = await new PdfiumTextExtractor().ExtractAsync(merged, [0, 1, 2]);
+        // Turned a quarter, each line of text runs down the page.
+        Assert.All(pages, p => Assert.True(Spread(p, b => b.Y) > Spread(p, b => b.X)));
+    }
+
+    private static double Spread(PdfPageText page, Func<PdfRedactionGeometry.NormalizedRect, double> axis)
+    {
+        var values = page.Chars.Where(c => c.HasBox).Select(c => axis(c.Box)).ToList();
+        return values.Max() - values.Min();
     }
 
     [AvaloniaFact]

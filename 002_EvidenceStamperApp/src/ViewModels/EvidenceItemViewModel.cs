@@ -139,6 +139,12 @@ public sealed class EvidenceItemViewModel : ObservableObject
                 return;
             }
             Data.PaperSize = size;
+            // A setting made on a merged item applies to all its pages, which take their branch's
+            // settings.
+            foreach (EvidenceItemViewModel child in ChildItems)
+            {
+                child.IsA3 = value;
+            }
             // SettingsSummary and HasCustomSettings are derived from paper size, orientation,
             // rotation and fit, so every setter of those four must raise both notices.
             OnPropertyChanged(nameof(IsA3));
@@ -158,6 +164,10 @@ public sealed class EvidenceItemViewModel : ObservableObject
                 return;
             }
             Data.PaperOrientation = orientation;
+            foreach (EvidenceItemViewModel child in ChildItems)
+            {
+                child.IsLandscape = value;
+            }
             OnPropertyChanged(nameof(IsLandscape));
             OnPropertyChanged(nameof(SettingsSummary));
             OnPropertyChanged(nameof(HasCustomSettings));
@@ -223,6 +233,10 @@ public sealed class EvidenceItemViewModel : ObservableObject
                 return;
             }
             Data.FitImageToPage = value;
+            foreach (EvidenceItemViewModel child in ChildItems)
+            {
+                child.FitImageToPage = value;
+            }
             OnPropertyChanged(nameof(FitImageToPage));
             OnPropertyChanged(nameof(SettingsSummary));
             OnPropertyChanged(nameof(HasCustomSettings));
@@ -285,6 +299,10 @@ public sealed class EvidenceItemViewModel : ObservableObject
         // Normalises the angle into 0 to 359 even for negative steps: 0 + (−90) gives −90 % 360 =
         // −90, then (−90 + 360) % 360 = 270.
         Data.RotationDegrees = ((Data.RotationDegrees + deltaDegrees) % 360 + 360) % 360;
+        foreach (EvidenceItemViewModel child in ChildItems)
+        {
+            child.Rotate(deltaDegrees);
+        }
         OnPropertyChanged(nameof(RotationDegrees));
         OnPropertyChanged(nameof(RotationDegreesText));
         OnPropertyChanged(nameof(SettingsSummary));

@@ -479,6 +479,8 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
+        // The list's binding clears SelectedItem during the removal, so it is read before.
+        bool wasSelected = ReferenceEquals(SelectedItem, item);
         // Removal fires a renumber through CollectionChanged before the session list is updated.
         Items.RemoveAt(index);
 
@@ -488,7 +490,7 @@ public sealed partial class MainViewModel : ObservableObject
             RefreshPendingBranchOrder();
         }
 
-        if (ReferenceEquals(SelectedItem, item))
+        if (wasSelected)
         {
             // Selects the item that took the removed one's place, or the new last item when the
             // last was removed.
@@ -1037,6 +1039,7 @@ public sealed partial class MainViewModel : ObservableObject
                         PreviewPageWidthPixels,
                         0,
                         token).ConfigureAwait(true);
+                    token.ThrowIfCancellationRequested();
 
                     using var ms = new MemoryStream(pngBytes);
                     PreviewImages.Add(new Bitmap(ms));

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
+using EvidenceStamper.App.Converters;
 using EvidenceStamper.App.ViewModels;
 using Path = Avalonia.Controls.Shapes.Path;
 
@@ -132,6 +133,18 @@ public partial class MainView : UserControl
         toggleSelectAllButton.Bind(Button.CommandProperty, new Binding("ToggleSelectAllCommand"));
         ToolTip.SetTip(toggleSelectAllButton, "すべてのカードの「選択」をまとめてオン／オフします");
         selectionPanel.Children.Add(toggleSelectAllButton);
+
+        var mergeSelectedButton = new Button
+        {
+            Content = "選択したファイルを結合",
+            FontSize = 11,
+            Padding = new Thickness(8, 4),
+            Margin = new Thickness(0, 0, 6, 0)
+        };
+        mergeSelectedButton.Classes.Add("flat");
+        mergeSelectedButton.Bind(Button.CommandProperty, new Binding("MergeSelectedCommand"));
+        ToolTip.SetTip(mergeSelectedButton, "「選択」にチェックしたファイルを、枝番を付けた1つの証拠に結合します");
+        selectionPanel.Children.Add(mergeSelectedButton);
 
         var removeSelectedButton = new Button
         {
@@ -959,11 +972,10 @@ public partial class MainView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = margin
         };
-        var binding = new Binding(path);
-        // The Not converter turns true into false and back again, so the inverted button mirrors
-        // the bool.
-        if (inverted)
-            binding.Converter = BoolConverters.Not;
+        // The button is checked while the bool equals !inverted, so the inverted button mirrors
+        // it. Only a button turning on writes back: the partner that the group turns off may still
+        // be bound to the previous OperationTarget, and writing false there would reset that card.
+        var binding = new Binding(path) { Converter = new StringEqualsConverter(), ConverterParameter = !inverted };
         option.Bind(ToggleButton.IsCheckedProperty, binding);
         return option;
     }
