@@ -75,6 +75,22 @@ public sealed class AppViewModelTests : IDisposable
         Assert.NotSame(reopened.SelectedSavedAgent, reopened.Draft);
     }
 
+    [Fact]
+    public void PartyList_SameSavedAgent_IsRecalledAgainAfterTheRowIsAdded()
+    {
+        var vm = NewPartyList();
+        vm.Draft.Name = "弁護士 甲野一郎";
+        vm.SaveAgentTemplateCommand.Execute(null);
+        var agent = Assert.Single(vm.SavedAgents);
+
+        vm.SelectedSavedAgent = agent;
+        vm.AddPartyCommand.Execute(null);
+        vm.SelectedSavedAgent = agent;
+
+        Assert.Equal("弁護士 甲野一郎", vm.Draft.Name);
+        Assert.Single(vm.Parties);
+    }
+
     [AvaloniaFact]
     public async Task Statement_RowsFromEvidence_AddRemoveAndExportXlsx()
     {

@@ -95,4 +95,49 @@ public sealed class PdfEditViewModelTests : IDisposable
             Assert.Equal(2, second.PageCount);
         Assert.Contains("鍵", vm.AlertMessage);
     }
+
+    [AvaloniaFact]
+    public async Task PrintThroughTheSystemViewerSkipsTheDialogAndOpensThePrintPdf()
+    {
+        var printer = new ViewerPrintService();
+        var vm = new ShellViewModel(Desktop.Program.CreateMainViewModel(), printService: printer).PdfEdit;
+        await vm.AddFilesAsync([MakePdf("print.pdf", 2)]);
+        var dialogs = 0;
+
+        await vm.PrintAsync(_ => { dialogs++; return Task.FromResult<PrintJobSettings?>(null); });
+
+        Assert.Equal(0, dialogs);
+        var opened = Assert.Single(printer.Opened);
+        try
+        {
+            using var printed = PdfReader.Open(opened, PdfDocumentOpenMode.Import);
+            Assert.Equal(2, printed.PageCount);
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(opened)!, recursive: true);
+        }
+    }
+
+    /// <summary>Prints the way macOS does, through the viewer; records each PDF it is handed.</summary>
+    private sealed class ViewerPrintService : IPrintService
+    {
+        public List<string> Opened { get; } = [];
+
+        public PrintMethod Method => PrintMethod.SystemViewer;
+
+        public IReadOnlyList<string> GetPrinters() => [];
+
+        public string? GetDefaultPrinter() => null;
+
+        public PrinterCapabilities GetCapabilities(string printerName) => throw new NotSupportedException();
+
+        public Task PrintAsync(PrintRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public Task OpenInViewerAsync(string pdfPath, CancellationToken cancellationToken = default)
+        {
+            Opened.Add(pdfPath);
+            return Task.CompletedTask;
+        }
+    }
 }

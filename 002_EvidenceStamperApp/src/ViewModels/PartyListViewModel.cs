@@ -81,6 +81,7 @@ public sealed partial class PartyListViewModel : ObservableObject
         // edits would change the added row.
         Parties.Add(Draft);
         Draft = new PartyEntryViewModel();
+        SelectedSavedAgent = null;
         StatusMessage = null;
     }
 

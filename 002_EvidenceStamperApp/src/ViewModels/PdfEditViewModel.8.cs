@@ -779,10 +779,12 @@ public sealed partial class PdfEditViewModel
             StatusMessage = $"パスワード付きの印刷はできません（{problem}）。";
             return;
         }
-        var request = PrintDialogRequest.Create(_printService, document);
-        var settings = await showDialog(request);
+        // The system viewer takes no settings (its own app prints), so it skips the dialog.
+        var settings = CurrentPrintMethod == PrintMethod.SystemViewer
+            ? null
+            : await showDialog(PrintDialogRequest.Create(_printService, document));
         // A dialog that returns null is treated as cancelled.
-        if (settings is null)
+        if (settings is null && CurrentPrintMethod != PrintMethod.SystemViewer)
         {
             StatusMessage = "印刷をキャンセルしました。";
             return;
@@ -795,7 +797,7 @@ public sealed partial class PdfEditViewModel
     /// <paramref name="password"/> は保存のときに掛けるもので、印刷用の作業PDFには掛けない
     /// （アプリ内印刷では印刷後に消し、ビューアでは開いてすぐ印刷するため）。
     /// </summary>
-    private async Task ExecutePrintAsync(PdfEditDocument document, PrintJobSettings settings, string? password)
+    private async Task ExecutePrintAsync(PdfEditDocument document, PrintJobSettings? settings, string? password)
     {
         if (_printService is not { } printService || !CanPrint)
         {
@@ -813,10 +815,11 @@ public sealed partial class PdfEditViewModel
                 StatusMessage = "印刷用のPDFを開きました（開いたアプリから印刷してください）";
                 return;
             }
-            // Only the app's own dialog uses these settings, so only that path remembers them.
+            // Only the app's own dialog uses these settings, so only that path remembers them; the
+            // settings! cannot be null there (PdfEditPrinting refuses null settings on that path).
             PrintPreferencesStore.Save(new PrintPreferences
             {
-                PrinterName = settings.PrinterName,
+                PrinterName = settings!.PrinterName,
                 Copies = settings.Copies,
                 Color = settings.Color,
                 Duplex = settings.Duplex,

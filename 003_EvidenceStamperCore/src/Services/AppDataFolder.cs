@@ -19,7 +19,7 @@ public static class AppDataFolder
     /// </summary>
     private static string BaseDirectory =>
         BaseDirectoryOverride
-        ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     public static string FolderPath => Path.Combine(BaseDirectory, "EvidenceStamper");
 
