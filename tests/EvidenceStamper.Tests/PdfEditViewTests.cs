@@ -188,4 +188,29 @@ public sealed class PdfEditViewTests : IDisposable
         Assert.All(vm.Pages, p => Assert.True(p.Data.Binarize));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task The_delete_button_on_a_bookmark_row_removes_that_bookmark()
+    {
+        var (shell, window) = ShowShell();
+        var vm = shell.PdfEdit;
+        shell.SelectedTabIndex = ShellViewModel.PdfEditTabIndex;
+        await vm.AddFilesAsync([MakePdf(2)]);
+        vm.ShowTocPaneCommand.Execute(null);
+        vm.AddBookmarkCommand.Execute(vm.Pages[1]);
+        vm.BookmarkRows[0].EditText = "第2頁";
+        vm.CommitBookmarkEdit(vm.BookmarkRows[0]);
+        Button? Delete() => window.GetVisualDescendants().OfType<Button>()
+            .SingleOrDefault(b => b.Classes.Contains("bookmarkAction") && ToolTip.GetTip(b) is string tip && tip.StartsWith("このしおりを外します"));
+        await SettleUntil(() => Delete() is { Bounds.Width: > 0 });
+
+        Assert.Equal("1件", vm.BookmarkPanelCountText);
+        var button = Delete()!;
+        var center = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
+        await SettleUntil(() => vm.BookmarkRows.Count == 0);
+        Assert.Empty(vm.BookmarkRows);
+        window.Close();
+    }
 }

@@ -120,9 +120,12 @@ public partial class PdfEditView : UserControl
         // null, so it is always available.
         if (enabledPath is not null)
             button.Bind(InputElement.IsEnabledProperty, new Binding(enabledPath));
-        // The command lives on the page view model, which is reached through the control named
-        // Root. The row itself is passed as the parameter by the empty binding below.
-        button.Bind(Button.CommandProperty, new Binding("#Root.DataContext." + commandName));
+        // The command lives on the page view model, which is reached through the enclosing
+        // PdfEditView. The row itself is passed as the parameter by the empty binding below.
+        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(PdfEditView) },
+        });
         button.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(button, tip);
 
