@@ -208,6 +208,10 @@ public sealed class PdfEditJobsTests : IDisposable
         }
     }
 
+    [Fact]
+    public void PrintPagesTypedWithSpacesAroundTheDashAreOneRange()
+        => Assert.Equal([2, 3], PageRangeParser.Parse("2 - 3", 5).Pages);
+
     [Theory]
     [InlineData(PrintMethod.Unsupported, typeof(PlatformNotSupportedException))]
     [InlineData(PrintMethod.AppDialog, typeof(ArgumentNullException))]

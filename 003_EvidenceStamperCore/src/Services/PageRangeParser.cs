@@ -36,6 +36,8 @@ public static class PageRangeParser
             .Replace('−', '-')
             .Replace('–', '-')
             .Replace('—', '-');
+        // Spaces around a range dash belong to the range, so they are removed before splitting.
+        normalized = Regex.Replace(normalized, "\\s*([-~〜])\\s*", "$1");
 
         var pages = new SortedSet<int>();
         // Commas and spaces both separate tokens, and empty pieces are skipped.
