@@ -32,8 +32,8 @@ public static class PdfPageRotator
 
                 for (var i = 0; i < total; i++)
                 {
-                    // Angles other than 90, 180 and 270 are not normalised, so for example -90 or
-                    // 450 keeps the original size and is rotated in place.
+                    // Angles other than 90, 180 and 270 are not normalised, but for example -90 or
+                    // 450 still swaps the sides like the matching quarter turn.
                     if (!rotationsByPageIndex.TryGetValue(i, out var rotation) || rotation == 0)
                     {
                         outDoc.AddPage(srcDoc.Pages[i]);
@@ -49,7 +49,7 @@ public static class PdfPageRotator
 
                     // Only quarter turns swap the sides; a 180° turn keeps the original width and
                     // height.
-                    var swap = rotation == 90 || rotation == 270;
+                    var swap = Math.Abs(rotation % 180) == 90;
                     var newW = swap ? srcH : srcW;
                     var newH = swap ? srcW : srcH;
 
