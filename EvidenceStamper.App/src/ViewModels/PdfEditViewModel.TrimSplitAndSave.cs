@@ -56,7 +56,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         return clamped;
     }
 
-    // ---------- 切り出して新しい文書にする（Feature104） ----------
+    // ---------- 切り出して新しい文書にする ----------
 
     private bool CanConfirmTrim() => IsTrimModeActive && TrimRect is not null;
 
@@ -184,7 +184,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         ApplyDocumentPagesChange(pages => PdfEditDocumentService.Remove(pages, ids));
     }
 
-    // ---------- P-5j 切り分けモード ----------
+    // ---------- 切り分けモード ----------
 
     /// <summary>
     /// 分割モードで、ポインターがページの左右どちら側にあるかから切る位置（ページとページの間）を決め、

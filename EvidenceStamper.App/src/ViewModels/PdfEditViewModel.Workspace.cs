@@ -10,7 +10,7 @@ namespace EvidenceStamper.App.ViewModels;
 public sealed partial class PdfEditViewModel : ObservableObject
 {
     /// <summary>証拠番号付けタブへ送る文書。
-    /// 複数あるときは「証拠番号付けタブへ送る」のチェックで選ぶ（申請01 AC-P02-19）。
+    /// 複数あるときは「証拠番号付けタブへ送る」のチェックで選ぶ。
     /// 空のない文書が1件だけならその1件。チェックの残骸はこの場合無視する。</summary>
     private List<PdfEditDocument> ResolveSendTargets()
     {
@@ -60,7 +60,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
                 var path = Path.Combine(
                     directory,
                     PdfEditOutputNaming.ToFileStem(document.DisplayName) + ".pdf");
-                // 共有パス（証拠番号付けタブへ送る）はしおりを含めない（申請01 合意）。
+                // 共有パス（証拠番号付けタブへ送る）はしおりを含めない。
                 var documentForSend = document with { Bookmarks = [] };
                 // Only the saved copy has its bookmarks cleared; the workspace document keeps
                 // them.
@@ -117,8 +117,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
     public void ReorderByDrag(PdfEditPageViewModel dragged, PdfEditPageViewModel? insertBefore)
     {
         // 選択行の一部を掴んで動かしたときは、選択していない1行だけの操作にはしない
-        // （申請01 AC-P02-05 の「別途同時に移動」が飛んでいた）。選択行を掴んでいなければ
-        // 選択状態そのもの（申請02 AC-P02-12.2）を尊重して掴んだ行だけを動かす。
+        // （「別途同時に移動」が飛んでいた）。選択行を掴んでいなければ
+        // 選択状態そのものを尊重して掴んだ行だけを動かす。
         List<Guid> movingIds = dragged.IsSelected && SelectedIds().Count > 1
             ? SelectedIds()
             : [dragged.Id];
@@ -170,7 +170,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
     /// <summary>選択中の文書のページだけを変える。端の文書を直しても他の文書は動かない。
     /// 空になった文書はタブから外す。
     /// 事前状態を履歴に積む（coalesceKey を渡した操作は連続中、先着の状態を1回だけ積む）。
-    /// 二値化しきい値・ページ回転の連打で操作が積まれないための入口（申請01 Ch.16.9）。</summary>
+    /// 二値化しきい値・ページ回転の連打で操作が積まれないための入口。</summary>
     private void ApplyDocumentPagesChange(
         Func<IReadOnlyList<PdfEditPage>, IReadOnlyList<PdfEditPage>> transform,
         string? coalesceKey = null,
@@ -217,7 +217,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     /// <summary>
     /// 連続操作の先着だけ履歴へ積む。連打中（coalesceKey が同じで HistoryCoalesceWindow 以内の続き）は積まない
-    /// （申請01 Ch.16.9：二値化しきい値などのスライダー連打で履歴が溢れていた）。
+    /// （二値化しきい値などのスライダー連打で履歴が溢れていた）。
     /// </summary>
     private void RecordHistory(
         IReadOnlyList<PdfEditDocument> before,
@@ -323,8 +323,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         }
         if (switched)
         {
-            // 文書編集モードの切り替え（別の文書を表示する）では常に編集モードを終える
-            // （申請01 Ch.16.11）。
+            // 文書編集モードの切り替え（別の文書を表示する）では常に編集モードを終える。
             LeaveEditScreenForTabSwitch();
         }
         else
@@ -426,7 +425,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
                 toRenderThumbnail.Add(viewModel);
                 changedPageIds.Add(page.Id);
             }
-            // ページ番号の印は文書の設定と表示順から決まる（申請01 AC-PEA-02-13）。
+            // ページ番号の印は文書の設定と表示順から決まる。
             viewModel.PageNumberMark = document.PageNumbers is { } numbers
                 ? new PdfPageNumberMark(
                     PdfPageNumberLayout.Place(
