@@ -289,7 +289,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         var rect = ClampToVisiblePaper(displayRect);
         // A selection under 0.001 of the page in either direction is treated as a click and clears
         // the selection.
-        if (rect.Width < 0.001 || rect.Height < 0.001) { ClearClipSelection(); return; }
+        if (rect.Width < PdfRedactionGeometry.MinimumSize || rect.Height < PdfRedactionGeometry.MinimumSize) { ClearClipSelection(); return; }
         SetClipSelection(new ClipSelectionState(page.Id, null, EditingDisplayRotation, rect));
         _ = ShowRegionClipImageAsync(_clipSelection!);
     }

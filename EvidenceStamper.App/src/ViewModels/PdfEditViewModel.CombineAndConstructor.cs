@@ -329,8 +329,8 @@ public sealed partial class PdfEditViewModel : ObservableObject
         new PdfEditPaperModeOption("A3 縦", EvidencePaperSize.A3, EvidencePaperOrientation.Portrait),
         new PdfEditPaperModeOption("A3 横", EvidencePaperSize.A3, EvidencePaperOrientation.Landscape),
     };
-    private int _requestedPreviewRenderWidth = 900;
-    private double _customPreviewScale = 4d / 3d;
+    private int _requestedPreviewRenderWidth = EditPreviewWidthPixels;
+    private double _customPreviewScale = ActualSizeScale;
 
     // 文字の色と塗り（マーカー）の色の候補。
     public IReadOnlyList<ColorSwatchViewModel> TextSwatches { get; } = new[]
@@ -350,10 +350,10 @@ public sealed partial class PdfEditViewModel : ObservableObject
         new ColorSwatchViewModel(0xFFFFA028, "橙", isMarker: true),
     };
 
-    [ObservableProperty] private uint markerColor = 0xFFFFE63C; // 黄
+    [ObservableProperty] private uint markerColor = PdfAnnotationColors.DefaultMarkerColor; // 黄
     [ObservableProperty] private Color markerCustomColor = Color.FromUInt32(0xFFFFE63C);
-    [ObservableProperty] private double textFontSize = 14;
-    [ObservableProperty] private uint textColor = 0xFF000000;   // 黒
+    [ObservableProperty] private double textFontSize = PdfAnnotationColors.DefaultTextFontSize;
+    [ObservableProperty] private uint textColor = PdfAnnotationColors.DefaultTextColor;   // 黒
     [ObservableProperty] private Color textCustomColor = Color.FromUInt32(0xFFC81E1E);
 
     // 前回のページ番号の体裁（起動中だけ覚える）。
@@ -384,7 +384,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
     /// fit.
     /// </summary>
     private readonly PagePreviewCache<Bitmap> _pagePreviewCache = new(
-        167772160,
+        PreviewCacheBudgetBytes,
         static bitmap => (long)bitmap.PixelSize.Width * bitmap.PixelSize.Height * 4L);
     // 今枠に出している絵が作られたときの印（後着順の迷子と、下げたときの始末に使う）。
     private readonly Dictionary<PdfEditPageViewModel, PagePreviewKey> _shownPreviewKeys = new();

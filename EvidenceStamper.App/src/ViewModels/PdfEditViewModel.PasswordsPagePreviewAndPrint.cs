@@ -408,11 +408,11 @@ public sealed partial class PdfEditViewModel
             return false;
         }
         // 余白の分を取っておく
-        var fitByHeight = (_pagePreviewFitAreaHeight - 10) / maxAspect + 10;
+        var fitByHeight = (_pagePreviewFitAreaHeight - PagePreviewFrameExtra) / maxAspect + PagePreviewFrameExtra;
         // 小数も0.1まで出しておく
         var fitPercent = Math.Floor(Math.Min(1, fitByHeight / _pagePreviewFitAreaWidth) * 1000) / 10;
         // 下限は10%
-        fitPercent = Math.Max(10, fitPercent);
+        fitPercent = Math.Max(MinPagePreviewFitPercent, fitPercent);
         // The zoom is only written when it moves by more than 0.05. This avoids change
         // notifications for the same value.
         if (Math.Abs(fitPercent - PagePreviewZoomPercent) > 0.05)
@@ -475,7 +475,7 @@ public sealed partial class PdfEditViewModel
         : "ページはつかんで動かすと並び替わります。ダブルクリックで大きく表示します。";
 
     /// <summary>見えている範囲の前後に用意するページ数（列数が多いほど増やす）</summary>
-    private int PreviewNeighborPageCount => Math.Max(2, PagePreviewColumns);
+    private int PreviewNeighborPageCount => Math.Max(PreviewNeighborPages, PagePreviewColumns);
 
     /// <summary>今のタイルの描画幅</summary>
     internal int PagePreviewRenderWidth { get; private set; }
@@ -485,7 +485,7 @@ public sealed partial class PdfEditViewModel
         // 幅を測る前は0
         var snapped = pixelWidth <= 0 || double.IsNaN(pixelWidth)
             ? 0
-            : Math.Clamp((int)Math.Ceiling(pixelWidth / 160.0) * PreviewWidthStep, MinPreviewRenderWidth, MaxPreviewRenderWidth);
+            : Math.Clamp((int)Math.Ceiling(pixelWidth / PreviewWidthStep) * PreviewWidthStep, MinPreviewRenderWidth, MaxPreviewRenderWidth);
         if (snapped == PagePreviewRenderWidth)
         {
             return;

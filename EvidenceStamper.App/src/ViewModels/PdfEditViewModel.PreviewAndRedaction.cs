@@ -134,7 +134,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
             _previewCompressionDpi = compressionDpi;
             CompressedPreviewLabel = compressionDpi == 0
                 ? null
-                : $"圧縮後の見え方（{(compressionDpi == 200 ? "標準" : "高画質")}・{compressionDpi}dpi）";
+                : $"圧縮後の見え方（{(compressionDpi == PdfCompressionSettings.StandardDpi ? "標準" : "高画質")}・{compressionDpi}dpi）";
 
             // The new bitmap is assigned before the old one is disposed, so the view never binds
             // to a disposed bitmap.
@@ -461,7 +461,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
                 PdfRedactionGeometry.FromDisplay(displayRect, EditingDisplayRotation));
         // Rectangles thinner than 0.001 of the page in either direction, after clamping, are
         // dropped, so a plain click adds nothing.
-        if (sourceRect.Width < 0.001 || sourceRect.Height < 0.001)
+        if (sourceRect.Width < PdfRedactionGeometry.MinimumSize || sourceRect.Height < PdfRedactionGeometry.MinimumSize)
         {
             return;
         }
@@ -578,7 +578,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         PdfRedactionGeometry.NormalizedRect sourceRect =
             PdfRedactionGeometry.ClampToPage(
                 PdfRedactionGeometry.FromDisplay(displayRect, EditingDisplayRotation));
-        if (sourceRect.Width < 0.001 || sourceRect.Height < 0.001)
+        if (sourceRect.Width < PdfRedactionGeometry.MinimumSize || sourceRect.Height < PdfRedactionGeometry.MinimumSize)
         {
             return;
         }

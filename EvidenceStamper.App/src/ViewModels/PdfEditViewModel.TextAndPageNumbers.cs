@@ -255,12 +255,12 @@ public sealed partial class PdfEditViewModel : ObservableObject
     public double EditingPageBinarizeThreshold
     {
         // 128 is only what is shown when no page is being edited.
-        get => EditingPage?.Data.BinarizeThreshold ?? 128;
+        get => EditingPage?.Data.BinarizeThreshold ?? PdfBinarizer.DefaultThreshold;
         set
         {
             // Example: 127.6 clamps and rounds to 128. The check against the stored value avoids
             // recording repeated slider events that round to the same integer.
-            var threshold = (int)Math.Round(Math.Clamp(value, 0, 255));
+            var threshold = (int)Math.Round(Math.Clamp(value, PdfBinarizer.MinThreshold, PdfBinarizer.MaxThreshold));
             if (EditingPage is not { } targetPage || targetPage.Data.BinarizeThreshold == threshold)
             {
                 return;
@@ -387,10 +387,10 @@ public sealed partial class PdfEditViewModel : ObservableObject
     {
         var (dx, dy) = direction switch
         {
-            "Left" => (-5.67, 0d),
-            "Right" => (5.67, 0d),
-            "Up" => (0d, -5.67),
-            "Down" => (0d, 5.67),
+            "Left" => (-PdfPageNumberSettings.NudgeStepPoint, 0d),
+            "Right" => (PdfPageNumberSettings.NudgeStepPoint, 0d),
+            "Up" => (0d, -PdfPageNumberSettings.NudgeStepPoint),
+            "Down" => (0d, PdfPageNumberSettings.NudgeStepPoint),
             _ => (0d, 0d),
         };
         if (dx == 0 && dy == 0)
@@ -497,7 +497,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
             return;
         }
         // The cut is kept between 5% and 95% so that neither half is empty.
-        SpreadCutPosition = Math.Clamp(position, 0.05, 0.95);
+        SpreadCutPosition = Math.Clamp(position, PdfEditDocumentService.MinSpreadCut, PdfEditDocumentService.MaxSpreadCut);
     }
 
     // 選択された側だけを反映する（選択解除では何もしない）。

@@ -22,7 +22,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         var clamped = ClampToVisiblePaper(displayRect);
         // A frame under 0.001 of the page on either side is ignored, and the previous TrimRect
         // stays as it was.
-        if (clamped.Width < 0.001 || clamped.Height < 0.001) return;
+        if (clamped.Width < PdfRedactionGeometry.MinimumSize || clamped.Height < PdfRedactionGeometry.MinimumSize) return;
         // 枠を描いたときの見え方の回転を覚えておく。
         _trimRectRotation = EditingDisplayRotation;
         TrimRect = clamped;
