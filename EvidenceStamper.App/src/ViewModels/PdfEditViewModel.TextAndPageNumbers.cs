@@ -173,8 +173,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
     {
         // The 0.01 margin stops a size equal to a step from matching that same step. When the size
         // is already at or above the largest step, it stays at that step.
-        var step = FontSizeSteps.FirstOrDefault(s => s > TextFontSize + 0.01, FontSizeSteps[^1]);
-        SetTextFontSize(step);
+        SetTextFontSize(FontSizeSteps.FirstOrDefault(s => s > TextFontSize + 0.01, FontSizeSteps[^1]));
     }
 
     [RelayCommand]

@@ -182,10 +182,9 @@ public sealed partial class PdfEditViewModel : ObservableObject
             return;
         }
         var targetId = selected.Id;
-        var before = SnapshotWorkspace();
         // History is recorded before the transform runs, so the snapshot holds the state from
         // before the change.
-        RecordHistory(before, coalesceKey);
+        RecordHistory(SnapshotWorkspace(), coalesceKey);
         var updated = _documents
             .Select(document => document.Id == targetId
                 ? PdfEditBookmarkService.WithPages(document, transform(document.Pages), replacedPageIds?.Invoke())
@@ -206,8 +205,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
             return;
         }
         var targetId = selected.Id;
-        var before = SnapshotWorkspace();
-        RecordHistory(before, coalesceKey: null);
+        RecordHistory(SnapshotWorkspace(), coalesceKey: null);
         var updated = _documents
             .Select(document => document.Id == targetId ? transform(document) : document)
             .ToList();
