@@ -598,7 +598,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         // split-view features; opening from the page list, or from any other feature, clears
         // OpenFeatureKey. The `is … or …` pattern applies only to OpenFeatureKey, so IsEditingPage
         // must also be true.
-        var wasSplitMode = IsEditingPage && OpenFeatureKey is RedactFeatureKey
+        var wasSplitView = IsEditingPage && OpenFeatureKey is RedactFeatureKey
             or MarkerFeatureKey
             or SpreadFeatureKey
             or TextFeatureKey
@@ -610,7 +610,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         IsEditingPage = true;
         IsBookmarkModeActive = false;
         // Leaving a non-split feature or the page list resets the open feature.
-        if (!wasSplitMode) OpenFeatureKey = null;
+        if (!wasSplitView) OpenFeatureKey = null;
         SyncFitPagePanelFromEditingPage();
         // Resumes on the captured context, since the preview refresh updates bound state.
         await RefreshEditingPreviewAsync().ConfigureAwait(true);

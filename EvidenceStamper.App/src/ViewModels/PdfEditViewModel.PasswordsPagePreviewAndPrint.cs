@@ -50,7 +50,7 @@ public sealed partial class PdfEditViewModel
             && cached.PageNumbers == doc.PageNumbers && cached.Dpi == compression.Dpi)
         {
             // 設定とページが前回と同じなら計算し直さない
-            CompressionEstimateText = cached.Current;
+            CompressionEstimateText = cached.Text;
             CompressionEstimateNote = cached.Note;
             return;
         }

@@ -238,7 +238,7 @@ public sealed partial class PdfEditViewModel : ObservableObject
         System.Collections.Generic.IReadOnlyList<PdfEditPage> Pages,
         PdfPageNumberSettings PageNumbers,
         int Dpi,
-        string Current,
+        string Text,
         string Note
     )? _compressionEstimateCache;
 
@@ -299,10 +299,10 @@ public sealed partial class PdfEditViewModel : ObservableObject
 
     private int _textLayerGeneration;
     /// <summary>
-    /// The text layer is keyed by page id, path, page index, trim state and rotation; a change in
-    /// any of them calls for a new text layer.
+    /// The text layer is keyed by page id, path, page index, source-text usability and rotation; a
+    /// change in any of them calls for a new text layer.
     /// </summary>
-    private (Guid Id, string Path, int PageIndex, bool Trimmed, int Rotation)? _textLayerKey;
+    private (Guid Id, string Path, int PageIndex, bool SourceTextUsable, int Rotation)? _textLayerKey;
 
     [ObservableProperty]
     private bool showTextLayer;
