@@ -67,7 +67,7 @@ public partial class PrintDialog : Window
             PaperSizeComboBox.SelectedIndex = 0;
         }
 
-        // 印刷するプリンタを選ぶと、その機種の機能（用紙サイズ・両面・色）に絞る（§印刷 10.1）。
+        // 印刷するプリンタを選ぶと、その機種の機能（用紙サイズ・両面・色）に絞る。
         PrinterComboBox.SelectionChanged += (_, _) => ApplyCapabilities(CurrentPaperName() ?? previous?.PaperSizeName);
         if (request.PrinterNames.Count > 0)
         {
@@ -87,7 +87,7 @@ public partial class PrintDialog : Window
 
     private static int IndexOrDefault(int index, int count) => index >= 0 && index < count ? index : 0;
 
-    // 選択中のプリンタが受け取れる設定（用紙サイズ・両面・色）だけを選ばせる（§印刷 10.1）。
+    // 選択中のプリンタが受け取れる設定（用紙サイズ・両面・色）だけを選ばせる。
     private void ApplyCapabilities(string? preferredPaper)
     {
         PrinterCapabilities capabilities;
@@ -187,7 +187,7 @@ public partial class PrintDialog : Window
             pageIndexes = parsed.Pages;
         }
 
-        // 入力途中の部数も取りこぼさず印刷する（§印刷 10.1）。
+        // 入力途中の部数も取りこぼさず印刷する。
         CopiesBox.CommitPendingText();
         Close(new PrintJobSettings(
             printerName,
