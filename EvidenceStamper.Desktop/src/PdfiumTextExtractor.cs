@@ -95,7 +95,7 @@ public sealed class PdfiumTextExtractor : IPdfTextExtractor
             {
                 // One Empty per requested index keeps the result aligned with pageIndexes even
                 // when the file cannot be read.
-                return (IReadOnlyList<PdfPageText>)pageIndexes.Select(_ => PdfPageText.Empty).ToList();
+                return pageIndexes.Select(_ => PdfPageText.Empty).ToList();
             }
 
             return Extract(bytes, pageIndexes, cancellationToken);

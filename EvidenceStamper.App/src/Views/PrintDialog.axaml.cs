@@ -50,7 +50,7 @@ public partial class PrintDialog : Window
             // plus the common sizes. The saved paper name is matched against the common sizes
             // only, and anything else falls back to index 0, the printer-default entry.
             PaperSizeComboBox.SelectedItem =
-                (PrinterCapabilityCatalog.CommonPaperLabels as global::System.Collections.Generic.IEnumerable<string>)!.FirstOrDefault(
+                PrinterCapabilityCatalog.CommonPaperLabels.FirstOrDefault(
                     x => x == previous.PaperSizeName)
                 ?? null;
             if (PaperSizeComboBox.SelectedItem is null)
@@ -191,7 +191,7 @@ public partial class PrintDialog : Window
         CopiesBox.CommitPendingText();
         Close(new PrintJobSettings(
             printerName,
-            (int)CopiesBox.Value,
+            CopiesBox.Value,
             ColorCheckBox.IsChecked == true,
             pageIndexes,
             (PrintDuplex)Math.Max(0, DuplexComboBox.SelectedIndex),
