@@ -115,9 +115,9 @@ public sealed partial class EvidenceStatementViewModel : ObservableObject
     public string BuildFileName()
     {
         // Under "その他" with nothing typed, the file name starts directly with "証拠説明書".
-        var agent = string.IsNullOrWhiteSpace(SubmitterLabel) ? string.Empty : SubmitterLabel;
+        var party = string.IsNullOrWhiteSpace(SubmitterLabel) ? string.Empty : SubmitterLabel;
         var number = string.IsNullOrWhiteSpace(DocumentNumber) ? string.Empty : "（" + DocumentNumber + "）";
-        return agent + "証拠説明書" + number;
+        return party + "証拠説明書" + number;
     }
 
     private EvidenceStatementExportService.Header BuildHeader()
@@ -126,7 +126,7 @@ public sealed partial class EvidenceStatementViewModel : ObservableObject
         // fixed width for hand entry, e.g. "第          号".
         var serial = string.IsNullOrWhiteSpace(CaseSerialNumber) ? new string(' ', 10) : CaseSerialNumber;
         var court = CourtPlace + CourtType + CourtBranch;
-        var caseLine = $"{Era}{uq(CaseYear)}年（{uq(CaseSymbol)}）第{serial}号";
+        var caseLine = $"{Era}{FullWidthSpaceIfBlank(CaseYear)}年（{FullWidthSpaceIfBlank(CaseSymbol)}）第{serial}号";
         // Parts that are blank are dropped before joining with a full-width space, so an empty
         // court name leaves no leading separator. The case line itself always has text because of
         // the fixed "年", "第" and "号".
@@ -232,5 +232,5 @@ public sealed partial class EvidenceStatementViewModel : ObservableObject
         catch { /* 開けなくても書き出し自体は成功している */ }
     }
 
-    internal static string uq(string? s) => string.IsNullOrWhiteSpace(s) ? "　" : s;
+    internal static string FullWidthSpaceIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? "　" : s;
 }
