@@ -557,7 +557,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
             var rect = new Rect(_dragStart, _dragCurrent).Normalize();
             // The border width scales with the page. For example, a width of 800 gives 2, and the
             // minimum is 1.
-            var padding = Math.Max(1, width / 400);
+            var borderWidth = Math.Max(1, width / 400);
             if (Mode == PdfOverlayMode.Marker)
             {
                 context.FillRectangle(MarkerBrush(MarkerColor), rect);
@@ -565,7 +565,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
             }
 
             context.FillRectangle(PendingFill, rect);
-            context.DrawRectangle(new Pen(PendingBorder, padding), rect);
+            context.DrawRectangle(new Pen(PendingBorder, borderWidth), rect);
         }
     }
 
@@ -575,28 +575,28 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         // This is the reciprocal of the screen scale, meaning local units per screen pixel. At
         // zoom 2 it is 0.5, so a width of 5 * 0.5 = 2.5 local units shows as 5 screen pixels at
         // any zoom.
-        var screenScale = 1 / ScreenScale();
+        var perScreenPixel = 1 / ScreenScale();
         // The position is clamped so that out-of-range values still draw the line inside the page.
         var x = Math.Clamp(SpreadCutPosition, 0, 1) * width;
 
-        context.DrawLine(new Pen(SpreadHaloBrush, 5 * screenScale), new Point(x, 0), new Point(x, height));
-        context.DrawLine(new Pen(SpreadLineBrush, 2 * screenScale, new DashStyle([6, 3], 0)), new Point(x, 0), new Point(x, height));
+        context.DrawLine(new Pen(SpreadHaloBrush, 5 * perScreenPixel), new Point(x, 0), new Point(x, height));
+        context.DrawLine(new Pen(SpreadLineBrush, 2 * perScreenPixel, new DashStyle([6, 3], 0)), new Point(x, 0), new Point(x, height));
 
-        var radius = 7 * screenScale;
-        context.DrawEllipse(Brushes.White, new Pen(SpreadLineBrush, 2 * screenScale),
+        var radius = 7 * perScreenPixel;
+        context.DrawEllipse(Brushes.White, new Pen(SpreadLineBrush, 2 * perScreenPixel),
             new Point(x, height / 2), radius, radius);
 
         // The badges show which half comes first. Left is "1" when SpreadLeftFirst is true.
         var leftLabel = SpreadLeftFirst ? "1" : "2";
         var rightLabel = SpreadLeftFirst ? "2" : "1";
-        DrawOrderBadge(context, leftLabel, new Point(x / 2, 14 * screenScale), screenScale);
-        DrawOrderBadge(context, rightLabel, new Point((x + width) / 2, 14 * screenScale), screenScale);
+        DrawOrderBadge(context, leftLabel, new Point(x / 2, 14 * perScreenPixel), perScreenPixel);
+        DrawOrderBadge(context, rightLabel, new Point((x + width) / 2, 14 * perScreenPixel), perScreenPixel);
     }
 
     /// <summary>トリミング範囲の外側を暗くし、枠を描く。</summary>
     private void DrawTrimArea(DrawingContext context, Rect area, double width, double height)
     {
-        var screenScale = 1 / ScreenScale();
+        var perScreenPixel = 1 / ScreenScale();
 
         // 上下左右の帯。
         context.FillRectangle(TrimShadeBrush, new Rect(0, 0, width, Math.Max(0, area.Top)));
@@ -604,8 +604,8 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         context.FillRectangle(TrimShadeBrush, new Rect(0, area.Top, Math.Max(0, area.Left), area.Height));
         context.FillRectangle(TrimShadeBrush, new Rect(area.Right, area.Top, Math.Max(0, width - area.Right), area.Height));
 
-        context.DrawRectangle(new Pen(SpreadHaloBrush, 4 * screenScale), area);
-        context.DrawRectangle(new Pen(SpreadLineBrush, 2 * screenScale, new DashStyle([6, 3], 0)), area);
+        context.DrawRectangle(new Pen(SpreadHaloBrush, 4 * perScreenPixel), area);
+        context.DrawRectangle(new Pen(SpreadLineBrush, 2 * perScreenPixel, new DashStyle([6, 3], 0)), area);
     }
 
     /// <summary>切り出しを移動中（または確定待ち）かどうか。</summary>
@@ -613,10 +613,10 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
 
     private void DrawClip(DrawingContext context, PdfOverlayContent? overlay, double width, double height)
     {
-        var screenScale = 1 / ScreenScale();
+        var perScreenPixel = 1 / ScreenScale();
         if (_isDraggingRect)
         {
-            DrawClipFrame(context, new Rect(_dragStart, _dragCurrent).Normalize(), screenScale,
+            DrawClipFrame(context, new Rect(_dragStart, _dragCurrent).Normalize(), perScreenPixel,
                 badge: false);
             return;
         }
@@ -625,7 +625,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         {
             if (ClipRect is { } clipStored)
             {
-                DrawClipFrame(context, ToRect(clipStored, width, height), screenScale, badge: true);
+                DrawClipFrame(context, ToRect(clipStored, width, height), perScreenPixel, badge: true);
             }
             return;
         }
@@ -637,7 +637,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         {
             context.FillRectangle(Brushes.White, baseRect);
         }
-        context.DrawRectangle(new Pen(ClipSourceOutlineBrush, 1.2 * screenScale,
+        context.DrawRectangle(new Pen(ClipSourceOutlineBrush, 1.2 * perScreenPixel,
                 new DashStyle([4, 3], 0)),
             baseRect);
 
@@ -654,7 +654,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
             context.DrawImage(clipImage, moved);
         }
 
-        DrawClipFrame(context, moved, screenScale, badge: true);
+        DrawClipFrame(context, moved, perScreenPixel, badge: true);
     }
 
     /// <summary>切り出し枠。線の太さは画面ピクセル基準。</summary>
@@ -767,13 +767,13 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         double width,
         double height)
     {
-        var screenScale = 1 / ScreenScale();
+        var perScreenPixel = 1 / ScreenScale();
         foreach (var item in highlights)
         {
             var rect = ToRect(item.Rect, width, height);
-            var stroke = (item.IsFocused ? 3.0 : 1.5) * screenScale;
+            var stroke = (item.IsFocused ? 3.0 : 1.5) * perScreenPixel;
             // A white halo makes dark accent readable on white page backgrounds.
-            context.DrawRectangle(new Pen(HitHalo, stroke + 2 * screenScale), rect);
+            context.DrawRectangle(new Pen(HitHalo, stroke + 2 * perScreenPixel), rect);
 
             if (item.IsChecked)
             {
@@ -1130,14 +1130,14 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
         {
             // The values are read before the fields are reset, because the decision below depends
             // on them.
-            var released = _clipMoved;
+            var moved = _clipMoved;
             var offset = _clipOffset;
             _clipPressed = false;
             _clipMoved = false;
             e.Pointer.Capture(null);
             e.Handled = true;
             // A press without movement, or a zero offset, emits nothing.
-            if (released && (Math.Abs(offset.X) > 1e-9 || Math.Abs(offset.Y) > 1e-9)
+            if (moved && (Math.Abs(offset.X) > 1e-9 || Math.Abs(offset.Y) > 1e-9)
                 && Bounds.Width > 0 && Bounds.Height > 0)
             {
                 // 新しい位置が反映されるまで移動後の表示を残す。
@@ -1180,7 +1180,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
 
         if (_pressedTextId is { } moveId)
         {
-            var editingMove = _isMovingText;
+            var moved = _isMovingText;
             // The delta uses the raw position, not one clamped to bounds.
             var delta = e.GetPosition(this) - _moveStart;
             _pressedTextId = null;
@@ -1191,7 +1191,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
             InvalidateVisual();
             // TextMoved is raised only if the press turned into a move. A plain click has already
             // raised TextSelected.
-            if (editingMove && Bounds.Width > 0 && Bounds.Height > 0)
+            if (moved && Bounds.Width > 0 && Bounds.Height > 0)
             {
                 TextMoved?.Invoke(this, new TextMovedEventArgs(
                     moveId, delta.X / Bounds.Width, delta.Y / Bounds.Height));
