@@ -90,15 +90,15 @@ public sealed record PdfOverlayContent(
         IReadOnlyList<TextOverlayItem> texts = page.Texts
             .Select(t =>
             {
-                PdfTextLayout.Layout word = PdfTextLayout.Measure(t.Text, t.FontSizePoint);
+                PdfTextLayout.Layout layout = PdfTextLayout.Measure(t.Text, t.FontSizePoint);
                 PdfTextLayout.Placement placement = PdfTextLayout.PlaceInFrame(t, rotation);
                 // Bounds are measured against the rotated frame size, so the frame dimensions must
                 // already reflect the swap above.
                 PdfRedactionGeometry.NormalizedRect bounds =
-                    PdfTextLayout.BoundsInFrame(t, word, rotation, frameWidth, frameHeight);
+                    PdfTextLayout.BoundsInFrame(t, layout, rotation, frameWidth, frameHeight);
                 return new TextOverlayItem(
                     t.Id, t.Text, placement.AnchorX, placement.AnchorY,
-                    placement.RotationDegrees, t.FontSizePoint, t.ColorArgb, word, bounds);
+                    placement.RotationDegrees, t.FontSizePoint, t.ColorArgb, layout, bounds);
             })
             .ToList();
 
