@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using EvidenceStamper.Core.Models;
 using EvidenceStamper.Core.Services;
 using PDFtoImage;
-using PdfiumGeometry = EvidenceStamper.Core.Services.PdfRedactionGeometry;
 
 namespace EvidenceStamper.Desktop.Services;
 
@@ -222,7 +221,7 @@ public sealed class PdfiumTextExtractor : IPdfTextExtractor
     /// 文字単位のページ正規化矩形。LooseCharBox（文字セル）と GetCharBox（ink）の和集合を取る。
     /// FPDF_PageToDevice の device 座標（x 右正、y 下正）由来。
     /// </summary>
-    private static PdfiumGeometry.NormalizedRect CharBox(IntPtr page, IntPtr textPage, int index)
+    private static PdfRedactionGeometry.NormalizedRect CharBox(IntPtr page, IntPtr textPage, int index)
     {
         double left = double.MaxValue;
         double bottom = double.MaxValue;
@@ -284,7 +283,7 @@ public sealed class PdfiumTextExtractor : IPdfTextExtractor
             maxDevY = Math.Max(maxDevY, dy);
         }
 
-        return new PdfiumGeometry.NormalizedRect(
+        return new PdfRedactionGeometry.NormalizedRect(
             minDevX / DeviceScale,
             minDevY / DeviceScale,
             (maxDevX - minDevX) / DeviceScale,
