@@ -26,7 +26,7 @@ public sealed record PdfOverlayContent(
     /// Build.
     /// </summary>
     public static readonly PdfOverlayContent Empty = new(
-        0, 595.28, 841.89,
+        0, PdfEditCombineService.A4ShortPt, PdfEditCombineService.A4LongPt,
         Array.Empty<RedactionOverlayItem>(),
         Array.Empty<MarkerOverlayItem>(),
         Array.Empty<TextOverlayItem>());
@@ -40,8 +40,8 @@ public sealed record PdfOverlayContent(
     {
         // A zero or negative source size would give a degenerate frame, so the same default page
         // size is used instead.
-        double sourceWidth = page.SourceWidthPt > 0 ? page.SourceWidthPt : 595.28;
-        double sourceHeight = page.SourceHeightPt > 0 ? page.SourceHeightPt : 841.89;
+        double sourceWidth = page.SourceWidthPt > 0 ? page.SourceWidthPt : PdfEditCombineService.A4ShortPt;
+        double sourceHeight = page.SourceHeightPt > 0 ? page.SourceHeightPt : PdfEditCombineService.A4LongPt;
 
         // Normalised first so the 90/270 test below also matches equivalent angles outside that
         // range.

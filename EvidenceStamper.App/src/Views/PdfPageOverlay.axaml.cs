@@ -119,7 +119,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
             s_accentBrushesFor = AppPalette.Current;
             s_selectionBrush = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, 235));
             s_spreadLineBrush = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, 255));
-            s_hitFill = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, 51));
+            s_hitFill = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, AppPalette.AccentTintAlpha));
             s_hitBorder = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, 255));
             s_textSelectionBrush = new SolidColorBrush(AppPalette.CurrentColor(static p => p.Accent, 102));
         }
