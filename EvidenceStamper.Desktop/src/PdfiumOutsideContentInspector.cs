@@ -154,7 +154,7 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
         if (clip == nint.Zero) return (PdfOutsideContentStatus.Clear, null);
         var pathCount = Native.FPDFClipPath_CountPaths(clip);
         if (pathCount <= 0) return (PdfOutsideContentStatus.Clear, null);
-        Bounds? union = null;
+        Bounds? intersection = null;
         for (var path = 0; path < pathCount; path++) {
             var segmentCount = Native.FPDFClipPath_CountPathSegments(clip, path);
             double l = double.MaxValue, b = double.MaxValue, r = double.MinValue, t = double.MinValue;
@@ -173,9 +173,9 @@ public sealed class PdfiumOutsideContentInspector : IPdfOutsideContentInspector 
             // Each clip path narrows what can be seen, so successive paths are intersected, not
             // unioned. A path with no segments contributes Bounds.Empty, which makes the window
             // empty, so Check then reports any object under it as Found.
-            union = union is { } existing ? existing.Intersect(pathBounds) : pathBounds;
+            intersection = intersection is { } existing ? existing.Intersect(pathBounds) : pathBounds;
         }
-        return (PdfOutsideContentStatus.Clear, union);
+        return (PdfOutsideContentStatus.Clear, intersection);
     }
 
     private static PdfOutsideContentStatus InspectText(nint page, Bounds window) {
