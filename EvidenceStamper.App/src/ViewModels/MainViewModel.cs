@@ -338,8 +338,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (_pendingBranchItems.Count > 0)
         {
             // 直前に枝番を付けた証拠の下に並べる。
-            EvidenceItemViewModel last = _pendingBranchItems[^1];
-            int lastIndex = Items.IndexOf(last);
+            int lastIndex = Items.IndexOf(_pendingBranchItems[^1]);
             int itemIndex = Items.IndexOf(item);
             int insertIndex = itemIndex < lastIndex ? lastIndex : lastIndex + 1;
             if (itemIndex != insertIndex)
