@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace EvidenceStamper.App.Views;
-
-public partial class PdfEditView : UserControl
-{
-}
