@@ -22,30 +22,30 @@ public partial class PdfEditView : UserControl
 
     private void UpdateZoomBarPlacement()
     {
-        var fitWidth = PagePreviewZoomHost.Bounds.Width;
+        var zoomBarWidth = PagePreviewZoomHost.Bounds.Width;
         var reservedWidth = HistoryButtons.Bounds.Width
             + HeadingTextMinWidth
-            + fitWidth
+            + zoomBarWidth
             + PageViewSwitch.Bounds.Width
             + PageViewSwitch.Margin.Left
             + PageViewSwitch.Margin.Right;
         // The zoom bar drops to its own row under the heading only when it has a measured width
         // and the heading row is too narrow to hold the history buttons, the minimum heading text,
         // the bar and the view switch side by side.
-        var inline = fitWidth > 0 && PageHeadingRow.Bounds.Width < reservedWidth;
-        var row = inline ? 1 : 0;
+        var belowHeading = zoomBarWidth > 0 && PageHeadingRow.Bounds.Width < reservedWidth;
+        var row = belowHeading ? 1 : 0;
         // Returning early when the row is unchanged avoids resetting the layout properties, which
         // would trigger another bounds change on every pass.
         if (Grid.GetRow(PagePreviewZoomHost) == row)
             return;
 
         Grid.SetRow(PagePreviewZoomHost, row);
-        Grid.SetColumn(PagePreviewZoomHost, inline ? 0 : 2);
-        Grid.SetColumnSpan(PagePreviewZoomHost, inline ? 4 : 1);
-        PagePreviewZoomHost.HorizontalAlignment = inline
+        Grid.SetColumn(PagePreviewZoomHost, belowHeading ? 0 : 2);
+        Grid.SetColumnSpan(PagePreviewZoomHost, belowHeading ? 4 : 1);
+        PagePreviewZoomHost.HorizontalAlignment = belowHeading
             ? global::Avalonia.Layout.HorizontalAlignment.Left
             : global::Avalonia.Layout.HorizontalAlignment.Center;
-        PagePreviewZoomHost.Margin = inline
+        PagePreviewZoomHost.Margin = belowHeading
             ? new Thickness(0, 6, 0, 0)
             : new Thickness();
     }
