@@ -11,14 +11,14 @@ public partial class MainView : UserControl
     /// </summary>
     private static readonly DataFormat<string> EvidenceCardFormat = DataFormat.CreateStringApplicationFormat("com.evidence-stamper.evidence-card");
 
-    internal static double DesiredWidth(Control c)
+    internal static double DesiredWidth(Control control)
     {
-        return c.DesiredSize.Width;
+        return control.DesiredSize.Width;
     }
 
-    private static double ColumnHeightForSlider(double slider, ref StampSliderMetrics a)
+    private static double ColumnHeightForSlider(double slider, ref StampSliderMetrics metrics)
     {
         // The taller of check row and slider row wins, e.g. max(40, 10+20) + 8 = 48.
-        return Math.Max(a.checkRow, a.sliderRowWithoutSlider + slider) + a.fixedPart;
+        return Math.Max(metrics.checkRow, metrics.sliderRowWithoutSlider + slider) + metrics.fixedPart;
     }
 }
