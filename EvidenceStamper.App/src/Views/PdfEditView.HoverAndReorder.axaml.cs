@@ -235,8 +235,8 @@ public partial class PdfEditView : UserControl
         var position = e.GetPosition(null);
         // Movement under 4 pixels on both axes stays a press, so taps and splits do not start a
         // drag.
-        if (Math.Abs(position.X - _dragStartPoint.X) < 4
-            && Math.Abs(position.Y - _dragStartPoint.Y) < 4)
+        if (Math.Abs(position.X - _dragStartPoint.X) < DragThreshold
+            && Math.Abs(position.Y - _dragStartPoint.Y) < DragThreshold)
         {
             return;
         }
@@ -375,8 +375,8 @@ public partial class PdfEditView : UserControl
             || (e.Source as Visual)?.FindAncestorOfType<TextBox>(true) != null)
             return;
         var position = e.GetPosition(null);
-        if (Math.Abs(position.X - _tabDragStartPoint.X) < 4
-            && Math.Abs(position.Y - _tabDragStartPoint.Y) < 4)
+        if (Math.Abs(position.X - _tabDragStartPoint.X) < DragThreshold
+            && Math.Abs(position.Y - _tabDragStartPoint.Y) < DragThreshold)
             return;
         // A tab being renamed is never dragged, so text selection in the editor keeps working.
         if (FindDocumentRow(list, e.Source as Visual)?.DataContext
