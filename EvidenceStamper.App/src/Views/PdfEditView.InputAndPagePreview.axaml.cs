@@ -321,8 +321,7 @@ public partial class PdfEditView
             if (row.Pages is null || row.Pages.Count == 0)
                 continue;
             // Skip realized rows that lie outside the viewport.
-            var translated = container.TranslatePoint(default, PagePreviewScroller);
-            if (translated is not { } position)
+            if (container.TranslatePoint(default, PagePreviewScroller) is not { } position)
                 continue;
             var top = position.Y;
             var bottom = top + container.Bounds.Height;
