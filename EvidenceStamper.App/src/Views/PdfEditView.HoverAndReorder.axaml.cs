@@ -26,14 +26,14 @@ public partial class PdfEditView : UserControl
             return;
 
         var container = PagePreviewList.ContainerFromIndex(anchor.RowIndex);
-        Point point;
-        Point gridPoint;
+        Point rowOrigin;
+        Point listOrigin;
         if (container != null
-            && container.TranslatePoint(new Point(), PagePreviewScroller) is { } candidate
-            && PagePreviewList.TranslatePoint(new Point(), PagePreviewScroller) is { } grid)
+            && container.TranslatePoint(new Point(), PagePreviewScroller) is { } rowPoint
+            && PagePreviewList.TranslatePoint(new Point(), PagePreviewScroller) is { } listPoint)
         {
-            point = candidate;
-            gridPoint = grid;
+            rowOrigin = rowPoint;
+            listOrigin = listPoint;
         }
         else
         {
@@ -59,14 +59,14 @@ public partial class PdfEditView : UserControl
         // The offset moves by the gap between where the row is now and where it should be, clamped
         // so it never scrolls past the extent.
         PagePreviewScroller.Offset = new Vector(
-            Math.Clamp(current.X + gridPoint.X - targetX, 0.0, maximumX),
-            Math.Clamp(current.Y + point.Y - targetY, 0.0, maximumY));
+            Math.Clamp(current.X + listOrigin.X - targetX, 0.0, maximumX),
+            Math.Clamp(current.Y + rowOrigin.Y - targetY, 0.0, maximumY));
         ReportPreviewViewport();
 
         // Layout can still shift after the offset changes, so realignment repeats while the error
         // is above half a pixel, at most three more times.
         if (attempt < 3
-            && (Math.Abs(point.Y - targetY) > 0.5 || Math.Abs(gridPoint.X - targetX) > 0.5))
+            && (Math.Abs(rowOrigin.Y - targetY) > 0.5 || Math.Abs(listOrigin.X - targetX) > 0.5))
         {
             Dispatcher.UIThread.Post(
                 () => AlignPreviewZoomAnchor(anchor, attempt + 1),

@@ -539,13 +539,13 @@ public partial class PdfEditView
         }
         if (nearest is null)
             return null;
-        var row = PagePreviewList.IndexFromContainer(nearest);
-        if (row < 0)
+        var rowIndex = PagePreviewList.IndexFromContainer(nearest);
+        if (rowIndex < 0)
             return null;
         // Both fractions are clamped to 0–1, so an anchor point in a gap between rows or outside
         // the list still maps onto the chosen row.
         var fromTop = Math.Clamp((point.Y - nearestTop) / nearest.Bounds.Height, 0, 1);
         var horizontal = Math.Clamp((point.X - listOrigin.X) / PagePreviewList.Bounds.Width, 0, 1);
-        return new PreviewZoomAnchor(vm.SelectedDocument?.Id, row, point, fromTop, horizontal);
+        return new PreviewZoomAnchor(vm.SelectedDocument?.Id, rowIndex, point, fromTop, horizontal);
     }
 }
