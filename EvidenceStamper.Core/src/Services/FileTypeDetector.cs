@@ -4,7 +4,7 @@ using EvidenceStamper.Core.Models;
 
 /// <summary>
 /// ファイルパスの拡張子から対応種別を判定する。OSの開発者モード等には依存せず、
-/// 拡張子のみで判定する（設計書3章・15章のNFR）。大文字小文字は無視し、
+/// 拡張子のみで判定する。大文字小文字は無視し、
 /// ファイルピッカーのフィルタ（FilePickerPatterns）も同じ対応表から組み立てる。
 /// </summary>
 public static class FileTypeDetector

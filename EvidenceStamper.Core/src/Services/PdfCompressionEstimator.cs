@@ -6,11 +6,11 @@ using SkiaSharp;
 namespace EvidenceStamper.Core.Services;
 
 /// <summary>
-/// PDF 圧縮の保存前見積もり。初期層（用語 9.6）— 実際の保存に近い条件で代表ページを
+/// PDF 圧縮の保存前見積もり。初期層 — 実際の保存に近い条件で代表ページを
 /// レンダリングして JPEG の見かけサイズを取る。元 PDF の文字や画像を再圧縮するだけの方式は
-/// 保存容量を減らさないため使わない。件 29。
-/// 用語 9.18: 表示と同一サンプルページの見積もりを、ページ数分に按分して線形外挿する
-/// （サンプル以外のページは並列レンダリングしない）。件 61。
+/// 保存容量を減らさないため使わない。
+/// 表示と同一サンプルページの見積もりを、ページ数分に按分して線形外挿する
+/// （サンプル以外のページは並列レンダリングしない）。
 /// </summary>
 public static class PdfCompressionEstimator
 {
@@ -19,7 +19,7 @@ public static class PdfCompressionEstimator
     private const long PerPageOverheadBytes = 1200;
     private const long DocumentOverheadBytes = 2000;
 
-    /// <summary>保存前見積もり。圧縮検証（用語 9.7）とは別の保存前見積もり（用語 9.6）。</summary>
+    /// <summary>保存前見積もり。圧縮検証とは別の保存前見積もり。</summary>
     public static async Task<Estimate> EstimateAsync(
         PdfEditDocument document,
         IPdfRenderer renderer,
@@ -59,7 +59,7 @@ public static class PdfCompressionEstimator
         return new Estimate(currentBytes, compressedBytes);
     }
 
-    /// <summary>先頭・中央・末尾。圧縮検証（用語 9.7）のサンプルも同じ規則を使う。</summary>
+    /// <summary>先頭・中央・末尾。圧縮検証のサンプルも同じ規則を使う。</summary>
     internal static IReadOnlyList<int> SampleIndexes(int pageCount) =>
         new int[] { 0, pageCount / 2, pageCount - 1 }.Where(i => i >= 0).Distinct().Take(MaxSamplePages).ToList();
 
@@ -91,7 +91,7 @@ public static class PdfCompressionEstimator
         IPdfRenderer renderer,
         CancellationToken cancellationToken)
     {
-        // 表示と保存のページ寸法の正本（用語 9.8）をそのまま渡す（用語 17.1）。
+        // 表示と保存のページ寸法の正本をそのまま渡す。
         double sourceWidth;
         double sourceHeight;
         PdfRasterPageGeometry geometry;
@@ -163,7 +163,7 @@ public static class PdfCompressionEstimator
         }
     }
 
-    /// <summary>見積もりで必要な画像幅。見積もり文に固定の dpi 値を載せない（指摘件 61）。</summary>
+    /// <summary>見積もりで必要な画像幅。見積もり文に固定の dpi 値を載せない。</summary>
     public static int ContentPixelWidth(double contentWidthPt, int dpi) =>
         Math.Max(1, (int)Math.Round(contentWidthPt * dpi / 72.0));
 
@@ -171,7 +171,7 @@ public static class PdfCompressionEstimator
     public static string Describe(Estimate estimate) =>
         $"{DescribeSizes(estimate)}（見積もり）";
 
-    /// <summary>保存前に常時表示する現在 PDF と圧縮見積り（用語 9.6）。「約」+ 四捨五入。</summary>
+    /// <summary>保存前に常時表示する現在 PDF と圧縮見積り。「約」+ 四捨五入。</summary>
     public static string DescribeSizes(Estimate estimate) =>
         $"約{FormatBytes(estimate.CurrentBytes)} → 約{FormatBytes(estimate.CompressedBytes)}";
 

@@ -3,13 +3,13 @@ using EvidenceStamper.Core.Models;
 namespace EvidenceStamper.Core.Services;
 
 /// <summary>
-/// PDF 編集の下書きに対する作業（分割・別保存・結合・名前変更・設定の差し替え）（計画書 7.16.4）。
+/// PDF 編集の下書きに対する作業（分割・別保存・結合・名前変更・設定の差し替え）。
 /// いずれも引数から新しい文書を返す純粋操作で、WPF に依存しない。
 /// </summary>
 public static class PdfEditWorkspaceService
 {
     /// <summary>
-    /// 同一文書を境界で 2 つに分割する（計画書 7.16.4）。前半は同じ Id・表示名・番号付け設定・
+    /// 同一文書を境界で 2 つに分割する。前半は同じ Id・表示名・番号付け設定・
     /// 圧縮設定を保ち、しおりをそのページに合わせて引き継ぐ。後半は <paramref name="existingNames"/> と重複しない
     /// 番号付きの表示名と新しい Id を持ち、番号付け設定・圧縮設定は元の文書から引き継ぐ。
     /// </summary>
@@ -52,7 +52,7 @@ public static class PdfEditWorkspaceService
     }
 
     /// <summary>
-    /// 現在ページ指定を別保存（計画書 7.18.3）。<paramref name="workspace"/> の文書のうち
+    /// 現在ページ指定を別保存。<paramref name="workspace"/> の文書のうち
     /// <paramref name="documentId"/>（切り取りを行ったページの所属文書）と一致するものを選び、
     /// その 1 ページだけからなる新しい文書を、切り取り元の文書と、その直後に続く
     /// "&lt;元の表示名&gt;_数字" の文書群の後ろに追加して返す。
@@ -114,7 +114,7 @@ public static class PdfEditWorkspaceService
         document with { Compression = compression };
 
     /// <summary>
-    /// 複数の文書を結合する（計画書 7.16.5）。先頭文書の表示名を結合名とする（2 つ以上で、
+    /// 複数の文書を結合する。先頭文書の表示名を結合名とする（2 つ以上で、
     /// 末尾が「等」でなければ「等」を付け足す）。番号付けの設定は最初に設定のある文書のものを、
     /// 圧縮の設定は最初に有効な文書のものを採り、どれも無効なら圧縮なしとする。
     /// ページ順は先頭から、引数の順。

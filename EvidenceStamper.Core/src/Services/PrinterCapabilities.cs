@@ -1,7 +1,7 @@
 namespace EvidenceStamper.Core.Services;
 
 /// <summary>
-/// 選択中プリンターの用紙サイズ一覧・既定値・両面対応・カラー対応の事前検査結果（設計書14.3章）。
+/// 選択中プリンターの用紙サイズ一覧・既定値・両面対応・カラー対応の事前検査結果。
 /// </summary>
 public sealed record PrinterCapabilities(
     IReadOnlyList<string> PaperSizes,
