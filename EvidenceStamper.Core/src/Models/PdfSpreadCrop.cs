@@ -3,8 +3,8 @@ using EvidenceStamper.Core.Services;
 namespace EvidenceStamper.Core.Models;
 
 /// <summary>
-/// Crop of a scanned page: a rotation plus a rectangle in normalized 0..1 units of the unrotated
-/// source.
+/// Crop of a scanned page: a rotation plus a rectangle in normalized 0..1 units of the source
+/// after it is turned by that rotation.
 /// </summary>
 public sealed record PdfSpreadCrop(int RotationDegrees, double X, double Y, double Width, double Height)
 {
