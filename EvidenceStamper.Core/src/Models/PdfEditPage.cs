@@ -96,7 +96,7 @@ namespace EvidenceStamper.Core.Models
         /// Only new pages get 128. `with` copies carry the current threshold, whether or not
         /// Binarize is set.
         /// </summary>
-        public int BinarizeThreshold { get; init; } = 128;
+        public int BinarizeThreshold { get; init; } = Services.PdfBinarizer.DefaultThreshold;
 
         /// <summary>
         /// Non-null when the user has chosen to crop this page into two

@@ -223,7 +223,7 @@ public static class PdfClipService
             (right - left) / window.Width,
             (bottom - top) / window.Height));
         // Overlaps smaller than 0.1% of the window on either axis are dropped as slivers.
-        if (cropInWindow.Width < 0.001 || cropInWindow.Height < 0.001)
+        if (cropInWindow.Width < PdfRedactionGeometry.MinimumSize || cropInWindow.Height < PdfRedactionGeometry.MinimumSize)
         {
             return null;
         }

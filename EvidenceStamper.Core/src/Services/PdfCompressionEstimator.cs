@@ -155,7 +155,7 @@ public static class PdfCompressionEstimator
                 canvas.DrawBitmap(decoded, 0, 0);
             }
 
-            return PdfRedactionRasterizer.EncodeJpeg(flattened, 80);
+            return PdfRedactionRasterizer.EncodeJpeg(flattened, PdfCompressionSettings.JpegQuality);
         }
         finally
         {

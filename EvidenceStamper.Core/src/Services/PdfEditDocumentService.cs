@@ -125,7 +125,7 @@ public static class PdfEditDocumentService
             return pages;
         }
 
-        int clamped = Math.Clamp(threshold, 0, 255);
+        int clamped = Math.Clamp(threshold, PdfBinarizer.MinThreshold, PdfBinarizer.MaxThreshold);
         var targetSet = new HashSet<Guid>(targetIds);
         return pages
             .Select(p => targetSet.Contains(p.Id) && (p.Binarize != binarize || p.BinarizeThreshold != clamped)
@@ -145,7 +145,7 @@ public static class PdfEditDocumentService
         PdfRedactionFill fill)
     {
         PdfRedactionGeometry.NormalizedRect clamped = PdfRedactionGeometry.ClampToPage(rect);
-        if (clamped.Width < 0.001 || clamped.Height < 0.001)
+        if (clamped.Width < PdfRedactionGeometry.MinimumSize || clamped.Height < PdfRedactionGeometry.MinimumSize)
         {
             return pages;
         }
@@ -211,7 +211,7 @@ public static class PdfEditDocumentService
         foreach ((Guid pageId, PdfRedactionGeometry.NormalizedRect raw) in rects)
         {
             PdfRedactionGeometry.NormalizedRect rect = PdfRedactionGeometry.ClampToPage(raw);
-            if (rect.Width < 0.001 || rect.Height < 0.001)
+            if (rect.Width < PdfRedactionGeometry.MinimumSize || rect.Height < PdfRedactionGeometry.MinimumSize)
             {
                 continue;
             }
@@ -286,7 +286,7 @@ public static class PdfEditDocumentService
         uint colorArgb)
     {
         PdfRedactionGeometry.NormalizedRect clamped = PdfRedactionGeometry.ClampToPage(rect);
-        if (clamped.Width < 0.001 || clamped.Height < 0.001)
+        if (clamped.Width < PdfRedactionGeometry.MinimumSize || clamped.Height < PdfRedactionGeometry.MinimumSize)
         {
             return pages;
         }
@@ -381,7 +381,7 @@ public static class PdfEditDocumentService
         Text = PdfTextLayout.NormalizeLineEndings(text.Text),
         X = Math.Clamp(text.X, 0, 1),
         Y = Math.Clamp(text.Y, 0, 1),
-        FontSizePoint = Math.Clamp(text.FontSizePoint, 6, 96),
+        FontSizePoint = Math.Clamp(text.FontSizePoint, PdfAnnotationColors.MinTextFontSize, PdfAnnotationColors.MaxTextFontSize),
         ColorArgb = PdfAnnotationColors.Opaque(text.ColorArgb),
         RotationDegrees = PdfRedactionGeometry.NormalizeDegrees(text.RotationDegrees),
     };
@@ -542,7 +542,7 @@ public static class PdfEditDocumentService
 
             PdfRedactionGeometry.NormalizedRect cut = PdfRedactionGeometry.ClampToPage(new PdfRedactionGeometry.NormalizedRect(
                 (left - from) / width, display0.Y, (right - left) / width, display0.Height));
-            return cut.Width < 0.001 || cut.Height < 0.001 ? null : cut;
+            return cut.Width < PdfRedactionGeometry.MinimumSize || cut.Height < PdfRedactionGeometry.MinimumSize ? null : cut;
         }
 
         var result = new List<PdfEditInstruction>();
@@ -661,7 +661,7 @@ public static class PdfEditDocumentService
 
             PdfRedactionGeometry.NormalizedRect cut = PdfRedactionGeometry.ClampToPage(new PdfRedactionGeometry.NormalizedRect(
                 (left - crop.X) / crop.Width, (top - crop.Y) / crop.Height, (right - left) / crop.Width, (bottom - top) / crop.Height));
-            return cut.Width < 0.001 || cut.Height < 0.001 ? null : cut;
+            return cut.Width < PdfRedactionGeometry.MinimumSize || cut.Height < PdfRedactionGeometry.MinimumSize ? null : cut;
         }
 
         var result = new List<PdfEditInstruction>();
@@ -727,7 +727,7 @@ public static class PdfEditDocumentService
         PdfImagePatchInstruction patch)
     {
         PdfRedactionGeometry.NormalizedRect clamped = PdfRedactionGeometry.ClampToPage(sourceRect);
-        if (clamped.Width < 0.001 || clamped.Height < 0.001)
+        if (clamped.Width < PdfRedactionGeometry.MinimumSize || clamped.Height < PdfRedactionGeometry.MinimumSize)
         {
             return pages;
         }
@@ -802,8 +802,8 @@ public static class PdfEditDocumentService
     /// <summary>貼り付け画像の寸法を 0.001〜1 に、位置をページ内に収まるよう丸める。</summary>
     private static PdfImagePatchInstruction ClampPatch(PdfImagePatchInstruction patch)
     {
-        double width = Math.Clamp(patch.Width, 0.001, 1);
-        double height = Math.Clamp(patch.Height, 0.001, 1);
+        double width = Math.Clamp(patch.Width, PdfRedactionGeometry.MinimumSize, 1);
+        double height = Math.Clamp(patch.Height, PdfRedactionGeometry.MinimumSize, 1);
         return patch with
         {
             X = Math.Clamp(patch.X, 0, 1 - width),

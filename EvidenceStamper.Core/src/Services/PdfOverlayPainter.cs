@@ -58,7 +58,7 @@ internal static class PdfOverlayPainter {
     /// uses the same 102, so the preview and the output match.
     /// </summary>
     public static SKColor MarkerSkColor(uint argb) => new(
-        PdfAnnotationColors.R(argb), PdfAnnotationColors.G(argb), PdfAnnotationColors.B(argb), 102);
+        PdfAnnotationColors.R(argb), PdfAnnotationColors.G(argb), PdfAnnotationColors.B(argb), PdfAnnotationColors.MarkerAlpha);
     private static SKColor TextSkColor(uint argb) => new(
         PdfAnnotationColors.R(argb), PdfAnnotationColors.G(argb), PdfAnnotationColors.B(argb), 255);
 
@@ -73,7 +73,7 @@ internal static class PdfOverlayPainter {
             // 表示座標の描画ごと元ページ回転へ写し替え。
             gfx.MultiplyTransform(PdfPageGeometry.VisualToXGraphics(page));
             foreach (var m in editPage.Markers) {
-                var brush = new XSolidBrush(XColor.FromArgb(102,
+                var brush = new XSolidBrush(XColor.FromArgb(PdfAnnotationColors.MarkerAlpha,
                     (int)PdfAnnotationColors.R(m.ColorArgb),
                     (int)PdfAnnotationColors.G(m.ColorArgb),
                     (int)PdfAnnotationColors.B(m.ColorArgb)));

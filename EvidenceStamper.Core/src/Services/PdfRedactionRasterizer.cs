@@ -180,7 +180,7 @@ internal static class PdfRedactionRasterizer
     {
         // Lower quality is tried first. The quality-95 encode only runs when 80 altered a redacted
         // area.
-        foreach (var quality in new[] { 80, CompressionRetryJpegQuality })
+        foreach (var quality in new[] { PdfCompressionSettings.JpegQuality, CompressionRetryJpegQuality })
         {
             var encode = jpegEncoderForTests ?? EncodeJpeg;
             var jpeg = encode(paper, quality);
