@@ -213,8 +213,8 @@ public static class EvidenceStampService
         var padding = (float)(PaddingPoint * ratio * Dpi / 72.0);
         var textWidth = textPaint.MeasureText(label);
         var lineHeight = textPaint.FontSpacing;
-        var width = (int)Math.Ceiling((double)(textWidth + padding * 2));
-        var height = (int)Math.Ceiling((double)(lineHeight + padding * 2));
+        var width = (int)Math.Ceiling(textWidth + padding * 2);
+        var height = (int)Math.Ceiling(lineHeight + padding * 2);
         return (Math.Max(width, 1), Math.Max(height, 1));
     }
 

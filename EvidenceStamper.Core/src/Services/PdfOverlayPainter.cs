@@ -40,7 +40,7 @@ internal static class PdfOverlayPainter {
 
             canvas.Save();
             canvas.Translate((float)(t.X * width), (float)(t.Y * height));
-            canvas.RotateDegrees((float)(-t.RotationDegrees));
+            canvas.RotateDegrees(-t.RotationDegrees);
             // Scaling after the rotate makes the line layout, which is in points, come out in
             // pixels along the rotated axes; the scale per axis is bitmap pixels per page point.
             canvas.Scale((float)(width / pageWidthPt), (float)(height / pageHeightPt));
@@ -74,9 +74,9 @@ internal static class PdfOverlayPainter {
             gfx.MultiplyTransform(PdfPageGeometry.VisualToXGraphics(page));
             foreach (var m in editPage.Markers) {
                 var brush = new XSolidBrush(XColor.FromArgb(PdfAnnotationColors.MarkerAlpha,
-                    (int)PdfAnnotationColors.R(m.ColorArgb),
-                    (int)PdfAnnotationColors.G(m.ColorArgb),
-                    (int)PdfAnnotationColors.B(m.ColorArgb)));
+                    PdfAnnotationColors.R(m.ColorArgb),
+                    PdfAnnotationColors.G(m.ColorArgb),
+                    PdfAnnotationColors.B(m.ColorArgb)));
                 gfx.DrawRectangle(brush, m.X * w, m.Y * h, m.Width * w, m.Height * h);
             }
             foreach (var t in editPage.Texts) {
@@ -90,9 +90,9 @@ internal static class PdfOverlayPainter {
                 var xf = TextFont.TryGet(t.FontSizePoint);
                 if (xf is not null) {
                     var brush = new XSolidBrush(XColor.FromArgb(255,
-                        (int)PdfAnnotationColors.R(t.ColorArgb),
-                        (int)PdfAnnotationColors.G(t.ColorArgb),
-                        (int)PdfAnnotationColors.B(t.ColorArgb)));
+                        PdfAnnotationColors.R(t.ColorArgb),
+                        PdfAnnotationColors.G(t.ColorArgb),
+                        PdfAnnotationColors.B(t.ColorArgb)));
                     // 文字は埋め込みフォントで描く（フォントが得られなければビットマップへ）。
                     foreach (var line in layout.Lines) {
                         if (line.Text.Length == 0) continue;
