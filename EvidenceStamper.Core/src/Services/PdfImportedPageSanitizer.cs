@@ -42,8 +42,7 @@ internal static class PdfImportedPageSanitizer
             RemoveForeignAnnotations(page, outputPages, document);
 
             // The keys are copied first, because entries are removed while looping over them.
-            var foreignKeys = page.Elements.Keys.ToList();
-            foreach (var key in foreignKeys)
+            foreach (var key in page.Elements.Keys.ToList())
             {
                 // /Annots is skipped here because foreign annotations have already been removed
                 // one by one; dropping the whole array would lose the good ones.

@@ -78,8 +78,7 @@ public static class PdfPageNumberLayout {
         var keepAlive = new List<IDisposable>();
         // The file is read fully into memory first, so Save can write over the same path while the
         // document is open.
-        byte[] raw = File.ReadAllBytes(pdfPath);
-        using var sourceStream = new MemoryStream(raw);
+        using var sourceStream = new MemoryStream(File.ReadAllBytes(pdfPath));
         // 描画に使った画像とストリームは保存後に破棄する。
         try {
             using (var document = PdfReader.Open(sourceStream, PdfDocumentOpenMode.Modify)) {

@@ -90,10 +90,9 @@ public sealed class PdfPageTextCache
                 for (var p = 0; p < positions.Count; p++)
                 {
                     var slot = (group.Key, positions[p]);
-                    var position = p;
                     // The task is stored before the extraction finishes, so later callers wait on
                     // it and do not start another extraction.
-                    _pages[slot] = PickAsync(batch, position, slot);
+                    _pages[slot] = PickAsync(batch, p, slot);
                 }
 
                 foreach (var i in group)
