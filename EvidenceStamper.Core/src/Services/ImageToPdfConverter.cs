@@ -29,21 +29,21 @@ public static class ImageToPdfConverter
     {
         // Re-encoding first means the PDF never embeds the original file bytes or their metadata.
         using var cleanStream = DecodeToCleanStream(sourcePath, heicDecoder ?? new UnsupportedHeicDecoder());
-        using var skImage = XImage.FromStream(cleanStream);
+        using var xImage = XImage.FromStream(cleanStream);
         var pdf = new PdfDocument();
         var page = pdf.AddPage();
         page.Size = PageSize.A4;
         var availableWidth = page.Width.Point - (MarginPoint * 2);
         var availableHeight = page.Height.Point - (MarginPoint * 2);
         // 不等倍率で歪ませず、アスペクト比を保ってジャストフィットさせる。
-        var scale = Math.Min(availableWidth / skImage.PointWidth, availableHeight / skImage.PointHeight);
-        var drawWidth = skImage.PointWidth * scale;
-        var drawHeight = skImage.PointHeight * scale;
+        var scale = Math.Min(availableWidth / xImage.PointWidth, availableHeight / xImage.PointHeight);
+        var drawWidth = xImage.PointWidth * scale;
+        var drawHeight = xImage.PointHeight * scale;
         // Offsets split the leftover space equally, so the image sits centred on the page.
         var left = (page.Width.Point - drawWidth) / 2;
-        var bottom = (page.Height.Point - drawHeight) / 2;
+        var top = (page.Height.Point - drawHeight) / 2;
         using var gfx = XGraphics.FromPdfPage(page);
-        gfx.DrawImage(skImage, left, bottom, drawWidth, drawHeight);
+        gfx.DrawImage(xImage, left, top, drawWidth, drawHeight);
         pdf.Save(outputPdfPath);
     }
 
@@ -57,12 +57,12 @@ public static class ImageToPdfConverter
         var isHeif = HeicExtensions.Contains(extension);
         // Only HEIC/HEIF goes through the decoder. The default decoder throws the guidance
         // exception here, before Skia is used.
-        using var decodedHeimage = isHeif ? heicDecoder.DecodeToJpeg(sourcePath) : null;
+        using var decodedHeic = isHeif ? heicDecoder.DecodeToJpeg(sourcePath) : null;
         using var codec = isHeif
-            ? SKCodec.Create(decodedHeimage!) ?? throw new InvalidOperationException("HEIC/HEIF画像のデコードに失敗しました：" + sourcePath)
+            ? SKCodec.Create(decodedHeic!) ?? throw new InvalidOperationException("HEIC/HEIF画像のデコードに失敗しました：" + sourcePath)
             : SKCodec.Create(sourcePath) ?? throw new InvalidOperationException("画像を読み込めませんでした：" + sourcePath);
-        using var selected = new SKBitmap(codec.Info);
-        var result = codec.GetPixels(selected.Info, selected.GetPixels());
+        using var decodedBitmap = new SKBitmap(codec.Info);
+        var result = codec.GetPixels(decodedBitmap.Info, decodedBitmap.GetPixels());
         // IncompleteInput is accepted, so a truncated file still yields whatever pixels were
         // decoded.
         if (result is not (SKCodecResult.Success
@@ -71,20 +71,20 @@ public static class ImageToPdfConverter
 
         // Orientation is applied only to JPEG and HEIC/HEIF output. For other formats the encoded
         // origin is ignored.
-        var canonicallyOrientedExif = isHeif || JpegExtensions.Contains(extension);
+        var encodesAsJpeg = isHeif || JpegExtensions.Contains(extension);
         SKBitmap? orientedImage = null;
-        var sourceForPdf = selected;
+        var sourceForPdf = decodedBitmap;
         try
         {
-            if (canonicallyOrientedExif)
+            if (encodesAsJpeg)
             {
-                // This always returns a new bitmap, so the finally block never disposes selected.
-                orientedImage = ApplyJpegOrientation(selected, codec.EncodedOrigin);
+                // This always returns a new bitmap, so the finally block never disposes decodedBitmap.
+                orientedImage = ApplyJpegOrientation(decodedBitmap, codec.EncodedOrigin);
                 sourceForPdf = orientedImage;
             }
             using var image = SKImage.FromBitmap(sourceForPdf);
-            var format = canonicallyOrientedExif ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
-            var quality = canonicallyOrientedExif ? JpegQuality : 100;
+            var format = encodesAsJpeg ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
+            var quality = encodesAsJpeg ? JpegQuality : 100;
             using var encoded = image.Encode(format, quality)
                 ?? throw new InvalidOperationException("画像の再エンコードに失敗しました：" + sourcePath);
             // The stream is not disposed here; the caller owns it.
