@@ -56,13 +56,13 @@ public static class PdfClipService
         // This converts 200 dpi into pixels per point. For example, an A4 page (595×842 pt) at
         // 2.78 px/pt is about 3.87 million pixels, well under the cap.
         double scale = CaptureDpi / 72.0;
-        double pixelsPerPoint = widthPt * heightPt * scale * scale;
-        // Despite its name, pixelsPerPoint is the total pixel count for the whole page. When it
+        double pagePixels = widthPt * heightPt * scale * scale;
+        // pagePixels is the total pixel count for the whole page. When it
         // exceeds 40 million, the square-root factor shrinks both axes so the total lands on the
         // cap.
-        if (pixelsPerPoint > MaxCapturePixels)
+        if (pagePixels > MaxCapturePixels)
         {
-            scale *= Math.Sqrt(MaxCapturePixels / pixelsPerPoint);
+            scale *= Math.Sqrt(MaxCapturePixels / pagePixels);
         }
 
         // Each pixel dimension is kept at least 1 so a tiny page still renders.
