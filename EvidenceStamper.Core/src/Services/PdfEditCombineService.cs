@@ -127,9 +127,9 @@ public static class PdfEditCombineService
     {
         // Without an inspector, content outside the visible area is always discarded, so nothing
         // beyond the visible region reaches the combined sheet.
-        var first2 = inspector is null ? first with { DiscardsOutsideVisibleOnSave = true } : first;
-        var second2 = inspector is null ? second with { DiscardsOutsideVisibleOnSave = true } : second;
-        var pages = new[] { first2, second2 };
+        var firstToSave = inspector is null ? first with { DiscardsOutsideVisibleOnSave = true } : first;
+        var secondToSave = inspector is null ? second with { DiscardsOutsideVisibleOnSave = true } : second;
+        var pages = new[] { firstToSave, secondToSave };
         var pagesPath = AppWorkFolder.NewFilePath("pdfedit-combine-src", ".pdf");
         var outPath = AppWorkFolder.NewFilePath("pdfedit-combine", ".pdf");
         try
