@@ -37,12 +37,12 @@ public static class PdfImageBoundsService
     {
         try
         {
-            var sums = CollectImagePlacements(page);
-            if (sums.Count == 0)
+            var placements = CollectImagePlacements(page);
+            if (placements.Count == 0)
                 return null;
 
             double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-            foreach (var s in sums)
+            foreach (var s in placements)
             {
                 // Every corner of the unit square is transformed, so rotated or skewed placements
                 // still get a correct enclosing box.
