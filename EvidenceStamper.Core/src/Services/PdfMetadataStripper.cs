@@ -94,7 +94,7 @@ public static class PdfMetadataStripper
         try
         {
             var bytes = File.ReadAllBytes(pdfPath);
-            bool hasXmpUuid;
+            bool xmpFound;
             string rawText;
 
             using (var pdf = PdfReader.Open(new MemoryStream(bytes, writable: false), PdfDocumentOpenMode.ReadOnly))
@@ -102,7 +102,7 @@ public static class PdfMetadataStripper
                 CheckNoMetadata(pdf, problems);
                 // At this point only CheckNoMetadata has added entries, so a non-zero count means
                 // the parsed object check already found XMP.
-                hasXmpUuid = problems.Count > 0;
+                xmpFound = problems.Count > 0;
                 CheckNoDocumentInfo(pdf, problems);
             }
 
@@ -110,7 +110,7 @@ public static class PdfMetadataStripper
             rawText = Encoding.Latin1.GetString(bytes);
             // The raw-text scan only runs when the object check found nothing, so one file never
             // reports XMP twice.
-            if (!hasXmpUuid)
+            if (!xmpFound)
             {
                 if (rawText.Contains("<?xpacket", StringComparison.Ordinal) ||
                     rawText.Contains("xmpmeta", StringComparison.Ordinal))

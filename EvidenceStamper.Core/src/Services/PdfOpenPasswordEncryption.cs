@@ -101,11 +101,11 @@ public static class PdfOpenPasswordEncryption
             // 同じパスワードで開いた中の文書で確かめる。
             PdfRedactionVerifier.CheckNoHiddenPages(opened, problems);
 
-            var openedOutlines = new List<string>();
+            var outlineProblems = new List<string>();
             // PdfOutlines.Check writes into its own list; any entry there becomes one summary
             // message.
-            PdfOutlines.Check(opened, PdfOutlines.Read(plain), openedOutlines);
-            if (openedOutlines.Count > 0)
+            PdfOutlines.Check(opened, PdfOutlines.Read(plain), outlineProblems);
+            if (outlineProblems.Count > 0)
                 problems.Add("パスワードを掛けた出力のしおりが、検証を済ませた出力のしおりと一致しません。");
 
             var infoProblems = new List<string>();
