@@ -99,10 +99,10 @@ internal static class PdfPageGeometry {
         double unclippedImageY = srcCornerImages.Min(c => c.Y) - formTranslateY;
         // The form is drawn as is only when the MediaBox image already sits at the visual origin
         // and has the visual size, both within 0.01pt.
-        bool rotatable = Math.Abs(unclippedImageX) < 0.01
+        bool alreadyAligned = Math.Abs(unclippedImageX) < 0.01
             && Math.Abs(unclippedImageY) < 0.01 && Math.Abs(srcW - visualW) < 0.01
             && Math.Abs(srcH - visualH) < 0.01;
-        if (rotatable) {
+        if (alreadyAligned) {
             gfx.DrawImage(form, 0, 0, visualW, visualH);
             return;
         }
@@ -120,11 +120,11 @@ internal static class PdfPageGeometry {
     /// </summary>
     private static (double X, double Y) XPdfFormRotationError(PdfPage page) {
         var media = page.MediaBox;
-        double cropX = media.X1, cropY = media.Y1;
+        double mediaX = media.X1, mediaY = media.Y1;
         return SourceRotation(page) switch {
-            90 => (cropY - cropX, cropX + cropY),
-            180 => (-2 * cropX, 2 * cropY),
-            270 => (-cropX - cropY, cropY - cropX),
+            90 => (mediaY - mediaX, mediaX + mediaY),
+            180 => (-2 * mediaX, 2 * mediaY),
+            270 => (-mediaX - mediaY, mediaY - mediaX),
             _ => (0.0, 0.0)
         };
     }
