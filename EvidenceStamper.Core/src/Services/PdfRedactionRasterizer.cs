@@ -45,30 +45,30 @@ internal static class PdfRedactionRasterizer
         var compress = page.CompressionDpiOnSave > 0;
         // Dividing by 72 turns dots per inch into pixels per point. At 200 dpi that is about 2.78
         // px per pt.
-        var dpi = (compress ? page.CompressionDpiOnSave : ExportDpi) / 72.0;
+        var pixelsPerPoint = (compress ? page.CompressionDpiOnSave : ExportDpi) / 72.0;
 
         var pageArea = geometry.PageWidthPt * geometry.PageHeightPt;
         var contentArea = geometry.ContentWidth * geometry.ContentHeight;
         // Uses the larger of the page and content areas so the size limit covers whichever bitmap
         // is bigger. For example, an A4 page of 595×842 pt at 200 dpi is about 501,000 pt² ×
         // (200/72)² ≈ 3.9e6 px, well under the 4e7 cap.
-        var area = Math.Max(pageArea, contentArea) * dpi * dpi;
+        var area = Math.Max(pageArea, contentArea) * pixelsPerPoint * pixelsPerPoint;
         if (area > MaxPixels)
         {
-            // Scaling dpi by the square root brings the pixel area down to exactly MaxPixels while
+            // Scaling pixelsPerPoint by the square root brings the pixel area down to exactly MaxPixels while
             // keeping the aspect ratio. Only oversized or invalid dimensions ever reach this.
-            dpi *= Math.Sqrt(MaxPixels / area);
+            pixelsPerPoint *= Math.Sqrt(MaxPixels / area);
         }
 
         // Math.Max(1, …) keeps a zero or tiny page size from producing an empty bitmap.
-        var pageWidthPx = Math.Max(1, (int)Math.Round(geometry.PageWidthPt * dpi));
-        var pageHeightPx = Math.Max(1, (int)Math.Round(geometry.PageHeightPt * dpi));
+        var pageWidthPx = Math.Max(1, (int)Math.Round(geometry.PageWidthPt * pixelsPerPoint));
+        var pageHeightPx = Math.Max(1, (int)Math.Round(geometry.PageHeightPt * pixelsPerPoint));
 
         // 用紙の上の本文のある矩形。
-        var contentX = (int)Math.Round(geometry.ContentX * dpi);
-        var contentY = (int)Math.Round(geometry.ContentY * dpi);
-        var contentWidth = Math.Max(1, (int)Math.Round(geometry.ContentWidth * dpi));
-        var contentHeight = Math.Max(1, (int)Math.Round(geometry.ContentHeight * dpi));
+        var contentX = (int)Math.Round(geometry.ContentX * pixelsPerPoint);
+        var contentY = (int)Math.Round(geometry.ContentY * pixelsPerPoint);
+        var contentWidth = Math.Max(1, (int)Math.Round(geometry.ContentWidth * pixelsPerPoint));
+        var contentHeight = Math.Max(1, (int)Math.Round(geometry.ContentHeight * pixelsPerPoint));
         var rotation = PdfRedactionGeometry.NormalizeDegrees(geometry.ContentRotationDegrees);
 
         // 焼き直す本文の絵を表示どおりの向きで描いてから、回して用紙の上へ移す。
