@@ -711,9 +711,9 @@ public static class PdfRedactionVerifier
         // ページ番号の置き場の画像上で、余白に当たる画素数
         var pageNumberRadius = pageNumberMask is null ? 0 : (int)Math.Ceiling(OverlayEdgePixels * pageNumberMask.Width / bitmap.Width);
 
-        var whiteOverlaps = fill == PdfRedactionFill.White;
+        var whiteFill = fill == PdfRedactionFill.White;
         // 塗りの色
-        var (fr, fg, fb) = whiteOverlaps ? (255.0, 255.0, 255.0) : (0.0, 0.0, 0.0);
+        var (fr, fg, fb) = whiteFill ? (255.0, 255.0, 255.0) : (0.0, 0.0, 0.0);
         for (var py = top; py < bottom; py++)
         {
             for (var px = left; px < right; px++)
@@ -762,7 +762,7 @@ public static class PdfRedactionVerifier
                 {
                     // Without markers the test matches IsRegionProperlyFilled, including the
                     // white-over-transparent compositing.
-                    var overThreshold = whiteOverlaps ? under < WhiteLuminanceThreshold : under > BlackLuminanceThreshold;
+                    var overThreshold = whiteFill ? under < WhiteLuminanceThreshold : under > BlackLuminanceThreshold;
                     if (overThreshold)
                     {
                         return false;
