@@ -83,7 +83,7 @@ internal static class PdfXmpRemover
         }
         // Snapshot of the metadata objects alone, taken before the Info object is added, so only
         // /Metadata references to XMP objects are blanked below.
-        var function = new HashSet<int>(removedObjects);
+        var metadataObjects = new HashSet<int>(removedObjects);
 
         bool touched = false;
 
@@ -122,7 +122,7 @@ internal static class PdfXmpRemover
             var body = text[block.start..block.headerEnd];
             foreach (Match match in MetadataReference.Matches(body))
             {
-                if (function.Contains(int.Parse(match.Groups[1].Value)))
+                if (metadataObjects.Contains(int.Parse(match.Groups[1].Value)))
                     Fill(bytes, block.start + match.Index, match.Length);
             }
         }
@@ -138,18 +138,18 @@ internal static class PdfXmpRemover
 
         // 相互参照表：消した物体の行を自由（f）の行にし、0番から始まる自由リストを番号順につなぎ直す。
         // 消した物体の世代番号は1つ上げる。
-        var keep = xref.Entries.Where(e => !e.InUse || removedObjects.Contains(e.Number))
+        var freeNumbers = xref.Entries.Where(e => !e.InUse || removedObjects.Contains(e.Number))
                        .Select(e => e.Number).Where(n => n != 0).OrderBy(n => n).ToList();
         foreach (var entry in xref.Entries)
         {
             // Only entry 0 and free or removed entries are rewritten; entries still in use keep
             // their lines.
-            if (entry.Number != 0 && !keep.Contains(entry.Number)) continue;
+            if (entry.Number != 0 && !freeNumbers.Contains(entry.Number)) continue;
             // Each free entry points to the next free number, and the last points back to 0; e.g.
             // free 3 and 7 give 0→3, 3→7, 7→0.
             int next = entry.Number == 0
-                ? (keep.Count > 0 ? keep[0] : 0)
-                : (keep.IndexOf(entry.Number) + 1 < keep.Count ? keep[keep.IndexOf(entry.Number) + 1] : 0);
+                ? (freeNumbers.Count > 0 ? freeNumbers[0] : 0)
+                : (freeNumbers.IndexOf(entry.Number) + 1 < freeNumbers.Count ? freeNumbers[freeNumbers.IndexOf(entry.Number) + 1] : 0);
             // Entry 0 always has generation 65535; a removed object's generation goes up by one,
             // capped at 65535.
             int generation = entry.Number == 0 ? 65535 : removedObjects.Contains(entry.Number)
