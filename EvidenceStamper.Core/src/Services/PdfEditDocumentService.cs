@@ -532,16 +532,16 @@ public static class PdfEditDocumentService
         // 交差する部分だけを正規化矩形で返す / 無ければ null
         PdfRedactionGeometry.NormalizedRect? Slice(PdfRedactionGeometry.NormalizedRect sourceRect)
         {
-            PdfRedactionGeometry.NormalizedRect display0 = PdfRedactionGeometry.ToDisplay(sourceRect, display);
-            double left = Math.Max(display0.X, from);
-            double right = Math.Min(display0.X + display0.Width, to);
+            PdfRedactionGeometry.NormalizedRect displayRect = PdfRedactionGeometry.ToDisplay(sourceRect, display);
+            double left = Math.Max(displayRect.X, from);
+            double right = Math.Min(displayRect.X + displayRect.Width, to);
             if (right - left <= 0)
             {
                 return null;
             }
 
             PdfRedactionGeometry.NormalizedRect cut = PdfRedactionGeometry.ClampToPage(new PdfRedactionGeometry.NormalizedRect(
-                (left - from) / width, display0.Y, (right - left) / width, display0.Height));
+                (left - from) / width, displayRect.Y, (right - left) / width, displayRect.Height));
             return cut.Width < PdfRedactionGeometry.MinimumSize || cut.Height < PdfRedactionGeometry.MinimumSize ? null : cut;
         }
 
@@ -649,11 +649,11 @@ public static class PdfEditDocumentService
     {
         PdfRedactionGeometry.NormalizedRect? Slice(PdfRedactionGeometry.NormalizedRect sourceRect)
         {
-            PdfRedactionGeometry.NormalizedRect display0 = PdfRedactionGeometry.ToDisplay(sourceRect, display);
-            double left = Math.Max(display0.X, crop.X);
-            double top = Math.Max(display0.Y, crop.Y);
-            double right = Math.Min(display0.X + display0.Width, crop.X + crop.Width);
-            double bottom = Math.Min(display0.Y + display0.Height, crop.Y + crop.Height);
+            PdfRedactionGeometry.NormalizedRect displayRect = PdfRedactionGeometry.ToDisplay(sourceRect, display);
+            double left = Math.Max(displayRect.X, crop.X);
+            double top = Math.Max(displayRect.Y, crop.Y);
+            double right = Math.Min(displayRect.X + displayRect.Width, crop.X + crop.Width);
+            double bottom = Math.Min(displayRect.Y + displayRect.Height, crop.Y + crop.Height);
             if (right - left <= 0 || bottom - top <= 0)
             {
                 return null;
