@@ -83,13 +83,13 @@ public sealed class PdfPageTextCache
             {
                 // Duplicate page indexes are sent once, and every position that asked for them
                 // reads the same cached task.
-                var positions = group.Select(i => keys[i].PageIndex).Distinct().ToList();
+                var pageIndexes = group.Select(i => keys[i].PageIndex).Distinct().ToList();
 
-                var batch = ExtractSafelyAsync(group.Key, positions);
+                var batch = ExtractSafelyAsync(group.Key, pageIndexes);
 
-                for (var p = 0; p < positions.Count; p++)
+                for (var p = 0; p < pageIndexes.Count; p++)
                 {
-                    var slot = (group.Key, positions[p]);
+                    var slot = (group.Key, pageIndexes[p]);
                     // The task is stored before the extraction finishes, so later callers wait on
                     // it and do not start another extraction.
                     _pages[slot] = PickAsync(batch, p, slot);
