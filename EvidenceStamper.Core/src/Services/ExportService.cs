@@ -49,12 +49,12 @@ public static partial class ExportService
                 ? EvidenceFileNameFormatter.FormatSingle(item)
                 : EvidenceFileNameFormatter.FormatCleaned(item);
             // A stamp is applied only when numbering is enabled and the item itself allows it.
-            var stampNumber = settings.NumberingEnabled && item.StampEnabled;
+            var applyStamp = settings.NumberingEnabled && item.StampEnabled;
 
             try
             {
                 var (path, flattened) = await ExportOneAsync(
-                    item, outputFolder, fileName, settings.SelectedStampColor, stampNumber, renderer, inspector,
+                    item, outputFolder, fileName, settings.SelectedStampColor, applyStamp, renderer, inspector,
                     cancellationToken).ConfigureAwait(false);
                 producedFiles.Add(path);
                 // Page indexes are converted to page numbers: flattened index 0 is reported as
