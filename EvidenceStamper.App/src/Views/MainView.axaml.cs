@@ -382,7 +382,7 @@ public partial class MainView : UserControl
                 CornerRadius = new CornerRadius(8),
                 BorderThickness = new Thickness(2),
                 BorderBrush = new SolidColorBrush(AppPalette.CurrentColor(p => p.Accent, 255)),
-                Background = new SolidColorBrush(AppPalette.CurrentColor(p => p.Accent, 51)),
+                Background = new SolidColorBrush(AppPalette.CurrentColor(p => p.Accent, AppPalette.AccentTintAlpha)),
             };
         }
 

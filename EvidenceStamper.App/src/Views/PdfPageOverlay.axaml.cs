@@ -820,7 +820,7 @@ public sealed class PdfPageOverlay : Control, ICustomHitTest
     /// The marker alpha is fixed at 102 (about 40%). The alpha byte of argb is not used.
     /// </summary>
     private static IBrush MarkerBrush(uint argb) =>
-        new SolidColorBrush(Color.FromArgb(102,
+        new SolidColorBrush(Color.FromArgb(PdfAnnotationColors.MarkerAlpha,
             PdfAnnotationColors.R(argb), PdfAnnotationColors.G(argb), PdfAnnotationColors.B(argb)));
 
     /// <summary>
