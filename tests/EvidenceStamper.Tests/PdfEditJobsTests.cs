@@ -212,6 +212,10 @@ public sealed class PdfEditJobsTests : IDisposable
     public void PrintPagesTypedWithSpacesAroundTheDashAreOneRange()
         => Assert.Equal([2, 3], PageRangeParser.Parse("2 - 3", 5).Pages);
 
+    [Fact]
+    public void PrintPagesWithATypoedEndAndNoKnownPageCountAreRefused()
+        => Assert.Equal("ページ番号が大きすぎます。", PageRangeParser.Parse("1-2000000", null).Error);
+
     [Theory]
     [InlineData(PrintMethod.Unsupported, typeof(PlatformNotSupportedException))]
     [InlineData(PrintMethod.AppDialog, typeof(ArgumentNullException))]

@@ -18,6 +18,12 @@ public static class PageRangeParser
         RegexOptions.Compiled);
 
     /// <summary>
+    /// The highest page accepted when the page count is unknown, so a typo with extra digits does
+    /// not fill the set with millions of pages.
+    /// </summary>
+    private const int UnknownPageCountLimit = 100_000;
+
+    /// <summary>
     /// 「1,3-5,8」のような指定を 1 始まりのページ番号に直す。
     /// 重複は除き、昇順に並べる（同じページが二度印刷されたり入力順で枚数が変わったりしない）。
     /// </summary>
@@ -142,9 +148,9 @@ public static class PageRangeParser
             return "ページは1から数えて指定してください。";
         }
 
-        if (pageCount is { } count && page > count)
+        if (page > (pageCount ?? UnknownPageCountLimit))
         {
-            return OutOfRange(count);
+            return OutOfRange(pageCount);
         }
 
         return null;
